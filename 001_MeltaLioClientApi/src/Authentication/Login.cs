@@ -1,0 +1,76 @@
+using System;
+using MeltaLio.Common.Messaging.Info.Machine;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+using MeltaLio.Common.Logging;
+using MeltaLio.Common.Messaging;
+
+
+namespace MeltaLio.Client.Api.Authentication
+{
+    /// <summary>
+    /// Handles the server's reply to authentication and passes the result and reconnect timer on to
+    /// subscribers.
+    /// </summary>
+    public class Login
+    {
+        private const string ModuleName = "AuthentcationLogin";
+
+        Channel.Connection gConn;
+        public bool NewKey;
+        public long PhysicalId;
+
+        public Channel.Connection.LoginStateHandler LogonStateChanged;
+        public Channel.Connection.SetReconnectTimerHandler LogonSetReconnectTimer;
+
+
+        public Login(Channel.Connection c)
+        {
+            gConn = c;
+            NewKey = false;
+        }
+
+        /// <summary>
+        /// Returns false only when the server asks the client to stop retrying authentication; a
+        /// failed login alone still returns true.
+        /// </summary>
+        public bool ProcessAuthenticateAck(Common.Messaging.IMsgTransport msg)
+        {
+            Console.WriteLine(" >> processed authen ack...");
+            bool retryVal = true;
+
+            AuthenticateAck ack = new AuthenticateAck();
+            ((IMessage)ack).Deserialize(((Common.Messaging.MsgTransport)msg).Payload);
+            String str = "";
+            if (!ack.Success)
+            {
+                str = "Incorrect license code";
+                Console.WriteLine(" >> " + str);
+            }
+
+            // Subscribers hear the result before the reconnect timer is set; the message is empty
+            // on success.
+            if (LogonStateChanged != null)
+                LogonStateChanged(ack.Success, str);
+
+            // Zero or negative means the server sets no reconnect interval and the current one
+            // stays.
+            if (ack.SetClientReconnectTimer > 0)
+            {
+                if (LogonSetReconnectTimer != null)
+                    LogonSetReconnectTimer(ack.SetClientReconnectTimer);
+            }
+
+            if (!ack.AbortSyncAuthRetry)
+            {
+                Log.Info(ModuleName, "ProcessAuthenticateAck", "Authenticate response success:{0}", ack.Success);
+            }
+            else
+            {
+                Log.Info(ModuleName, "ProcessAuthenticateAck", "Server requested to stop retrying Sync Authentication. Abort Sync by client: {0}", ack.AbortSyncByClient);
+                retryVal = false;
+            }
+            return retryVal;
+        }
+
+    }
+}

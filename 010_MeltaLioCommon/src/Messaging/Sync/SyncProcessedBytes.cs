@@ -1,0 +1,3 @@
+namespace MeltaLio.Common.Messaging.Sync
+{
+}
