@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeltaLio.Common.Functions;
-using MeltaLio.Common.HeadingOffice;
 using MeltaLio.Common.Machine;
 
 namespace MeltaLio.Common.Messaging.Info.Machine

@@ -6,7 +6,7 @@ using MeltaLio.Common.Functions;
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Logging;
 using MeltaLio.Common.Machine;
-using MeltaLio.Common.Functions.Platform;
+using static MeltaLio.Common.Functions.Platform;
 
 
 namespace MeltaLio.Common.Messaging.Info.Machine

@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using MeltaLio.Common.Machine;
+using MeltaLio.Common.Machine.Licence;
+using MeltaLio.Common.Messaging;
+using MeltaLio.Common.Messaging.Info.General;
+using MeltaLio.Common.Messaging.Sync;
+using MeltaLio.Common.Security;
+using Xunit;
+
+namespace Tests.Common
+{
+    public class MessagingTests
+    {
+        [Fact]
+        public void IMessageTravelsThroughIMsgTransportWithItsHeaderAndChecksum()
+        {
+            var sent = new SessionCode { Code = new byte[] { 1, 2, 3 }, MsgVersion = 9 };
+            var transport = new IMsgTransport(sent.Serialize());
+            Assert.Equal(EnumMsgType.SessionCode, transport.MsgType);
+            Assert.Equal(9, transport.MsgVersion);
+            Assert.Equal(sent.MsgId, transport.MsgId);
+
+            transport.MsgId = 4242; // rewrites the id and the checksum trailer
+            var read = new SessionCode();
+            read.Deserialize(transport.Payload);
+            Assert.Equal(4242, read.MsgId);
+            Assert.Equal(new byte[] { 1, 2, 3 }, read.Code);
+        }
+
+        [Fact]
+        public void DamagedMessageIsRefused()
+        {
+            byte[] data = new SessionCode { Code = new byte[] { 1, 2, 3 } }.Serialize().ToArray();
+            data[14] ^= 0xFF;
+            Assert.Throws<IOException>(() => new SessionCode().Deserialize(new MemoryStream(data)));
+        }
+
+        [Fact]
+        public void SMessageTargetIdIsReadBySMsgTransport()
+        {
+            var done = new SyncDone { TargetId = 77, SyncId = 5, BasePath = "/data" };
+            var transport = new SMsgTransport(done.Serialize());
+            Assert.Equal(77, transport.TargetId);
+            Assert.Equal(211, transport.MsgType);
+            var read = new SyncDone();
+            read.Deserialize(transport.Payload);
+            Assert.Equal("/data", read.BasePath);
+        }
+
+        [Fact]
+        public void AesRefusesAnotherKeyOrSession()
+        {
+            byte[] key = AES.GenerateKey(32), session = { 9, 9 };
+            byte[] enc = AES.Encrypt(key, session, new byte[] { 5, 6, 7 });
+            Assert.Equal(new byte[] { 5, 6, 7 }, AES.Decrypt(key, session, enc));
+            Assert.Null(AES.Decrypt(AES.GenerateKey(32), session, enc));
+            Assert.Null(AES.Decrypt(key, new byte[] { 1 }, enc));
+        }
+
+        [Fact]
+        public void LicenceCodeValidateChecksItsShape()
+        {
+            Assert.Equal(LicenceCode.EnumValidateCode.Pass, LicenceCode.Validate(new LicenceCode(1234).ToString()));
+            Assert.Equal(LicenceCode.EnumValidateCode.MachineIdErr, LicenceCode.Validate(new LicenceCode(12).ToString()));
+            Assert.Equal(LicenceCode.EnumValidateCode.EmptyErr, LicenceCode.Validate(""));
+            Assert.Equal(LicenceCode.EnumValidateCode.FormatErr, LicenceCode.Validate("not base64!"));
+            Assert.Equal(LicenceCode.EnumValidateCode.LengthErr, LicenceCode.Validate(new LicenceCode(1234, new byte[16]).ToString()));
+        }
+
+        [Fact]
+        public void NextSyncTimeFollowsEachScheduleType()
+        {
+            var start = new DateTime(2026, 1, 5, 10, 0, 0); // a Monday, local time
+            var offset = TimeSpan.FromHours(2);
+            var s = new BaseScheduler { Start = start, RecurDays = 2, RecurWeeks = 1, TimeupPeriod = 15 };
+            DateTime Utc(DateTime local) => local - offset;
+
+            s.ScheduleType = EnumScheduleType.OneTime;
+            Assert.Equal(Utc(start), s.GetNextSyncTime(null, offset));
+            Assert.Equal(0, s.GetNextSyncTime(Utc(start), offset).Ticks);
+
+            s.ScheduleType = EnumScheduleType.Daily;
+            Assert.Equal(Utc(start.AddDays(2)), s.GetNextSyncTime(Utc(start.AddHours(1)), offset));
+
+            s.ScheduleType = EnumScheduleType.Weekly;
+            s.DaysOfWeek = (byte)((1 << (int)DayOfWeek.Monday) | (1 << (int)DayOfWeek.Thursday));
+            Assert.Equal(Utc(start.AddDays(3)), s.GetNextSyncTime(Utc(start), offset));
+
+            s.ScheduleType = EnumScheduleType.Monthly;
+            Assert.Equal(Utc(start.AddMonths(1)), s.GetNextSyncTime(Utc(start.AddDays(3)), offset));
+
+            s.ScheduleType = EnumScheduleType.Continuous;
+            Assert.Equal(Utc(start).AddMinutes(15), s.GetNextSyncTime(Utc(start), offset));
+        }
+    }
+}
