@@ -58,7 +58,7 @@ namespace MeltaLio.Client.Api
         private ZalrovelLogDownload gLogDownload;
         public MachineRetServiceConfig DeviceConfig;
         public MachineRetSummary DeviceSummary;
-        public Api ApiItems = null;
+        public DataItem.Api ApiItems = null;
         public SyncApi ApiSync = null;
         public FileSystemApi gFs;
 
@@ -77,7 +77,7 @@ namespace MeltaLio.Client.Api
             gConn.ConnectionLogonStateChanged += conn_LogonStateChanged;
             gConn.IMessageArrived += conn_IMessageArrived;
 
-            ApiItems = new Api(gConn);
+            ApiItems = new DataItem.Api(gConn);
             ApiSync = new SyncApi(gConn, fs, ss);
             gEventLogs = el;
             gFs = fs;
@@ -296,6 +296,21 @@ namespace MeltaLio.Client.Api
 
             ClientRetCompressZalrovelLogs result = new ClientRetCompressZalrovelLogs();
             result.Folder = gLogDownload.CompressLogs();
+            return result;
+        }
+
+        /// <summary>
+        /// One chunk of the log zip from Pos; Totalbytes is the chunk's length (-1 when reading
+        /// failed). An empty chunk ends the download.
+        /// </summary>
+        private IMessage processDownloadZalrovelLogQuery(IMsgTransport m)
+        {
+            ClientGetDownloadZalrovelLogs r = new ClientGetDownloadZalrovelLogs();
+            r.Deserialize(m.Payload);
+
+            ClientRetDownloadZalrovelLogs result = new ClientRetDownloadZalrovelLogs();
+            result.Logs = gLogDownload.DownloadLogs(r.Folder, r.Pos);
+            result.Totalbytes = result.Logs == null ? -1 : result.Logs.Length;
             return result;
         }
 

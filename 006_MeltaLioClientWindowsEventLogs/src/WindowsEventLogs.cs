@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using MeltaLio.Common.Helpers;
 using MeltaLio.Common.Logging;
 using MeltaLio.Common.Machine.DataInterfaces;
 

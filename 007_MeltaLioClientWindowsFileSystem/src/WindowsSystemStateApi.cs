@@ -7,6 +7,7 @@ using Alphaleonis.Win32.Security;
 using MeltaLio.Client.Windows.FileSystem.Vss;
 using MeltaLio.Common.Functions;
 using MeltaLio.Common.Machine.DataInterfaces;
+using static MeltaLio.Common.Machine.DataInterfaces.FileSystemApi;
 
 namespace MeltaLio.Client.Windows.FileSystem
 {

@@ -3,6 +3,8 @@ using MeltaLio.Common.Messaging.Info.Machine;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using MeltaLio.Common.Logging;
 using MeltaLio.Common.Messaging;
+using MeltaLio.Common.Machine.Messaging;
+using MeltaLio.Common.Security;
 
 
 namespace MeltaLio.Client.Api.Authentication
@@ -27,6 +29,23 @@ namespace MeltaLio.Client.Api.Authentication
         {
             gConn = c;
             NewKey = false;
+        }
+
+        /// <summary>
+        /// Answers the server's session code: Authenticate on the main connection, AuthenticateSync
+        /// on a sync connection (syncId above 0), unencrypted. Data is the session code encrypted
+        /// under the account key, which proves the key to the server.
+        /// </summary>
+        public void AttemptLogin(bool isService, long syncId)
+        {
+            byte[] proof = AES.Encrypt(gConn.AesKey, gConn.SessionCode, gConn.SessionCode);
+            IMessage msg;
+            if (syncId > 0)
+                msg = new AuthenticateSync { MachineId = gConn.MachineId, PhysicalId = PhysicalId, SyncId = syncId, IsService = isService, ClientApiVersion = XDSApi.ApiVersion, Data = proof };
+            else
+                msg = new Authenticate { MsgVersion = 7, MachineId = gConn.MachineId, MachineName = Environment.MachineName, PhysicalId = PhysicalId, IsService = isService, ClientApiVersion = XDSApi.ApiVersion, Data = proof, NewKey = NewKey };
+            Log.Info(ModuleName, "AttemptLogin", "Logging on MachineId:{0} SyncId:{1}", gConn.MachineId, syncId);
+            gConn.Send(DataHeader.DataType.NonEncrypted, msg);
         }
 
         /// <summary>

@@ -3,15 +3,12 @@ using System.Security.Cryptography;
 using System.Collections.Generic;
 using MeltaLio.Common.Messaging.Info.Machine;
 using MeltaLio.Client.Api.Channel;
-using MeltaLio.Client.Api.Agent;
 using MeltaLio.Common.Security.DataEncryption;
 using MeltaLio.Common.Machine.Messaging;
 using MeltaLio.Client.Api;
-using MeltaLio.Common.Machine.Hardware;
 using MeltaLio.Common.Logging;
-using MeltaLio.Common.BackgroundLoader;
 using MeltaLio.Common.Messaging;
-using MeltaLio.Client.Api.Sync.SyncState;
+using static MeltaLio.Client.Api.Sync.SyncState;
 using MeltaLio.Common.Machine;
 
 namespace MeltaLio.Client.Api.DataItem
@@ -62,31 +59,31 @@ namespace MeltaLio.Client.Api.DataItem
             // It is a bit tedious to copy all the params out, would be easier to refer to the msgtransport directly
             switch (((MsgTransport)msg).MsgType)
             {
-                    case (uint)MessageIdDataType.msgRetItemsDataMessageId:  
+                    case MessageIdDataType.msgRetItemsDataMessageId:  
                     processRetItemsData(msg);
                     break;
 
-                case (uint)MessageIdDataType.msgItemDeleteAckMessageId:
+                case MessageIdDataType.msgItemDeleteAckMessageId:
                     processItemDeleteAck(msg);
                     break;
 
-                 case (uint)MessageIdDataType.msgItemNewAckMessageId:
+                 case MessageIdDataType.msgItemNewAckMessageId:
                     processItemNewAck(msg);
                     break;
 
-                 case (uint)MessageIdDataType.msgItemRenameAckMessageId:
+                 case MessageIdDataType.msgItemRenameAckMessageId:
                     processItemRenameAck(msg);
                     break;
 
-                 case (uint)MessageIdDataType.msgItemMoveAckMessageId:
+                 case MessageIdDataType.msgItemMoveAckMessageId:
                     processItemMoveAck(msg);
                     break;
 
-                 case (uint)MessageIdDataType.msgItemRollbackStartAckMessageId:
+                 case MessageIdDataType.msgItemRollbackStartAckMessageId:
                     processItemRollbackStartAck(msg);
                     break;
 
-                 case (uint)MessageIdDataType.msgItemRetRollbackProgressMessageId:
+                 case MessageIdDataType.msgItemRetRollbackProgressMessageId:
                     processItemRetRollbackProgress(msg);
                     break;
             }

@@ -10,7 +10,6 @@ using MeltaLio.Common.Messaging.Info.Machine;
 using MeltaLio.Common.Machine;
 using MeltaLio.Common.Functions;
 using MeltaLio.Common.Logging;
-using MeltaLio.Common.Messaging.Info.Core;
 
 
 namespace MeltaLio.Client.Api.Scheduler

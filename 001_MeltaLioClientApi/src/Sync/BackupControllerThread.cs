@@ -118,13 +118,13 @@ namespace MeltaLio.Client.Api.Sync
 
 								switch(oSMsg.MsgType)
 								{
-								    case SMessage.MsgType.SyncProcessedBytes :
+								    case EnumMsgType.SyncProcessedBytes :
 									    processProcessedBytes(oSMsg);
 									break;
-								    case SMessage.MsgType.SyncAbort :
+								    case EnumMsgType.SyncAbort :
 									    processSyncAbort(oSMsg);
 									break;
-                                    case SMessage.MsgType.SyncDone:
+                                    case EnumMsgType.SyncDone:
 									    processSyncDone(oSMsg);
 									break;
 								    default:

@@ -43,10 +43,10 @@ namespace MeltaLio.Client.Api.Sync
 		{
 			switch (msg.MsgType)
 			{
-			    case SMessage.MsgType.SyncStart : 
+			    case EnumMsgType.SyncStart : 
 					processSyncStartMsg(msg);
 					break;
-                case SMessage.MsgType.SyncStartFail:
+                case EnumMsgType.SyncStartFail:
 					processSyncStartFail(msg);
 					break;
 			}

@@ -6,7 +6,7 @@ using MeltaLio.Common.Logging;
 using MeltaLio.Common.Machine;
 using System.IO;
 using System.Threading;
-using MeltaLio.Common.Machine.DataInterfaces.FileSystemApi;
+using static MeltaLio.Common.Machine.DataInterfaces.FileSystemApi;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Diagnostics;
 using MeltaLio.Client.Api.Channel;
@@ -118,6 +118,14 @@ namespace MeltaLio.Client.Api.Sync
                 Transfer,
                 SyncDone,
                 SyncAborted
+            }
+
+            /// <summary>
+            /// Other name a caller uses for the status enum: EnumStatus.Complete is SyncDone.
+            /// </summary>
+            public static class EnumStatus
+            {
+                public const SyncStatus Complete = SyncStatus.SyncDone;
             }
 
             public Sync(long profileId, EnumSyncType synctype, bool isRestore, string basePath, string altPath)

@@ -83,7 +83,7 @@ namespace MeltaLio.Client.Api.SyncControl
                     Log.Info("SyncController", "StartProfileSync", "Adding profile to systemstate SyncStart tracker for the DID:{3}, PID:{0}, SyncType: {1}, Added: {2}", 
                         profile.Id, profile.SyncType, isAdded, gApi.MachineId);
 
-                    List<string> drives = gApi.ApiSync.GetDriveToBackup(profileId);
+                    List<string> drives = gApi.ApiSync.GetDriveToBackup(profileId).ToList();
                     foreach (var drive in drives)
                     {
                         // Trailing separators are trimmed so "C:\" and "C:" give the same base

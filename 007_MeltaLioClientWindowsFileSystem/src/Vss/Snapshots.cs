@@ -8,7 +8,7 @@ using System.Threading;
 using MeltaLio.Client.Api.Config;
 using MeltaLio.Common.Functions;
 using MeltaLio.Common.Logging;
-using MeltaLio.Common.Machine.DataInterfaces.FileSystemApi;
+using static MeltaLio.Common.Machine.DataInterfaces.FileSystemApi;
 
 namespace MeltaLio.Client.Windows.FileSystem.Vss
 {

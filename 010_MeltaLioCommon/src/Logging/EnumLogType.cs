@@ -22,6 +22,9 @@ namespace MeltaLio.Common.Logging
         System = 20,
         Warning = 30,
         Error = 40,
-        Exception = 50
+        Exception = 50,
+
+        // Other name a caller uses for Warning.
+        ReadFileWarning = Warning
     }
 }

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using MeltaLio.Common;
 using MeltaLio.Common.Logging;
-using MeltaLio.Common.Db.DbMappings;
 using MeltaLio.Common.Machine;
 using MeltaLio.Common.Machine.Sync;
 using MeltaLio.Client.Api.Config;

@@ -11,22 +11,13 @@ using MeltaLio.Common.Messaging.Sync;
 
 using MeltaLio.Common.Logging;
 
-using MeltaLio.Common.Controller;
-using MeltaLio.Common.Environment;
 using MeltaLio.Common.Security;
-using MeltaLio.Common.Security.Authentication;
-using MeltaLio.Common.FileSystem;
-using MeltaLio.Common.Configuration.Core.Host;
-using MeltaLio.Common.Network;
-using MeltaLio.Common.Resources;
-using MeltaLio.Common.Host.ExtensionFunctions;
 using MeltaLio.Common.Functions;
 
 using MeltaLio.Client.Api.Messaging.Info.ClientMsExchange;
 using MeltaLio.Client.Api.Sync.MsExchange.Item;
 
 using MeltaLio.Common.Machine.DataInterfaces.MsExchange;
-using MeltaLio.Common.Functions.Runtime;
 
 namespace MeltaLio.Client.Api.Sync.MsExchange
 {

@@ -7,30 +7,18 @@ using System.Security.Principal;
 
 
 using MeltaLio.Common;
-using MeltaLio.Common.Base;
-using MeltaLio.Common.Controller;
 
 using MeltaLio.Common.Functions;
-using MeltaLio.Common.Functions.Runtime;
 
 using MeltaLio.Common.Logging;
-using MeltaLio.Common.Logging.XML;
 
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Messaging.Sync;
 
 using MeltaLio.Common.Security;
-using MeltaLio.Common.Host;
-using MeltaLio.Common.Host.ExtensionFunctions;
 
-using MeltaLio.Common.Configuration.Core.Host;
-using MeltaLio.Common.Environment;
 
-using MeltaLio.Common.FileSystem;
 
-using MeltaLio.Common.Network;
-using MeltaLio.Common.Resources;
-using MeltaLio.Common.Security.Authentication;
 
 using MeltaLio.Client.Api.Channel;
 using MeltaLio.Client.Api.Sync.MsExchange.Item;
@@ -405,7 +393,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          Exception exc = null;
          try
          {
-            stream = File.OpenRead(path);
+            stream = System.IO.File.OpenRead(path);
             RetExchangeObjData retData = new RetExchangeObjData();
             retData.TargetId = eventQ.QueueId;
             retData.StoreId = storeId;
@@ -436,9 +424,9 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
             {
                stream.Close();
             }
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
-               File.Delete(path);
+               System.IO.File.Delete(path);
             }
          }
 

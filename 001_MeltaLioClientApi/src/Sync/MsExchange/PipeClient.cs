@@ -4,10 +4,8 @@ using System.IO.Pipes;
 using System.IO;
 
 using MeltaLio.Common.Functions;
-using MeltaLio.Common.Controller;
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Security;
-using MeltaLio.Common.Security.Authentication;
 using MeltaLio.Common.Logging;
 
 namespace MeltaLio.Client.Api.Sync.MsExchange

@@ -16,6 +16,7 @@ namespace MeltaLio.Common.Machine.Licence
         public enum EnumValidateCode
         {
             Pass = 0,
+            Ok = Pass,
             EmptyErr = 1,
             LengthErr = 2,
             MachineIdErr = 3,

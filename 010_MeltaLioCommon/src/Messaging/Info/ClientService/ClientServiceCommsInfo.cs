@@ -645,7 +645,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
     {
         public ClientGetServiceInfo()
         {
-            MsgType = 0x2B8; //680
+            MsgType = 0x2A8; //680
         }
         protected override void serialize(iStream payload)
         {
@@ -667,7 +667,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetServiceInfo()
         {
-            MsgType = 0x2B9; //681
+            MsgType = 0x2A9; //681
         }
 
         protected override void serialize(iStream payload)

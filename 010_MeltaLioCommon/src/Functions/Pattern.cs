@@ -1,7 +1,8 @@
 using System;
 using System.ComponentModel.Design;
+using System.Text.RegularExpressions;
 
-namespace MeltaLio.Client.Windows.FileSystem.FilePath
+namespace MeltaLio.Common.Functions
 {
     /// <summary>
     /// Function: Implements wildcard matching of file paths.
@@ -19,6 +20,16 @@ namespace MeltaLio.Client.Windows.FileSystem.FilePath
         public static string[] PatternsSplit(string patterns)
         {
            return patterns.ToLower().Split(new char[] { ';' });
+        }
+
+        /// <summary>
+        /// Turns a wildcard pattern into a regex: '*' is any run of characters, '?' one character,
+        /// everything else literal. The regex is anchored at the end only, so it matches a path
+        /// that ends with the pattern, e.g. "\temp\*" matches "c:\temp\a.txt".
+        /// </summary>
+        public static string WildCardToRegex(string pattern)
+        {
+            return Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
         }
 
 
