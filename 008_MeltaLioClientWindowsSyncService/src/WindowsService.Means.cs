@@ -340,6 +340,36 @@ namespace MeltaLio.Client.Windows.SyncService
 		}
 		#endregion
 
+		/// <summary>
+		/// The server's orders that XDSApi hands to the service; the reply, if any, goes back to
+		/// the server. A failing order is logged and gets no reply.
+		/// </summary>
+		private IMessage xdsIMsgCallback(IMsgTransport msg)
+		{
+			try
+			{
+				switch (msg.MsgType)
+				{
+					case IMsgType.MachineNotification:
+						processMachineNotification(msg);
+						return null;
+					case IMsgType.MachineSyncStart:
+						return processMachineSyncStart(msg);
+					case IMsgType.MachineRestoreStart:
+						return processMachineRestoreStart(msg);
+					case IMsgType.ClientGetServiceInfo:
+						return processGetServiceInfo(msg);
+					case IMsgType.ClientRetServiceInfo:
+						return processRetServiceInfo(msg);
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Exception("Windows Service: message " + msg.MsgType, ex);
+			}
+			return null;
+		}
+
 		private void processMachineNotification(IMsgTransport m)
 		{
 			MachineNotification ret = new MachineNotification();

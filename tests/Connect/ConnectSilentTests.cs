@@ -20,7 +20,11 @@ namespace Tests.Connect
         readonly string folder = Path.Combine(Path.GetTempPath(), "gui " + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
         readonly string oldFolder = GuiServiceInterface.MessageFilePath;
 
-        public ConnectSilentTests() { GuiServiceInterface.MessageFilePath = folder; }
+        public ConnectSilentTests()
+        {
+            GuiServiceInterface.MessageFilePath = folder;
+            Directory.CreateDirectory(folder);
+        }
 
         public void Dispose()
         {

@@ -353,6 +353,38 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
             p.TotalFolders = num;
             gGui.SendMessage(p);
         }
+
+        private void sendFolderProgress(string message, int progressState)
+        {
+            ClientDiskTransferFolderProgress p = new ClientDiskTransferFolderProgress();
+            p.Message = message;
+            p.ProgressState = progressState;
+            gGui.SendMessage(p);
+        }
+
+        private void sendFilesTotals()
+        {
+            ClientDiskTransferFilesTotals p = new ClientDiskTransferFilesTotals();
+            p.NumFiles = gNFiles;
+            p.TotalBytes = gNBytes;
+            gGui.SendMessage(p);
+        }
+
+        private void sendFilesUpdate()
+        {
+            ClientDiskTransferFilesProgress p = new ClientDiskTransferFilesProgress();
+            p.NumFiles = gNFiles;
+            p.TotalBytes = gNBytes;
+            gGui.SendMessage(p);
+        }
+
+        private void sendError(string path, string message)
+        {
+            ClientDiskTransferError p = new ClientDiskTransferError();
+            p.Path = path;
+            p.Message = message;
+            gGui.SendMessage(p);
+        }
         
         #endregion UI Communication
 
