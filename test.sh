@@ -8,8 +8,9 @@ export MONO_EVENTLOG_TYPE="local:$PWD/bin/eventlog"
 export MONO_REGISTRY_PATH="$PWD/bin/registry"
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 status=0
-mono "$runner" bin/Tests.dll -parallel none -noappdomain | tee bin/test-output.txt || status=$?
+out=$(mktemp)
+mono "$runner" bin/Tests.dll -parallel none -noappdomain | tee "$out" || status=$?
 # the plain closing line: "Tests: N passed, N failed"
-sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test-output.txt |
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$out" |
   awk '{print "Tests: " ($1-$2-$3-$4) " passed, " ($2+$3) " failed, " $4 " skipped"}'
 exit $status

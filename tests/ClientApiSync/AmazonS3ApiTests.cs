@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests.ClientApiSync
 {
     /// <summary>
-    /// Runs the npm package s3rver (an S3 server for tests) on 127.0.0.1 when it is installed
-    /// globally (found through `npm root -g`); without it the tests are skipped.
+    /// Runs the npm package s3rver (an S3 server for tests) on 127.0.0.1 when it is installed in
+    /// stubs/s3; without it the tests are skipped.
     /// </summary>
     public sealed class S3rver : IDisposable
     {
@@ -56,18 +56,9 @@ namespace Tests.ClientApiSync
 
         private static string find()
         {
-            try
-            {
-                var p = Process.Start(new ProcessStartInfo("npm", "root -g") { UseShellExecute = false, RedirectStandardOutput = true });
-                string root = p.StandardOutput.ReadToEnd().Trim();
-                p.WaitForExit();
-                string script = Path.Combine(root, "s3rver", "bin", "s3rver.js");
-                return File.Exists(script) ? script : null;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
+            // stubs/s3 holds the npm install (README set-up, .ci/run); the tests run from bin/.
+            string script = Path.Combine(Path.GetDirectoryName(typeof(S3rver).Assembly.Location), "..", "stubs", "s3", "node_modules", "s3rver", "bin", "s3rver.js");
+            return File.Exists(script) ? Path.GetFullPath(script) : null;
         }
     }
 

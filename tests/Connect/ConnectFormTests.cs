@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests.Connect
 {
     // 004's FormMain on an X display: the one of the environment, else an Xvfb started here, which
-    // ends when this process closes its connection.
+    // a shell ends once this process has gone.
     public class ConnectFormTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "gui " + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
@@ -29,7 +29,9 @@ namespace Tests.Connect
         {
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
                 return;
-            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -terminate") { UseShellExecute = false, RedirectStandardOutput = true });
+            string script = string.Format("Xvfb -displayfd 3 -nolisten tcp 3>&1 >/dev/null 2>&1 & x=$!; while kill -0 {0} 2>/dev/null; do sleep 1; done; kill $x",
+                Process.GetCurrentProcess().Id);
+            var xvfb = Process.Start(new ProcessStartInfo("sh", "-c '" + script + "'") { UseShellExecute = false, RedirectStandardOutput = true });
             Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
         }
 

@@ -81,6 +81,26 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void OperatorFoldersCommandPrintsTheClientsSortedReply()
+        {
+            string dir = System.IO.Path.Combine(gServer.Folder, "tree");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "b"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "a"));
+            var api = new XDSApi("Test", null, null, null);
+            var arrived = new ManualResetEventSlim();
+            api.MachineServiceConfigArrived += cfg => arrived.Set();
+            try
+            {
+                api.SetAccount(gServer.MachineId, gServer.Key, false, false, false);
+                Assert.True(arrived.Wait(20000));
+                gServer.Server.Command("device " + gServer.MachineId);
+                gServer.Server.Command("folders " + dir);
+                Assert.True(gServer.WaitFor("685 ClientRetFolders {Folders=['a'; 'b'], Error=''}"), gServer.Output);
+            }
+            finally { api.Close(); }
+        }
+
+        [Fact]
         public void NewLicenceReplacesTheKeyAndTheClientLogsOnAgain()
         {
             // A device of its own, so the other tests keep their key.

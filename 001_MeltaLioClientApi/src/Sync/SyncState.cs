@@ -297,6 +297,7 @@ namespace MeltaLio.Client.Api.Sync
 
                 Message = msg;
                 Errors = errors;
+                Status = SyncStatus.SyncDone;
 
                 if (Errors)
                 {

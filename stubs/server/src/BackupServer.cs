@@ -50,7 +50,9 @@ namespace BackupServerStandIn
             {
                 if (!typeof(IMessage).IsAssignableFrom(t) || t.IsAbstract || t.GetConstructor(Type.EmptyTypes) == null || t.GetCustomAttribute<ObsoleteAttribute>() != null)
                     continue;
-                var m = (IMessage)Activator.CreateInstance(t);
+                IMessage m;
+                try { m = (IMessage)Activator.CreateInstance(t); }
+                catch (TargetInvocationException) { continue; }
                 if (!gMessageTypes.ContainsKey(m.MsgType))
                     gMessageTypes[m.MsgType] = t;
             }
