@@ -42,6 +42,17 @@ namespace MeltaLio.Client.WindowsConnect {
             public override string ToString() {
                 return Name;
             }
+            /// <summary>
+            /// The organisation of a "macs" reply is a new item given to comboBox_org.SelectedItem:
+            /// matched by Id it selects the listed one. (Mono's ComboBox clears the selection for an
+            /// item not in the list, which would reset gSelectedOrg to null.)
+            /// </summary>
+            public override bool Equals(object obj) {
+                return obj is OptionItem && ((OptionItem)obj).Id == Id;
+            }
+            public override int GetHashCode() {
+                return Id.GetHashCode();
+            }
         }
         
         /// <summary>

@@ -94,13 +94,16 @@ namespace Tests.Connect
             Assert.Equal(new[] { "North", "South" }, new[] { orgs.Items[0].ToString(), orgs.Items[1].ToString() });
             Assert.Equal("Select Client", Field<Button>("button_login").Text);
             Assert.False(Field<Button>("button_login").Enabled);
+            orgs.SelectedIndex = 1;
+            Assert.True(Field<Button>("button_login").Enabled);
 
             // this machine's own name among the devices selects that device
-            Reply("macs;7,\"PC1\";9,\"" + new MachineInfo().MachineName + "\";org;12,\"North\"");
+            Reply("macs;7,\"PC1\";9,\"" + new MachineInfo().MachineName + "\";org;15,\"South\"");
             Assert.Equal(2, Field<ComboBox>("comboBox_device").Items.Count);
             Assert.True(Field<RadioButton>("radioButton_existingDevice").Checked);
             Assert.Equal(9, Id(Field<object>("gSelectedDev")));
-            Assert.Equal(12, Id(Field<object>("gSelectedOrg")));
+            Assert.Equal(15, Id(Field<object>("gSelectedOrg")));
+            Assert.Equal("South", orgs.SelectedItem.ToString());
             Assert.Equal("Setup Device Account", Field<Button>("button_login").Text);
 
             var licence = new LicenceCode(5001);

@@ -60,7 +60,7 @@ namespace MeltaLio.Client.Api.Sync
             {
                 try
                 {
-                    gClient.ListObjectsV2(new ListObjectsV2Request { BucketName = bucket, MaxKeys = 1 });
+                    gClient.ListObjects(new ListObjectsRequest { BucketName = bucket, MaxKeys = 1 });
                     return true;
                 }
                 catch (AmazonS3Exception ex) when (ex.ErrorCode == "NoSuchBucket")

@@ -160,15 +160,18 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
                     List<string> lExcludeRegExFolder = new List<string>(Pattern.PatternsSplit(strFoldersToExclude));
                     lExcludeRegExFolder.Add(@"\System Volume Information\*{3808876B-C176-4e48-B7AE-04046E6CC752}");
                     List<string> lExcludeRegExFolderW = new List<string>();
+                    // An empty pattern (no filter set) would become a regex that matches every path.
                     foreach (string strFilter in lExcludeRegExFolder)
-                        lExcludeRegExFolderW.Add(Pattern.WildCardToRegex(strFilter));
+                        if (strFilter != "")
+                            lExcludeRegExFolderW.Add(Pattern.WildCardToRegex(strFilter));
 
                     List<string> lExcludeRegExW = new List<string>(Pattern.PatternsSplit(strFilesToExclude));
                     lExcludeRegExW.Add(@"\System Volume Information\*{*}");
                     lExcludeRegExW.Add(@"\System Volume Information\*{3808876B-C176-4e48-B7AE-04046E6CC752}");
                     List<string> lExcludeRegEx = new List<string>();
                     foreach (string strFilter in lExcludeRegExW)
-                        lExcludeRegEx.Add(Pattern.WildCardToRegex(strFilter));
+                        if (strFilter != "")
+                            lExcludeRegEx.Add(Pattern.WildCardToRegex(strFilter));
                     #endregion
 
                     sendFolderProgress("Scanning folder...", -1);

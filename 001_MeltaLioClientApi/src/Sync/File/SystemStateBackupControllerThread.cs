@@ -273,12 +273,20 @@ namespace MeltaLio.Client.Api.Sync.File
                 }
             };
 
+            // Where bcdedit cannot run (not installed) the failure is logged and the backup goes on.
+            try
+            {
             bcdEditProcess.Start();
             // The wait is limited to 100 ms, so the export may still be running; ReadToEnd then
             // blocks until bcdedit closes its output. Standard error is redirected but never read.
             bcdEditProcess.WaitForExit(100);
             string bcdOutput = bcdEditProcess.StandardOutput.ReadToEnd();
             if (bcdOutput != "") Log.Debug("SystemStateBackupController", "Backing up BCD", bcdOutput);  
+            }
+            catch (Exception ex)
+            {
+                Log.Error("SystemStateBackupController", "Backing up BCD", "bcdedit failed: {0}", ex.Message);
+            }
 
             // With shadow copy the claim covers BasePath; with live files it covers AltRootPath.
             // With any other read type no path is claimed before the scan.

@@ -71,6 +71,13 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
            catch (TimeoutException)
            {
            }
+           catch (PlatformNotSupportedException)
+           {
+               // No message mode on this platform (Mono on Unix): the pipe is closed again and the
+               // failure goes to the caller.
+               gPipe.Dispose();
+               throw;
+           }
            catch (IOException e)
            {
                Log.Exception("Client Namedpipe", e);
@@ -80,7 +87,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
        public void Write(IMessage msg)
        {
-           if (gPipe.IsConnected)
+           if (IsConnected)
            {
                byte[] buff = msg.Serialize().ToArray();
                MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.OUT);
