@@ -5,6 +5,7 @@ using System.IO;
 using MeltaLio.Client.Api;
 using MeltaLio.Client.Api.Config;
 using MeltaLio.Client.Common.ServiceInterface;
+using MeltaLio.Common.Machine.Licence;
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Messaging.Info.ClientService;
 using MeltaLio.Common.Security;
@@ -99,5 +100,19 @@ namespace Tests.SyncService
             Assert.Equal(request.MsgId, first.MsgId);
             Assert.Equal(602, first.MsgType);
         }
-    }
+    
+        [Fact]
+        public void LicenceChangeFileIsImportedIntoTheAccount()
+        {
+            var code = new LicenceCode(5151);
+            LicenceFile.Write(code.ToString());
+            string file = Path.Combine(Path.GetDirectoryName(Account.GetPath()), "licence.change");
+            for (int i = 0; i < 50 && File.Exists(file); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.False(File.Exists(file));
+            Account saved = Account.Load();
+            Assert.Equal(5151, saved.MachineID);
+            Assert.Equal(code.AesKey, saved.Key);
+        }
+}
 }
