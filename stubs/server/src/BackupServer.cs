@@ -19,6 +19,8 @@ using MeltaLio.Common.Messaging.Info.Machine;
 using MeltaLio.Common.Messaging.Sync;
 using MachineSyncStart = MeltaLio.Common.Messaging.Info.Machine.SyncStart;
 using StreamSyncStart = MeltaLio.Common.Messaging.Sync.SyncStart;
+using ObjectData = MeltaLio.Common.Messaging.Info.Machine.ObjectData;
+using ObjectArchive = MeltaLio.Common.Messaging.Info.Machine.ObjectArchive;
 
 namespace BackupServerStandIn
 {
@@ -31,6 +33,7 @@ namespace BackupServerStandIn
         private readonly List<Session> gSessions = new List<Session>();
         private readonly Dictionary<long, SyncJob> gJobs = new Dictionary<long, SyncJob>();
         private readonly Dictionary<long, string[]> gLogDownloads = new Dictionary<long, string[]>();
+        private readonly Dictionary<long, string> gRollbacks = new Dictionary<long, string>();
         private readonly Dictionary<ushort, Type> gMessageTypes = new Dictionary<ushort, Type>();
         private TcpListener gListener;
         private SignIn gSignIn;
@@ -162,6 +165,15 @@ namespace BackupServerStandIn
                     break;
                 case IMsgType.ClientRetDownloadZalrovelLogs:
                     logChunk(s, m);
+                    break;
+                case IMsgType.MachineGetItemsData:
+                case IMsgType.MachineItemDelete:
+                case IMsgType.MachineItemRename:
+                case IMsgType.MachineItemNew:
+                case IMsgType.MachineItemMove:
+                case IMsgType.MachineItemRollbackStart:
+                case IMsgType.MachineItemGetRollbackProgress:
+                    itemRequest(s, m);
                     break;
                 default:
                     Print("{0}: <- {1}", s.Name, describe(m));
@@ -334,6 +346,132 @@ namespace BackupServerStandIn
 
         #endregion
 
+        #region Archive items
+
+        /// <summary>
+        /// The item API (DataItem) on what the store holds for the device: a folder's items with
+        /// their archives, and the changes to that list, each answered with its MsgId. A request
+        /// names its item by path, or by id when the path is empty.
+        /// </summary>
+        private void itemRequest(Session s, IMsgTransport m)
+        {
+            IMessage reply;
+            switch (m.MsgType)
+            {
+                case IMsgType.MachineGetItemsData:
+                {
+                    var req = new GetItemsData();
+                    req.Deserialize(m.Payload);
+                    string folder = itemPath(s.MachineId, req.Id, req.Path) ?? "";
+                    var ret = new RetItemsData(1) { Id = folder == "" ? 0 : Store.Item(s.MachineId, folder, true).Id };
+                    ret.Objects = Store.ItemsIn(s.MachineId, folder).Select(i => objectData(s.MachineId, i)).ToArray();
+                    reply = ret;
+                    break;
+                }
+                case IMsgType.MachineItemDelete:
+                {
+                    var req = new ItemDelete();
+                    req.Deserialize(m.Payload);
+                    string path = req.Archive ? null : itemPath(s.MachineId, req.ItemId, req.FullPath);
+                    bool ok = (req.Archive || !string.IsNullOrEmpty(path)) && Store.DeleteItem(s.MachineId, req.ItemId, path, req.Archive);
+                    reply = new ItemDeleteAck { ItemId = req.ItemId, Ok = ok, Message = ok ? "" : "No such item" };
+                    break;
+                }
+                case IMsgType.MachineItemRename:
+                {
+                    var req = new ItemRename();
+                    req.Deserialize(m.Payload);
+                    string from = itemPath(s.MachineId, req.ItemId, req.ItemPath);
+                    bool ok = !string.IsNullOrEmpty(from) && Store.MoveItem(s.MachineId, from, join(Store.ParentOf(from), req.NewName));
+                    reply = new ItemRenameAck { ItemId = req.ItemId, Ok = ok, Message = ok ? "" : "No such item, or the name is taken" };
+                    break;
+                }
+                case IMsgType.MachineItemNew:
+                {
+                    var req = new ItemNew();
+                    req.Deserialize(m.Payload);
+                    string parent = itemPath(s.MachineId, req.ParentId, req.ParentPath) ?? "";
+                    ArchiveItem item = req.ItemType == EnumDataItemType.Folder ? Store.NewItem(s.MachineId, join(parent, req.Name), true) : null;
+                    reply = new ItemNewAck { ItemId = item?.Id ?? 0, Ok = item != null, Message = item != null ? "" : "Only a folder with a free name can be made" };
+                    break;
+                }
+                case IMsgType.MachineItemMove:
+                {
+                    var req = new ItemMove();
+                    req.Deserialize(m.Payload);
+                    string from = itemPath(s.MachineId, req.ItemId, req.ItemPath);
+                    string to = itemPath(s.MachineId, req.NewParentId, req.NewParentPath) ?? "";
+                    bool ok = !string.IsNullOrEmpty(from) && Store.MoveItem(s.MachineId, from, join(to, from.Substring(Store.ParentOf(from).Length).TrimStart('/', '\\')));
+                    reply = new ItemMoveAck { ItemId = req.ItemId, Ok = ok, Message = ok ? "" : "No such item, or the name is taken" };
+                    break;
+                }
+                case IMsgType.MachineItemRollbackStart:
+                {
+                    var req = new ItemRollbackStart();
+                    req.Deserialize(m.Payload);
+                    string path = itemPath(s.MachineId, req.ItemId, req.ItemPath);
+                    var ack = new ItemRollbackStartAck { ItemId = req.ItemId, SyncId = SyncJob.NewId(), Ok = !string.IsNullOrEmpty(path) };
+                    ack.Message = ack.Ok ? string.Format("{0} files rolled back to {1:u}", Store.Rollback(s.MachineId, path, req.RestorePoint), req.RestorePoint) : "No such item";
+                    if (ack.Ok)
+                        lock (gLock) gRollbacks[ack.SyncId] = ack.Message;
+                    reply = ack;
+                    break;
+                }
+                default:
+                {
+                    // MachineItemGetRollbackProgress: the stand-in rolls back at once, so a known
+                    // rollback is always done.
+                    var req = new ItemGetRollbackProgress();
+                    req.Deserialize(m.Payload);
+                    string done;
+                    bool known;
+                    lock (gLock) known = gRollbacks.TryGetValue(req.SyncId, out done);
+                    reply = new ItemRetRollbackProgress { SyncId = req.SyncId, Ok = known, Done = true, Progress = known ? 1 : 0, Message = known ? done : "No such rollback" };
+                    break;
+                }
+            }
+            reply.MsgId = m.MsgId;
+            s.Send(reply);
+            Print("{0}: <- {1} -> {2}", s.Name, describe(m), reply.GetType().Name);
+        }
+
+        /// <summary>
+        /// A current file shows its older versions as archives; a folder shows when it was first
+        /// listed or made.
+        /// </summary>
+        private ObjectData objectData(long machineId, ArchiveItem item)
+        {
+            List<BackedUpFile> versions = item.IsFolder ? new List<BackedUpFile>() : Store.Versions(machineId, item.Path);
+            return new ObjectData
+            {
+                Id = item.Id,
+                ObjectType = item.IsFolder ? EnumDataItemType.Folder : EnumDataItemType.File,
+                Name = item.Path.Substring(Store.ParentOf(item.Path).Length).TrimStart('/', '\\'),
+                Modified = versions.Count > 0 ? versions[0].ModifiedDate : item.Created,
+                FirstSynced = versions.Count > 0 ? versions[versions.Count - 1].BackedUp : item.Created,
+                Size = versions.Count > 0 ? versions[0].Size : 0,
+                Archives = versions.Skip(1).Select(v => new ObjectArchive { Id = v.Id, Modified = v.ModifiedDate, PatchSize = v.Size, ItemSize = v.Size }).ToArray(),
+            };
+        }
+
+        /// <summary>The path a request names (without a trailing separator), or null for an unknown id.</summary>
+        private string itemPath(long machineId, long id, string path)
+        {
+            if (!string.IsNullOrEmpty(path))
+                return path.TrimEnd('/', '\\');
+            return id > 0 ? Store.FindItem(machineId, id)?.Path : "";
+        }
+
+        private static string join(string folder, string name)
+        {
+            if (folder == "")
+                return name;
+            char sep = PathUtils.GetPathSeperatorFromRootPath(folder);
+            return folder + (sep == '\0' ? '/' : sep) + name;
+        }
+
+        #endregion
+
         #region Operator commands
 
         public const string Help =
@@ -342,7 +480,7 @@ namespace BackupServerStandIn
   sync <profileId> | abort <profileId>            MachineSyncStart (464) start / stop
   restore <query>                                 RestoreStart (468), e.g. basePath=/data&restoreFiles=a.txt,sub&restorePoint=0
   notify <type>                                   MachineNotification (901), e.g. 447 uninstall
-  eventlogs [logName] [index] [limit]             ClientGetEventLogs (682)
+  eventlogs [logName] [index] [limit]             ClientGetEventLogs (682), logName application (default), system or security
   folders [path]                                  ClientGetFolders (684)
   smbtest <networkDrive> <user> <password>        ClientTestSMBStorageSettings (686)
   logcompress | logprogress <folder> | logdownload <folder>   (690 / 692 / 688)
@@ -401,7 +539,7 @@ namespace BackupServerStandIn
                     msg = new MachineNotification { MachineId = machineId, NotifyType = ushort.Parse(w[1]), DateStamp = DateTime.UtcNow };
                     break;
                 case "eventlogs":
-                    msg = new ClientGetEventLogs { LogName = w.Length > 1 ? w[1] : "Application", Index = w.Length > 2 ? int.Parse(w[2]) : 0, Limit = w.Length > 3 ? int.Parse(w[3]) : 20 };
+                    msg = new ClientGetEventLogs { LogName = w.Length > 1 ? w[1] : "application", Index = w.Length > 2 ? int.Parse(w[2]) : 0, Limit = w.Length > 3 ? int.Parse(w[3]) : 20 };
                     break;
                 case "folders":
                     msg = new ClientGetFolders { Path = arg };
