@@ -128,16 +128,18 @@ namespace Tests.ClientApi
                     for (int i = 0; i < 50 && !c.Authenticated; i++) Thread.Sleep(100);
                     Assert.True(c.Authenticated);
 
-                    var note = new MachineNotification { MachineId = 1234, NotifyType = 1 };
-                    writeFrame(s, 3, AES.Encrypt(AES.GenerateKey(32), session, packed(note)));
-                    writeFrame(s, 3, AES.Encrypt(key, session, packed(note)));
-                    // The logon messages are handed on too; then the two notifications.
+                    var wrong = new MachineNotification { MachineId = 1234, NotifyType = 1 };
+                    var right = new MachineNotification { MachineId = 1234, NotifyType = 2 };
+                    writeFrame(s, 3, AES.Encrypt(AES.GenerateKey(32), session, packed(wrong)));
+                    writeFrame(s, 3, AES.Encrypt(key, session, packed(right)));
                     IMsgTransport m;
-                    do Assert.True(arrived.TryTake(out m, 5000)); while (m.MsgType == IMsgType.GeneralSessionCode || m.MsgType == IMsgType.MachineAthenticateAck);
-                    Assert.NotEqual(IMsgType.MachineNotification, m.MsgType);
-                    Assert.True(arrived.TryTake(out m, 5000));
+                    do
+                    {
+                        Assert.True(arrived.TryTake(out m, 5000));
+                        Assert.False(m.MsgType == IMsgType.MachineNotification && m.MsgId == wrong.MsgId);
+                    }
+                    while (m.MsgId != right.MsgId);
                     Assert.Equal(IMsgType.MachineNotification, m.MsgType);
-                    Assert.Equal(note.MsgId, m.MsgId);
                 }
             }
             finally { c.Close(); }

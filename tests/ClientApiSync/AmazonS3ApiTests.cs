@@ -32,7 +32,10 @@ namespace Tests.ClientApiSync
             l.Stop();
             gDir = Path.Combine(Path.GetTempPath(), "s3rver-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(gDir);
-            gProcess = Process.Start(new ProcessStartInfo("node", string.Format("\"{0}\" -s -a 127.0.0.1 -p {1} -d \"{2}\"", Script, Port, gDir)) { UseShellExecute = false });
+            // Its output is read here, so that it holds no pipe of the test run open.
+            gProcess = Process.Start(new ProcessStartInfo("node", string.Format("\"{0}\" -s -a 127.0.0.1 -p {1} -d \"{2}\"", Script, Port, gDir)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            gProcess.BeginOutputReadLine();
+            gProcess.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) return; }

@@ -1,7 +1,8 @@
 // Stand-in for the backup server that the client service works for: it accepts the service's
 // TCP connections on 127.0.0.1, logs devices on with their account keys, answers the periodic
 // traffic (machine data, keep-alives, service configuration, update check), runs backup and
-// restore jobs through S3 storage, passes its operator's commands to a device and prints every
+// restore jobs through S3 storage, answers the archive item requests (list, delete, rename, new,
+// move, rollback) from its store, passes its operator's commands to a device and prints every
 // reply that comes back.
 using System;
 using System.Collections.Generic;
