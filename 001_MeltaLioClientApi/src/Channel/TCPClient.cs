@@ -10,7 +10,9 @@ namespace MeltaLio.Client.Api.Channel
     /// <summary>
     /// The framed TCP link under Connection. On the socket each frame is an Int32 little-endian
     /// length of the frame, then the frame's bytes; DataArrived gets one whole frame at a time.
-    /// Writes are queued and sent by a writer thread, or sent at once in blocking mode.
+    /// Writes are queued and sent by a writer thread, or sent at once in blocking mode. A frame is
+    /// handed on only while its socket is the current one, and the socket is not replaced while a
+    /// frame is being handled, so the handler's answers go out on the socket the frame came from.
     /// </summary>
     public class TCPClient : IDisposable
     {
@@ -33,6 +35,7 @@ namespace MeltaLio.Client.Api.Channel
         private readonly string gAppName;
         private readonly object gLock = new object();
         private readonly object gWriteLock = new object();
+        private readonly object gDispatchLock = new object();
         private TcpClient gClient;
         private NetworkStream gStream;
         private BlockingCollection<byte[]> gQueue;
@@ -74,11 +77,15 @@ namespace MeltaLio.Client.Api.Channel
                 return;
             }
             var queue = new BlockingCollection<byte[]>();
-            lock (gLock)
+            lock (gDispatchLock)
             {
-                gClient = client;
-                gStream = client.GetStream();
-                gQueue = queue;
+                Disconnect("Reconnect"); // a socket another thread opened in the meantime
+                lock (gLock)
+                {
+                    gClient = client;
+                    gStream = client.GetStream();
+                    gQueue = queue;
+                }
             }
             TCPConnectionStatusChange?.Invoke(true, "Connected");
             new Thread(() => readLoop(client)) { IsBackground = true, Name = gAppName + " TCP read" }.Start();
@@ -88,6 +95,7 @@ namespace MeltaLio.Client.Api.Channel
         public void Disconnect(string reason)
         {
             TcpClient client;
+            lock (gDispatchLock)
             lock (gLock)
             {
                 client = gClient;
@@ -197,7 +205,12 @@ namespace MeltaLio.Client.Api.Channel
                     if (!readFully(stream, frame))
                         break;
                     Interlocked.Add(ref gBytesRx, len + 4);
-                    DataArrived?.Invoke(frame);
+                    lock (gDispatchLock)
+                    {
+                        if (!isCurrent(client))
+                            break;
+                        DataArrived?.Invoke(frame);
+                    }
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
@@ -205,17 +218,20 @@ namespace MeltaLio.Client.Api.Channel
                 reason = ex.Message;
             }
             bool wasCurrent;
-            lock (gLock)
+            lock (gDispatchLock)
             {
-                wasCurrent = gClient == client;
-            }
-            if (wasCurrent)
-            {
-                Disconnect(reason);
+                wasCurrent = isCurrent(client);
+                if (wasCurrent)
+                    Disconnect(reason);
             }
             client.Close();
             if (wasCurrent)
                 TCPConnectionStatusChange?.Invoke(false, reason);
+        }
+
+        private bool isCurrent(TcpClient client)
+        {
+            lock (gLock) { return gClient == client; }
         }
 
         private static bool readFully(Stream stream, byte[] buffer)
