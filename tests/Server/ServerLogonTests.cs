@@ -65,25 +65,29 @@ namespace Tests.Server
         public void TwoLogonsInARowEndAuthenticatedWithNoRefusedAuthenticate()
         {
             // As the service does at start: the licence import logs on, then SetupAccount at once again.
+            // The second logon comes while the first socket's session code is being handled; a few
+            // rounds, as that moment is not always hit.
             int from = gServer.Output.Length;
-            var c = new Connection("Test", false);
-            var results = new List<bool?>();
-            c.ConnectionLogonStateChanged += (ok, msg) => { if (ok != null) lock (results) results.Add(ok); };
-            c.Domain = "127.0.0.1";
-            c.Port = ClientSettings.Port;
-            try
+            for (int round = 0; round < 3; round++)
             {
-                c.Logon(gServer.MachineId, gServer.Key, false, true);
-                // The second logon comes while the first socket's session code is being handled.
-                for (int i = 0; i < 2000 && c.GetTCPClient.BytesRx == 0; i++) Thread.Sleep(1);
-                c.Logon(gServer.MachineId, gServer.Key, false, false);
-                for (int i = 0; i < 200 && !c.Authenticated; i++) Thread.Sleep(100);
-                Thread.Sleep(1000);
-                Assert.True(c.Authenticated, gServer.Output.Substring(from));
-                Assert.DoesNotContain(false, results);
-                Assert.DoesNotContain("(wrong key)", gServer.Output.Substring(from));
+                var c = new Connection("Test", false);
+                var results = new List<bool?>();
+                c.ConnectionLogonStateChanged += (ok, msg) => { if (ok != null) lock (results) results.Add(ok); };
+                c.Domain = "127.0.0.1";
+                c.Port = ClientSettings.Port;
+                try
+                {
+                    c.Logon(gServer.MachineId, gServer.Key, false, true);
+                    for (int i = 0; i < 2000 && c.GetTCPClient.BytesRx == 0; i++) Thread.Sleep(1);
+                    c.Logon(gServer.MachineId, gServer.Key, false, false);
+                    for (int i = 0; i < 200 && !c.Authenticated; i++) Thread.Sleep(100);
+                    Thread.Sleep(500);
+                    Assert.True(c.Authenticated, gServer.Output.Substring(from));
+                    Assert.DoesNotContain(false, results);
+                    Assert.DoesNotContain("(wrong key)", gServer.Output.Substring(from));
+                }
+                finally { c.Close(); }
             }
-            finally { c.Close(); }
         }
 
         [Fact]
