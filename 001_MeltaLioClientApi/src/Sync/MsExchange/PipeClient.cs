@@ -118,7 +118,9 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
        private void pipe_receiveData(IAsyncResult iar)
        {
-           if (!gPipe.IsConnected)
+           // The read may belong to a pipe that a reconnect has since replaced.
+           NamedPipeClientStream pipe = (NamedPipeClientStream)iar.AsyncState;
+           if (!pipe.IsConnected)
            {
                return;
            }
@@ -130,7 +132,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
                MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.IN);
 
                // read the data
-               int numBytesRead = gPipe.EndRead(iar);
+               int numBytesRead = pipe.EndRead(iar);
 
                if (numBytesRead == 0)
                {
@@ -142,7 +144,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
                // until IsMessageComplete.
                gReadStream.Write(gReadBuffer, 0, numBytesRead);
 
-               if (gPipe.IsMessageComplete)
+               if (pipe.IsMessageComplete)
                {
                    msg = new IMsgTransport(gReadStream);
                    gReadStream = new MemoryStream();
@@ -153,7 +155,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
                {
                    // The next read is started before the message is dispatched, so handlers run
                    // while further data can arrive.
-                   gPipe.BeginRead(gReadBuffer, 0, gReadBuffer.Length, pipe_receiveData, gPipe);
+                   pipe.BeginRead(gReadBuffer, 0, gReadBuffer.Length, pipe_receiveData, pipe);
                }
                catch (ObjectDisposedException)
                {
@@ -172,13 +174,17 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
        private void pipe_writeCallback(IAsyncResult iar)
        {
+           // The write may belong to a pipe that a reconnect has since replaced; its failure
+           // does not close the new one.
+           NamedPipeClientStream pipe = (NamedPipeClientStream)iar.AsyncState;
            try
            {
-               gPipe.EndWrite(iar);
+               pipe.EndWrite(iar);
            }
            catch (IOException)
            {
-               shutdownPipe(true);
+               if (pipe == gPipe)
+                   shutdownPipe(true);
            }
        }
 
