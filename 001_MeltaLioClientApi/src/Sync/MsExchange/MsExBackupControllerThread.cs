@@ -143,9 +143,8 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
       {
          hitCheckQ++;
          bool checkNotPassed = false;
-         // A null result is treated the same as an empty queue, but gQueueItems then stays null,
-         // so later Count or Find calls on it will throw.
-         gQueueItems = gApi.Processing_GetNextQueueItems(1);
+         // A null result is kept as an empty batch, the same as an empty queue.
+         gQueueItems = gApi.Processing_GetNextQueueItems(1) ?? new List<QueueItem>();
          if (gQueueItems != null && gQueueItems.Count > 0)
          {
             // there is a q
