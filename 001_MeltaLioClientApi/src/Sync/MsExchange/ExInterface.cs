@@ -89,12 +89,17 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
                break;
 
             // Any other message is taken as a reply. An id that is not in gQueue, such as a late
-            // reply after a timeout, throws KeyNotFoundException on the pipe's read thread. This
-            // lookup also does not take the gQueue lock.
+            // reply after a timeout, is dropped.
             default:
-               MsgQueueItem qitem = gQueue[msg.MsgId];
-               qitem.Msg = msg;
-               qitem.ArrivedEvent.Set();
+               lock (gQueue)
+               {
+                  MsgQueueItem qitem;
+                  if (gQueue.TryGetValue(msg.MsgId, out qitem))
+                  {
+                     qitem.Msg = msg;
+                     qitem.ArrivedEvent.Set();
+                  }
+               }
                break;
          }
       }
@@ -114,8 +119,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
       public bool ExchangeDbExists()
       {
-         // CachePath creates the directory when it is missing, so this normally returns true.
-         return Directory.Exists(PersistConstants.CachePath());
+         return Directory.Exists(PersistConstants.CachePath(false));
       }
 
       public string Util_Command(string args)
@@ -211,9 +215,10 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          {
             fail = !q.ArrivedEvent.WaitOne(new TimeSpan(1, 0, 0));
          }
-         // Removed whether or not it succeeded, so a late reply for this id will hit the
-         // missing-key case in the dispatcher.
+         // Removed whether or not it succeeded, so a late reply for this id is dropped by the
+         // dispatcher.
          lock (gQueue) { gQueue.Remove(msg.MsgId); }
+         q.ArrivedEvent.Close();
 
          if (fail)
          {

@@ -13,11 +13,11 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
       /// </summary>
       private const string gRelPath = "|ZalsaRia|MsExchange|"; // must be same as exchange service
 
-      public static string CachePath()
+      public static string CachePath(bool create = true)
       {
          string rp = gRelPath.Replace('|', Path.DirectorySeparatorChar);
          string path = PathUtils.GetCommonApplicationDataPath() + rp;
-         if (!Directory.Exists(path))
+         if (create && !Directory.Exists(path))
          {
             Directory.CreateDirectory(path);
          }
