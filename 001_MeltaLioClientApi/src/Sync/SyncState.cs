@@ -390,14 +390,14 @@ namespace MeltaLio.Client.Api.Sync
                     item = files.Find(f => f.Path == path);
                     if (item != null)
                     {
-                        // After this line dif is Size minus the final position. That is the part
-                        // of the item not reported as transferred, added so the overall total
-                        // reaches the item's full size.
+                        // dif is Size minus the last reported position. That is the part of the
+                        // item not yet added to the total, added so the overall total reaches the
+                        // item's full size.
+                        long dif = item.Size - item.SyncPos;
                         item.SyncPos = pos;
                         item.Message = msg;
                         item.Success = success;
 
-                        long dif = item.Size - item.SyncPos;
                         totalPosition += dif;
                         // The item is dropped from the list, so later updates for the same path do
                         // nothing.
@@ -526,8 +526,7 @@ namespace MeltaLio.Client.Api.Sync
         /// </summary>
         private void SyncCompleted(Sync sync)
         {
-            Sync t;
-            if (syncs.TryRemove(sync.BasePath, out t) == false)
+            if (((ICollection<KeyValuePair<string, Sync>>)syncs).Remove(new KeyValuePair<string, Sync>(sync.BasePath, sync)) == false)
                 Log.Info("SyncState", "SyncCompleted", "Failed to remove sync from running list PID:{0}, Path:{1}", sync.ProfileId, sync.BasePath);
             // ASyncCompleted fires after the sync has left the dictionary, so its handlers no
             // longer find this sync in the lookups.
