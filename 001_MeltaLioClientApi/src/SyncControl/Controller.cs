@@ -106,17 +106,14 @@ namespace MeltaLio.Client.Api.SyncControl
         public void AbortProfileSync(long profileId)
         {
             Log.Info("SyncController", "AbortProfileSync", "Profile to Abort: {0}", profileId);
-            // If nothing was queued for the profile, the running syncs are aborted instead; queued
-            // items and running ones are not both handled.
-            if (!gSyncQueue.AbortProfile(profileId))
+            // Queued items are dropped first, so the aborted syncs' completion starts none of them.
+            gSyncQueue.AbortProfile(profileId);
+            var syncs = SyncState.Instance.GetSyncByProfile(profileId);
+            foreach (SyncState.Sync sync in syncs)
             {
-                var syncs = SyncState.Instance.GetSyncByProfile(profileId);
-                foreach (SyncState.Sync sync in syncs)
-                {
-                    // if already errored or complete skip.
-                    if (!sync.Complete)
-                        sync.AbortSync("User Abort");
-                }
+                // if already errored or complete skip.
+                if (!sync.Complete)
+                    sync.AbortSync("User Abort");
             }
         }
 
@@ -164,15 +161,16 @@ namespace MeltaLio.Client.Api.SyncControl
             if (!gSyncQueue.IsEmpty)
             {
                 // Equivalent to "not queuing, or nothing running": in queue mode the queue is
-                // drained only when idle.
-                if (((!IsAnySyncsRunning()) && gQueueSyncs) || !gQueueSyncs)
+                // drained only when idle. Nothing starts beside a running system-state sync, and
+                // a system-state item starts only when nothing runs.
+                if ((((!IsAnySyncsRunning()) && gQueueSyncs) || !gQueueSyncs) && !IsSystemStateSyncRunning())
                 {
                     bool moreSyncs = true;
                     while (moreSyncs)
                     {
-                        SyncQueue.PathItem path = gSyncQueue.GetNextPath();
+                        SyncQueue.PathItem path = gSyncQueue.GetNextPath(!IsAnySyncsRunning());
                         //Start more syncs only if queueSyncs is not configured
-                        moreSyncs = gQueueSyncs ? false : gSyncQueue.Size() > 0;
+                        moreSyncs = gQueueSyncs ? false : path != null && gSyncQueue.Size() > 0;
 
                         if (path != null)
                         {

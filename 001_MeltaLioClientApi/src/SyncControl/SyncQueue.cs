@@ -44,7 +44,11 @@ namespace MeltaLio.Client.Api.SyncControl
         }
 
 
-        public PathItem GetNextPath()
+        /// <summary>
+        /// With systemState false a system-state item is not handed out; null is returned when
+        /// only such items wait.
+        /// </summary>
+        public PathItem GetNextPath(bool systemState = true)
         {
             // Checked again under the lock so a second thread emptying the queue cannot make
             // gQueue[0] throw.
@@ -53,7 +57,7 @@ namespace MeltaLio.Client.Api.SyncControl
                 lock (gQueue)
                 {                     
                     PathItem nextPath = null;
-                    if (gQueue.Count == 1)
+                    if (gQueue.Count == 1 && (systemState || gQueue[0].SyncType != EnumSyncType.SystemState))
                     {
                         nextPath = gQueue[0];
                         gQueue.Remove(nextPath);
@@ -79,7 +83,7 @@ namespace MeltaLio.Client.Api.SyncControl
                         }
 
                         // Reached when every queued item is system state, taking the oldest.
-                        if (nextPath == null)
+                        if (nextPath == null && systemState && gQueue.Count > 0)
                         {
                             nextPath = gQueue[0];
                             gQueue.Remove(nextPath);
@@ -116,8 +120,7 @@ namespace MeltaLio.Client.Api.SyncControl
         {
             lock (gQueue)
             {
-                // Returns whether anything was removed; Controller uses false to fall back to
-                // aborting running syncs.
+                // Returns whether anything was removed.
                 return gQueue.RemoveAll(obj => obj.ProfileId == profileId) > 0;
             }
         }
