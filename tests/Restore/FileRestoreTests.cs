@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using MeltaLio.Client.Api.Sync;
 using MeltaLio.Common.Machine;
+using MeltaLio.Common.Messaging;
+using MeltaLio.Common.Messaging.Sync;
 using Tests.Backup;
 using Tests.ClientApiSync;
 using Xunit;
@@ -71,8 +73,20 @@ namespace Tests.Restore
         {
             string bin = Path.Combine(R.Folder, "sub", "b.bin");
             File.WriteAllText(bin, "changed");
-
+            // With no restorePath the server is asked to restore to the original location.
+            var read = (EnumDiskReadType)(-1);
+            MeltaLio.Client.Api.Channel.Connection.SMessageArrivedHandler h = m =>
+            {
+                if (m.MsgType != EnumMsgType.SyncStart)
+                    return;
+                var s = new SyncStart();
+                s.Deserialize(m.Payload);
+                read = s.ReadType;
+            };
+            R.Api.GetConnection.SMessageArrived += h;
             Assert.False(restore("restoreFiles=sub/b.bin").Errors, R.Server.Output);
+            R.Api.GetConnection.SMessageArrived -= h;
+            Assert.Equal(EnumDiskReadType.Normal, read);
 
             Assert.Equal(gRig.Bin, File.ReadAllBytes(bin));
             Assert.Equal(Modified, File.GetLastWriteTimeUtc(bin));

@@ -140,7 +140,7 @@ namespace MeltaLio.Client.Api.Sync
 			SyncStart s=new SyncStart();
             s.Deserialize(m.Payload);
             // If no action or type matches (for example an MS_Exchange restore), thread stays null
-            // and the Thread creation below throws.
+            // and the sync ends with errors.
             BackupControllerThread thread = null;
 			if (s.SyncAction==EnumSyncAction.Backup)
 			{
@@ -168,6 +168,11 @@ namespace MeltaLio.Client.Api.Sync
 					// System state restores use the file restore controller.
 					thread = new FileRestoreControllerThread(gConn, gFileSystem, s);
 				}
+            }
+            if (thread == null)
+            {
+                SyncState.Instance.GetSyncByPath(s.BasePath)?.SyncDone("Sync type not supported", true);
+                return;
             }
 
             Thread oThread = new Thread(thread.Start);
@@ -209,8 +214,8 @@ namespace MeltaLio.Client.Api.Sync
 		public void FilesRestore(string[] restoreItems,DateTime restoreDate,string basePath,string altPath,
 		  EnumSyncType dataItemType,long resFromDeviceId)
 		{
-			// A null altPath does not equal "", so it selects UseAltLocation.
-			EnumDiskReadType readType = (altPath=="")?EnumDiskReadType.Normal:EnumDiskReadType.UseAltLocation;
+			// A null or empty altPath restores to the original location.
+			EnumDiskReadType readType = string.IsNullOrEmpty(altPath)?EnumDiskReadType.Normal:EnumDiskReadType.UseAltLocation;
 
 			startSync(dataItemType,0,basePath,"","",readType,altPath, restoreItems, restoreDate, resFromDeviceId);
 		}
@@ -221,8 +226,8 @@ namespace MeltaLio.Client.Api.Sync
 			{
 				try
 				{
-					// A missing restoreFiles or restorePoint, or a bad number, throws and is
-					// swallowed, so no restore starts.
+					// A missing restoreFiles or restorePoint, or a bad number, throws to the
+					// caller, so no restore starts.
 					NameValueCollection nvc = HttpUtility.ParseQueryString(query);
 					string basePath = nvc["basePath"];
 					string altPath = nvc["restorePath"];
@@ -246,6 +251,7 @@ namespace MeltaLio.Client.Api.Sync
 				}
 				catch(Exception)
 				{
+					throw;
 				}
 			}
 			
