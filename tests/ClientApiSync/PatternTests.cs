@@ -37,6 +37,7 @@ namespace Tests.ClientApiSync
         {
             Assert.True(Pattern.Match("REPORT.LOG", "*.log"));
             Assert.False(Pattern.Match("report.log.bak", "*.log"));
+            Assert.True(Pattern.Match("report.log.1.log", "*.log"));
             Assert.True(Pattern.Match("a1c", "a?c"));
         }
 

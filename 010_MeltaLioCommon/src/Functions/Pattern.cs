@@ -101,7 +101,7 @@ namespace MeltaLio.Common.Functions
                 }
             }
             // Each pass takes the literal segment after a '*' and slides it along strB to its
-            // first fit.
+            // first fit; the last segment, with no '*' after it, must fit at the end of strB.
             do
             {
                 a++;
@@ -114,6 +114,10 @@ namespace MeltaLio.Common.Functions
                 while ((a != strA.Length) && (strA[a] != '*'))
                 {
                     a++;
+                }
+                if ((a == strA.Length) && (strB.Length - (a - aa) > b))
+                {
+                    b = strB.Length - (a - aa);
                 }
                 Boolean found = false;
                 while (!found)
