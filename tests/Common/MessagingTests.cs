@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
+using MeltaLio.Common.Functions;
+using MeltaLio.Common.Logging;
 using MeltaLio.Common.Machine;
+using MeltaLio.Common.Machine.DataInterfaces.MsExchange;
 using MeltaLio.Common.Machine.Licence;
+using MeltaLio.Common.Machine.Sync;
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Messaging.Info.General;
 using MeltaLio.Common.Messaging.Sync;
@@ -46,6 +53,13 @@ namespace Tests.Common
             var read = new SyncDone();
             read.Deserialize(transport.Payload);
             Assert.Equal("/data", read.BasePath);
+        }
+
+        [Fact]
+        public void CompressionTakesAStreamOverAnArray()
+        {
+            byte[] data = Encoding.ASCII.GetBytes("hello hello hello");
+            Assert.Equal(data, Compression.Decompress(Compression.Compress(new MemoryStream(data))).ToArray());
         }
 
         [Fact]

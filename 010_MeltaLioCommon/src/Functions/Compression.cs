@@ -24,7 +24,7 @@ namespace MeltaLio.Common.Functions
             DeflaterOutputStream defStream = new DeflaterOutputStream(retMs, deflaterWithHeaders);
 
             //write everything and close
-            defStream.Write(data.GetBuffer(), 0, (int)data.Length);
+            defStream.Write(data.ToArray(), 0, (int)data.Length);
             // Finish writes the final deflate block; without it the output cannot be fully
             // inflated.
             defStream.Flush();
