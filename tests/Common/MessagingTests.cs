@@ -56,6 +56,16 @@ namespace Tests.Common
         }
 
         [Fact]
+        public void RMsgTransportKeepsTheMessageIdWhenTheStoreIdIsSet()
+        {
+            var transport = new RMsgTransport(new RMessage { MsgType = 3, MsgId = 5, StoreId = 7 }.Serialize());
+            transport.StoreId = 9;
+            var read = new RMessage(transport.Payload);
+            Assert.Equal(5, read.MsgId);
+            Assert.Equal(9, read.StoreId);
+        }
+
+        [Fact]
         public void CompressionTakesAStreamOverAnArray()
         {
             byte[] data = Encoding.ASCII.GetBytes("hello hello hello");

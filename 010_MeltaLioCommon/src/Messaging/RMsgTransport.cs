@@ -32,6 +32,7 @@ namespace MeltaLio.Common.Messaging {
                 return gMsgId;
             }
             set {
+                cacheMembers();
                 gMsgId = value;
 
                 writeMembers();
@@ -45,6 +46,7 @@ namespace MeltaLio.Common.Messaging {
                 return gStoreId;
             }
             set {
+                cacheMembers();
                 gStoreId = value;
 
                 writeMembers();
