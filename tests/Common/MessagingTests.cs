@@ -73,6 +73,17 @@ namespace Tests.Common
         }
 
         [Fact]
+        public void InfoFullFillsInItsArguments()
+        {
+            string got = null;
+            Log.Logger.LogEventHanadler h = m => { if (m.Subject == "InfoFullTest") got = m.Message; };
+            Log.Instance.LogCreated += h;
+            try { Log.InfoFull("Tests", "InfoFullTest", "{0} of {1} files", 2, 3); }
+            finally { Log.Instance.LogCreated -= h; }
+            Assert.Equal("2 of 3 files", got);
+        }
+
+        [Fact]
         public void AesRefusesAnotherKeyOrSession()
         {
             byte[] key = AES.GenerateKey(32), session = { 9, 9 };

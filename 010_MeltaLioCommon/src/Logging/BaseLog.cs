@@ -56,8 +56,8 @@ namespace MeltaLio.Common.Logging
             log.Type = type;
             log.Module = module;
             log.Subject = subject;
-            // The message is stored as given and is not passed through Trunc.
-            log.Message = formattedMessage;
+            // The arguments are formatted in, but the message is not passed through Trunc.
+            log.Message = string.Format(formattedMessage, arguments);
 
             LogToSystem(log);
         }
