@@ -84,6 +84,23 @@ namespace Tests.Common
         }
 
         [Fact]
+        public void IdsRecordsAndConfigValuesKeepTheirContent()
+        {
+            Assert.Contains(new ExId("1aff"), new HashSet<ExId> { new ExId(new byte[] { 0x1a, 0xff }) });
+
+            var soa = new SoaDnsRecord(new DnsRecord { Id = 4, Name = "example.org", RType = EnumDnsRecordType.SOA, Content = "ns1 host 7" });
+            Assert.Equal(4, soa.Id);
+            Assert.Equal("example.org", soa.Name);
+            Assert.Equal(EnumDnsRecordType.SOA, soa.RType);
+            Assert.Equal("ns1", soa.Primary);
+
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "[db]\nconn = Server=x;Key=ab==\n");
+            Assert.Equal("Server=x;Key=ab==", UnixConfigFile.ReadUnixConfigFile(file).ItemGroups[1].Items[0].Value);
+            File.Delete(file);
+        }
+
+        [Fact]
         public void AesRefusesAnotherKeyOrSession()
         {
             byte[] key = AES.GenerateKey(32), session = { 9, 9 };

@@ -101,14 +101,18 @@ namespace MeltaLio.Common.Functions
         }
 
         /// <summary>
-        /// Copies the public properties of the base record through reflection. Public fields such
-        /// as Id and Name are not properties, so they are not copied.
+        /// Copies the public properties and the public fields, such as Id and Name, of the base
+        /// record through reflection.
         /// </summary>
         public SoaDnsRecord(DnsRecord baseRec)
         {
             foreach (var propertyInfo in typeof(DnsRecord).GetProperties())
             {
                 GetType().GetProperty(propertyInfo.Name).SetValue(this, propertyInfo.GetValue(baseRec, null), null);
+            }
+            foreach (var fieldInfo in typeof(DnsRecord).GetFields())
+            {
+                fieldInfo.SetValue(this, fieldInfo.GetValue(baseRec));
             }
         }
 

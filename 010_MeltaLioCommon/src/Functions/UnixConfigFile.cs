@@ -53,9 +53,8 @@ namespace MeltaLio.Common.Functions
                         else
                         {
                             ConfigItem lItem = new ConfigItem();
-                            // Only the text between the first and second "=" is kept, so "k=a=b"
-                            // gives the value "a".
-                            String[] tmpstr = lLine.Split(new Char[] { '=' });
+                            // Only the first "=" splits, so "k=a=b" gives the value "a=b".
+                            String[] tmpstr = lLine.Split(new Char[] { '=' }, 2);
                             lItem.Key = tmpstr[0].Trim();
                             if (tmpstr.Length > 1)
                             {

@@ -164,11 +164,14 @@ namespace MeltaLio.Common.Machine.DataInterfaces.MsExchange
         }
 
         /// <summary>
-        /// Hash comes from the instance, so it does not follow the content-based Equals.
+        /// Hash comes from the byte contents, so it follows the content-based Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = 17;
+            foreach (byte b in Bytes)
+                hash = hash * 31 + b;
+            return hash;
         }
     }
 }
