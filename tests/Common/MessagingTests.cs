@@ -101,6 +101,27 @@ namespace Tests.Common
         }
 
         [Fact]
+        public void BlockSyncTakesShortReadsAndFailsOnFailedCallbacks()
+        {
+            // A read callback may return fewer bytes than asked for.
+            byte[] file = { 1, 2, 3, 4, 5, 6 };
+            var window = SyncCommon.MapPtr(SyncCommon.MapFile(6, 6, 6), 0, 6, (off, len) => file.Skip((int)off).Take(Math.Min(len, 4)).ToArray());
+            Assert.Equal(file, window.BaseData);
+
+            var archiver = new Archiver(h => false);
+            archiver.InitArchive(0, 0, 700);
+            Assert.False(archiver.RunArchive());
+
+            // A patch store that returns nothing fails the restore rather than being asked again.
+            int reads = 0;
+            var header = new ArchiveHeader(10, 700);
+            header.AddPatch(ArchiveHeader.EnumPatchType.FromPatch, 0, 10);
+            var restore = new RestoreFile(null, (id, off, len) => reads++ < 3 ? new byte[0] : null, (d, off, len) => true);
+            Assert.False(restore.Restore(1, header, 10));
+            Assert.Equal(1, reads);
+        }
+
+        [Fact]
         public void AesRefusesAnotherKeyOrSession()
         {
             byte[] key = AES.GenerateKey(32), session = { 9, 9 };

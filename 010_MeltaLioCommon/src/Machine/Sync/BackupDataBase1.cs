@@ -901,8 +901,7 @@ namespace MeltaLio.Common.Machine.Sync
 
             // Flushes the last pending run before the header is written.
             closeFromFileSection();
-            writeToArchive(gHeader);
-            return true;
+            return writeToArchive(gHeader);
         }
 
         private void addPatchSection(Int64 offset, Int64 length)
@@ -1117,7 +1116,7 @@ namespace MeltaLio.Common.Machine.Sync
                     {
                         Int32 size = (int)Math.Min(patchFileSize, 8000L);
                         Byte[] patchData = readPatchFile(patchId, offsetPatchFile, size);
-                        if (patchData == null)
+                        if (patchData == null || patchData.Length == 0)
                         {
                             return false;
                         }
@@ -1287,7 +1286,7 @@ namespace MeltaLio.Common.Machine.Sync
 
                 numRead = bytes.Length;
 
-                Buffer.BlockCopy(bytes, 0, map.p, (Int32)window_remain, (Int32)window_size);
+                Buffer.BlockCopy(bytes, 0, map.p, (Int32)window_remain, numRead);
 
                 if (numRead <= 0)
                 {
