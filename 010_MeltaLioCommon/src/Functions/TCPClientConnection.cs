@@ -61,8 +61,8 @@ namespace MeltaLio.Common.Functions
 
                     using (MemoryStream ms = new MemoryStream())
                     {
-                        // Zero means the length is not known yet; while it stays zero the loop
-                        // ends after the first read.
+                        // Zero means the length is not known yet; the loop reads on until the
+                        // 4 header bytes have arrived, over as many reads as that takes.
                         int expectedLen = 0;
                         do
                         {
@@ -70,23 +70,23 @@ namespace MeltaLio.Common.Functions
                             // ends the loop.
                             bytesRead = ssl.Read(buffer, 0, buffer.Length);
 
+                            // The header is kept in the returned array, so callers must skip the
+                            // first 4 bytes themselves.
+                            ms.Write(buffer, 0, bytesRead);
+
                             //determine the size of the message
-                            if ((expectedLen == 0) && (bytesRead > msgSizeNumBytes))
+                            if ((expectedLen == 0) && (ms.Length >= msgSizeNumBytes))
                             {
                                 // Example: a 100-byte payload gives header value 100, so 104 bytes
                                 // in total are expected.
-                                expectedLen = BitConverter.ToInt32(buffer, 0);
+                                expectedLen = BitConverter.ToInt32(ms.GetBuffer(), 0);
 
                                 //add initial 4 bytes at the beginning, which are length
                                 //DO NOT remove these from the byte array!
                                 expectedLen += msgSizeNumBytes;
                             }
 
-                            // The header is kept in the returned array, so callers must skip the
-                            // first 4 bytes themselves.
-                            ms.Write(buffer, 0, bytesRead);
-
-                        } while ((ms.Length < expectedLen) && (bytesRead > 0));
+                        } while (((expectedLen == 0) || (ms.Length < expectedLen)) && (bytesRead > 0));
 
                         received = ms.ToArray();
                     }
