@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace MeltaLio.Common.Logging
 {
@@ -36,11 +37,11 @@ namespace MeltaLio.Common.Logging
         {
             get
             {
-                // Lazy creation without a lock. Subscribers must attach LogCreated to the object
-                // this returns, because a new instance would have no handlers.
+                // Lazy creation; when two threads race, only the first Logger is kept, so every
+                // caller gets the object that LogCreated subscribers attach to.
                 if (instance == null)
                 {
-                    instance = new Logger();
+                    Interlocked.CompareExchange(ref instance, new Logger(), null);
                 }
 
                 return instance;

@@ -119,32 +119,25 @@ namespace MeltaLio.Common.Logging
             Log.Info("Info", "Stats", "WebSocket:(st,en,tot): {0}, {1}, {2}, SyncController:(st,en,tot): {3}, {4}, {5}",
             _WebClientStart, _WebClientEnd, activeWebSocket, _SyncControllerStart, _SyncControllerEnd, activeSyncController);
 
-            // Adds this interval's net change into the running total before clearing the start and
-            // end counters, so the active count carries over.
-            Interlocked.Add(ref _ClientHandlerTotal, Interlocked.Read(ref _ClientHandlerStart) - Interlocked.Read(ref _ClientHandlerEnd));
-            Interlocked.Exchange(ref _ClientHandlerStart, 0);
-            Interlocked.Exchange(ref _ClientHandlerEnd, 0);
+            // Adds this interval's net change into the running total, reading and clearing each
+            // start and end counter in one step, so the active count carries over and an
+            // increment made meanwhile counts in the next interval.
+            Interlocked.Add(ref _ClientHandlerTotal, Interlocked.Exchange(ref _ClientHandlerStart, 0) - Interlocked.Exchange(ref _ClientHandlerEnd, 0));
 
-            Interlocked.Add(ref _ClientSocketTotal, Interlocked.Read(ref _ClientSocketStart) - Interlocked.Read(ref _ClientSocketEnd));
-            Interlocked.Exchange(ref _ClientSocketStart, 0);
-            Interlocked.Exchange(ref _ClientSocketEnd, 0);
+            Interlocked.Add(ref _ClientSocketTotal, Interlocked.Exchange(ref _ClientSocketStart, 0) - Interlocked.Exchange(ref _ClientSocketEnd, 0));
 
-            // Same carry-over as above, done with plain arithmetic.
-            _FileSyncTotal += _FilesyncStart - _FilesyncEnd;
-            _FilesyncStart = _FilesyncEnd = 0;
+            // Same carry-over as above.
+            Interlocked.Add(ref _FileSyncTotal, Interlocked.Exchange(ref _FilesyncStart, 0) - Interlocked.Exchange(ref _FilesyncEnd, 0));
 
-            _MachineClientTotal += _MachineClientStart - _MachineClientEnd;
-            _MachineClientStart = _MachineClientEnd = 0;
+            Interlocked.Add(ref _MachineClientTotal, Interlocked.Exchange(ref _MachineClientStart, 0) - Interlocked.Exchange(ref _MachineClientEnd, 0));
 
             // Sync controller has no carried total; its total is set from outside through
             // SetSyncControllerTotal.
             _SyncControllerStart = _SyncControllerEnd = 0;
 
-            _XdsSocketTotal += _XdsClientStart - _XdsClientEnd;
-            _XdsClientStart = _XdsClientEnd = 0;
+            Interlocked.Add(ref _XdsSocketTotal, Interlocked.Exchange(ref _XdsClientStart, 0) - Interlocked.Exchange(ref _XdsClientEnd, 0));
 
-            _WebSocketTotal += _WebClientStart - _WebClientEnd;
-            _WebClientStart = _WebClientEnd = 0;
+            Interlocked.Add(ref _WebSocketTotal, Interlocked.Exchange(ref _WebClientStart, 0) - Interlocked.Exchange(ref _WebClientEnd, 0));
 
             Log.Info("Info", "Stats", "LocCache (look,hit,add,delete): {0},{1},{2},{3}", _LocationLookup, _LocationHit, _LocationAdd, _LocationDelete);
             _LocationAdd = _LocationDelete = _LocationHit = _LocationLookup = 0;
