@@ -176,8 +176,11 @@ namespace MeltaLio.Common.Functions
             lock (threads)
             {
                 ThreadItem item = threads.Find(i => i.Queue.QueueId == queueId);
-                // Find returns null for an unknown id, so this throws NullReferenceException.
-                item.Queue.Shutdown(false);
+                // Find returns null for an unknown id, which has nothing left to shut down.
+                if (item != null)
+                {
+                    item.Queue.Shutdown(false);
+                }
             }
         }
 

@@ -36,6 +36,14 @@ namespace MeltaLio.Common.Machine.DataInterfaces
             return AbsFilePath.Equals(other.AbsFilePath, StringComparison.InvariantCultureIgnoreCase);
         }
 
+        /// <summary>
+        /// Ignores case as Equals does, so equal settings share a hash code.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(AbsFilePath);
+        }
+
         #endregion
     }
 }

@@ -33,9 +33,11 @@ namespace MeltaLio.Common.Machine.Sync
             /// </summary>
             public static byte[] GetChecksum2(SyncCommon.ByteWindow buf, int len)
             {
-                System.Security.Cryptography.MD5 provider = System.Security.Cryptography.MD5.Create();
-                byte[] sum2 = provider.ComputeHash(buf.BaseData,buf.Offset, len);
-                return sum2;
+                using (System.Security.Cryptography.MD5 provider = System.Security.Cryptography.MD5.Create())
+                {
+                    byte[] sum2 = provider.ComputeHash(buf.BaseData,buf.Offset, len);
+                    return sum2;
+                }
             }
         }
 }

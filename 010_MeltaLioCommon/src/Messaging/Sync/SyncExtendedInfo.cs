@@ -216,6 +216,7 @@ namespace MeltaLio.Common.Messaging.Sync
         /// </summary>
         public SyncExtendedInfo(string base64Str)
         {
+            MsgType = EnumMsgType.SyncExtendedInfo;
             Info = new Parameter();
             if ((base64Str != null) && (base64Str != ""))
             {
