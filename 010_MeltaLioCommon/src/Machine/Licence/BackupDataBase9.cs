@@ -167,9 +167,10 @@ namespace MeltaLio.Common.Machine.Licence
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(BulkUploadAccount));
-                FileStream fs = new FileStream(path, FileMode.Create);
-                serializer.Serialize(fs, this);
-                fs.Close();
+                using (FileStream fs = new FileStream(path, FileMode.Create))
+                {
+                    serializer.Serialize(fs, this);
+                }
             }
             catch (Exception ex)
             {
