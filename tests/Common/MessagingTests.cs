@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
+using MeltaLio.Common.Functions;
+using MeltaLio.Common.Logging;
 using MeltaLio.Common.Machine;
+using MeltaLio.Common.Machine.DataInterfaces.MsExchange;
 using MeltaLio.Common.Machine.Licence;
+using MeltaLio.Common.Machine.Sync;
 using MeltaLio.Common.Messaging;
 using MeltaLio.Common.Messaging.Info.General;
 using MeltaLio.Common.Messaging.Sync;
@@ -46,6 +53,72 @@ namespace Tests.Common
             var read = new SyncDone();
             read.Deserialize(transport.Payload);
             Assert.Equal("/data", read.BasePath);
+        }
+
+        [Fact]
+        public void RMsgTransportKeepsTheMessageIdWhenTheStoreIdIsSet()
+        {
+            var transport = new RMsgTransport(new RMessage { MsgType = 3, MsgId = 5, StoreId = 7 }.Serialize());
+            transport.StoreId = 9;
+            var read = new RMessage(transport.Payload);
+            Assert.Equal(5, read.MsgId);
+            Assert.Equal(9, read.StoreId);
+        }
+
+        [Fact]
+        public void CompressionTakesAStreamOverAnArray()
+        {
+            byte[] data = Encoding.ASCII.GetBytes("hello hello hello");
+            Assert.Equal(data, Compression.Decompress(Compression.Compress(new MemoryStream(data))).ToArray());
+        }
+
+        [Fact]
+        public void InfoFullFillsInItsArguments()
+        {
+            string got = null;
+            Log.Logger.LogEventHanadler h = m => { if (m.Subject == "InfoFullTest") got = m.Message; };
+            Log.Instance.LogCreated += h;
+            try { Log.InfoFull("Tests", "InfoFullTest", "{0} of {1} files", 2, 3); }
+            finally { Log.Instance.LogCreated -= h; }
+            Assert.Equal("2 of 3 files", got);
+        }
+
+        [Fact]
+        public void IdsRecordsAndConfigValuesKeepTheirContent()
+        {
+            Assert.Contains(new ExId("1aff"), new HashSet<ExId> { new ExId(new byte[] { 0x1a, 0xff }) });
+
+            var soa = new SoaDnsRecord(new DnsRecord { Id = 4, Name = "example.org", RType = EnumDnsRecordType.SOA, Content = "ns1 host 7" });
+            Assert.Equal(4, soa.Id);
+            Assert.Equal("example.org", soa.Name);
+            Assert.Equal(EnumDnsRecordType.SOA, soa.RType);
+            Assert.Equal("ns1", soa.Primary);
+
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "[db]\nconn = Server=x;Key=ab==\n");
+            Assert.Equal("Server=x;Key=ab==", UnixConfigFile.ReadUnixConfigFile(file).ItemGroups[1].Items[0].Value);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void BlockSyncTakesShortReadsAndFailsOnFailedCallbacks()
+        {
+            // A read callback may return fewer bytes than asked for.
+            byte[] file = { 1, 2, 3, 4, 5, 6 };
+            var window = SyncCommon.MapPtr(SyncCommon.MapFile(6, 6, 6), 0, 6, (off, len) => file.Skip((int)off).Take(Math.Min(len, 4)).ToArray());
+            Assert.Equal(file, window.BaseData);
+
+            var archiver = new Archiver(h => false);
+            archiver.InitArchive(0, 0, 700);
+            Assert.False(archiver.RunArchive());
+
+            // A patch store that returns nothing fails the restore rather than being asked again.
+            int reads = 0;
+            var header = new ArchiveHeader(10, 700);
+            header.AddPatch(ArchiveHeader.EnumPatchType.FromPatch, 0, 10);
+            var restore = new RestoreFile(null, (id, off, len) => reads++ < 3 ? new byte[0] : null, (d, off, len) => true);
+            Assert.False(restore.Restore(1, header, 10));
+            Assert.Equal(1, reads);
         }
 
         [Fact]
