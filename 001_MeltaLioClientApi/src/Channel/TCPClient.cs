@@ -77,19 +77,20 @@ namespace MeltaLio.Client.Api.Channel
                 return;
             }
             var queue = new BlockingCollection<byte[]>();
+            NetworkStream stream = client.GetStream();
             lock (gDispatchLock)
             {
                 Disconnect("Reconnect"); // a socket another thread opened in the meantime
                 lock (gLock)
                 {
                     gClient = client;
-                    gStream = client.GetStream();
+                    gStream = stream;
                     gQueue = queue;
                 }
             }
             TCPConnectionStatusChange?.Invoke(true, "Connected");
             new Thread(() => readLoop(client)) { IsBackground = true, Name = gAppName + " TCP read" }.Start();
-            new Thread(() => writeLoop(client, queue)) { IsBackground = true, Name = gAppName + " TCP write" }.Start();
+            new Thread(() => writeLoop(stream, queue)) { IsBackground = true, Name = gAppName + " TCP write" }.Start();
         }
 
         public void Disconnect(string reason)
@@ -176,9 +177,10 @@ namespace MeltaLio.Client.Api.Channel
             }
         }
 
-        private void writeLoop(TcpClient client, BlockingCollection<byte[]> queue)
+        // The stream is taken in Connect: a Disconnect before this thread starts closes the
+        // client, and its GetStream would then throw here.
+        private void writeLoop(NetworkStream stream, BlockingCollection<byte[]> queue)
         {
-            NetworkStream stream = client.GetStream();
             foreach (byte[] frame in queue.GetConsumingEnumerable())
             {
                 if (!send(stream, frame))
