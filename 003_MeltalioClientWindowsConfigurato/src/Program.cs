@@ -55,7 +55,9 @@ namespace Meltalio.Client.Windows.Configurator
                 if (comSecRegVal == null)
                 {
                     //if the registry key is not set, then the defaults would apply.
-                    comRawSecDescriptor = new RawSecurityDescriptor("");
+                    // Starts from an empty DACL, so the NETWORK SERVICE ACE below has a list to
+                    // go into (a descriptor made from "" has none).
+                    comRawSecDescriptor = new RawSecurityDescriptor(ControlFlags.DiscretionaryAclPresent, null, null, null, new RawAcl(GenericAcl.AclRevision, 1));
                 }
                 else
                 {

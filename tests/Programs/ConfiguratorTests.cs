@@ -72,13 +72,16 @@ namespace Tests.Programs
         }
 
         [Fact]
-        public void FailsWithoutAValue()
+        public void WritesTheValueWithTheAceWhenThereIsNone()
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(OleKey))
                 key.DeleteValue(ValueName, false);
 
-            Assert.Contains("NETWORK SERVICE permission check/update failed.", RunMain());
-            Assert.Null(ReadValue());
+            Assert.Contains("completed successfully", RunMain());
+
+            CommonAce ace = Assert.Single(new RawSecurityDescriptor(ReadValue(), 0).DiscretionaryAcl.Cast<CommonAce>());
+            Assert.True(ace.SecurityIdentifier.IsWellKnown(WellKnownSidType.NetworkServiceSid));
+            Assert.Equal(11, ace.AccessMask);
         }
     }
 }
