@@ -64,10 +64,10 @@ namespace Tests.DiskTransfer
         }
 
         /// <summary>Runs a transfer to dir/disk/ and returns its messages up to the end (671 with -2).</summary>
-        List<IMsgTransport> transfer()
+        List<IMsgTransport> transfer(long[] profileIds = null)
         {
             var account = new Account { MachineID = 1234, Key = new byte[] { 1, 2, 3 }, MachineName = "pc" };
-            new TransferToDisk(api, service, clientId, account, Path.Combine(dir, "disk") + Path.DirectorySeparatorChar, null).Start();
+            new TransferToDisk(api, service, clientId, account, Path.Combine(dir, "disk") + Path.DirectorySeparatorChar, profileIds).Start();
             var got = new List<IMsgTransport>();
             while (true)
             {
@@ -99,6 +99,24 @@ namespace Tests.DiskTransfer
             done.Deserialize(got.Last(m => m.MsgType == 673).Payload);
             Assert.Equal(2, done.NumFiles);
             Assert.Equal(5, done.TotalBytes);
+        }
+
+        [Fact]
+        public void OnlyTheChosenProfilesAreCopiedAndCounted()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "other"));
+            File.WriteAllText(Path.Combine(dir, "other", "o.txt"), "o");
+            var p = new Profile { Id = 2, Name = "Other", Enabled = true };
+            p.AddSetting(1, 0, "FS_Path", Path.Combine(dir, "other"));
+            api.DeviceConfig.Profiles.Add(p);
+
+            List<IMsgTransport> got = transfer(new long[] { 2 });
+            string copy = Path.Combine(dir, "disk", "xpro_data", "1234") + dir;
+            Assert.Equal("o", File.ReadAllText(Path.Combine(copy, "other", "o.txt")));
+            Assert.False(Directory.Exists(Path.Combine(copy, "src")));
+            var total = new ClientDiskTransferTotalProgress();
+            total.Deserialize(got.Last(m => m.MsgType == 674).Payload);
+            Assert.Equal(1, total.TotalFolders);
         }
 
         [Fact]

@@ -117,14 +117,16 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
         }
 
         /// <summary>
-        /// Folders are counted over all profiles first so the total-progress message has its
-        /// denominator before any copy starts.
+        /// Folders are counted over the chosen profiles first so the total-progress message has its
+        /// denominator before any copy starts. No profile ids (null) means every profile.
         /// </summary>
         private void copyProfiles()
         {
             int totalFolders = 0;
             foreach (Profile currProfile in gApi.DeviceConfig.Profiles)
             {
+                if (gProfileIds != null && Array.IndexOf(gProfileIds, currProfile.Id) < 0)
+                    continue;
                 List<KeyValue> paths = currProfile.FindSettings("FS_Path");
                 totalFolders += paths.Count;
             }
@@ -133,6 +135,8 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
 
             foreach (Profile currProfile in gApi.DeviceConfig.Profiles)
             {
+                if (gProfileIds != null && Array.IndexOf(gProfileIds, currProfile.Id) < 0)
+                    continue;
                 List<KeyValue> paths = currProfile.FindSettings("FS_Path");
                 List<KeyValue> patterns = currProfile.FindSettings("FS_FileFilter");
                 List<KeyValue> folderFilters = currProfile.FindSettings("FS_FolderFilter");
