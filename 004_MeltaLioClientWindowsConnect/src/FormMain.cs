@@ -116,12 +116,15 @@ namespace MeltaLio.Client.WindowsConnect {
 
                 }
             } else {
-                // A successful call with an empty body is treated as rejected credentials.
+                // A successful login call with an empty body is treated as rejected credentials;
+                // an empty reply to the auth-type lookup (UserState "AuthType") changes nothing.
                 if (e.Result != null && e.Result.Length > 0) { // Successfull
                     string downloadedData = Encoding.Default.GetString(e.Result);
                     processData(downloadedData);
-                } else {
+                } else if (e.UserState == null) { // not the auth-type lookup
                     displayLabel(EnumInfoMsgType.Error, "Username / Password is incorrect");
+                    textBox_username.Enabled = true;
+                    textBox_password.Enabled = true;
                 }
             }
         }
@@ -308,6 +311,10 @@ namespace MeltaLio.Client.WindowsConnect {
 
         private string loginUrl(string routePath) {
             string url;
+            // No URL (null) until the local service has told its web host.
+            if (gServiceStatus == null) {
+                return null;
+            }
             // The UseHttps app setting must exist and be "true" or "false", because Boolean.Parse
             // throws otherwise.
             if (Boolean.Parse(ConfigurationManager.AppSettings["UseHttps"])) {
@@ -570,7 +577,7 @@ namespace MeltaLio.Client.WindowsConnect {
                     data.Add("user", textBox_username.Text);
                     // Check for retries and wails while web request is completed. Then proceed with the web request
                     if (canProceedWithWebRequest(3)) {
-                        gWebRequest.UploadValuesAsync(webUrl, data);
+                        gWebRequest.UploadValuesAsync(webUrl, "POST", data, "AuthType");
                         Log.Info("Zalrovel Connect", "Web Request", "Web request to get Authentication Type is completed.");
                     } else {
                         Log.Error("Zalrovel Connect", "Web Request", "Webrequest is in progress, So can't make another Web request to check the user: {0}", textBox_username.Text);

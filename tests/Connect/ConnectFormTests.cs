@@ -2,8 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MeltaLio.Client.Common.ServiceInterface;
 using MeltaLio.Client.WindowsConnect;
@@ -51,13 +54,13 @@ namespace Tests.Connect
         }
 
         // A service end that answers the status request as the sync service does.
-        void StartService()
+        void StartService(string domain = "127.0.0.1:1")
         {
             var service = new GuiServiceInterface(GuiServiceInterface.EnumIAm.acsClientService);
             service.MessageArrived += (id, m, state) =>
             {
                 if (m.MsgType == 601)
-                    service.SendMessage(id, new ClientRetServiceStatus { MsgId = m.MsgId, ApiVersion = new Version(1, 0), LoginMessage = "Not logged on", Domain = "127.0.0.1:1" });
+                    service.SendMessage(id, new ClientRetServiceStatus { MsgId = m.MsgId, ApiVersion = new Version(1, 0), LoginMessage = "Not logged on", Domain = domain });
                 else
                     toService.Add(m);
             };
@@ -67,6 +70,11 @@ namespace Tests.Connect
         {
             form = new FormMain();
             form.Show();
+            Pump(until);
+        }
+
+        static void Pump(Func<bool> until)
+        {
             var watch = Stopwatch.StartNew();
             while (!until() && watch.ElapsedMilliseconds < 5000)
             {
@@ -76,6 +84,8 @@ namespace Tests.Connect
         }
 
         T Field<T>(string name) => (T)typeof(FormMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        void Call(string handler) => typeof(FormMain).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
 
         void Reply(string data) => typeof(FormMain).GetMethod("processData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { data });
 
@@ -143,11 +153,48 @@ namespace Tests.Connect
         }
 
         [Fact]
+        public void EmptyReplyToALoginLetsTheCredentialsBeCorrected()
+        {
+            Tests.Server.ClientSettings.Ensure();
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            string host = "127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://" + host + "/");
+            http.Start();
+            // every request (auth-type lookup, login) gets an empty body
+            Task.Run(() => { try { while (true) http.GetContext().Response.Close(new byte[0], false); } catch (Exception) { } });
+            try
+            {
+                StartService(host);
+                Open(() => Field<object>("gServiceStatus") != null);
+                var login = Field<Button>("button_login");
+                Field<TextBox>("textBox_username").Text = "demo";
+                login.Enabled = false;
+                Call("textBox_username_Leave");
+                Pump(() => login.Enabled);
+                Assert.Equal("", Field<Label>("label_info").Text);
+
+                Call("button_login_Click");
+                Pump(() => Field<Label>("label_info").Text == "Username / Password is incorrect");
+                Assert.Equal("Username / Password is incorrect", Field<Label>("label_info").Text);
+                Assert.True(Field<TextBox>("textBox_username").Enabled);
+                Assert.True(Field<TextBox>("textBox_password").Enabled);
+            }
+            finally { http.Close(); }
+        }
+
+        [Fact]
         public void WithoutServiceTheFormOffersRefresh()
         {
+            Tests.Server.ClientSettings.Ensure();
             Open(() => Field<Button>("button_localRefresh").Visible);
             Assert.Equal("Local Sync Service is not running or not responding", Field<Label>("label_info").Text);
             Assert.False(Field<Button>("button_login").Enabled);
+            // a username left without the service's web host asks nothing
+            Field<TextBox>("textBox_username").Text = "demo";
+            Call("textBox_username_Leave");
         }
     }
 }
