@@ -30,8 +30,7 @@ namespace MeltaLio.Client.Windows.FileSystem {
         
         /// <summary>
         /// This returns false whenever snapshot registration fails or throws. In that case the
-        /// folder is registered for copy mode instead. In the catch branch, the result becomes
-        /// whatever the copy-mode registration returns.
+        /// folder is registered for copy mode instead.
         /// </summary>
         public override bool NotifyPathUsage(long syncId, string folder, bool usingVss, FileSystemApi.NotifyPathUsageError errorCallback) {
             bool success = true;
@@ -48,7 +47,7 @@ namespace MeltaLio.Client.Windows.FileSystem {
                 } catch {
                     Log.Error("Windows.FileSystem", "VSS Snapshot Failed", "Fallback to File copy mode. SyncID: {0}, BasePath: {1}", syncId, folder);
                     success = false;
-                    success = gVss.RegisterCopyDriveUse(syncId, folder);
+                    gVss.RegisterCopyDriveUse(syncId, folder);
                 }
             } else {
                 gVss.RegisterCopyDriveUse(syncId, folder);
@@ -410,9 +409,9 @@ namespace MeltaLio.Client.Windows.FileSystem {
                             {
                                 Thread.Sleep(rnd.Next(5000));
                                 Log.Warning("FileSystemAPI", "OpenFileForRead", "Using method 2 to open file {0}", useableFile);
-                                // Method 2 opens the file through a BackupFileStream in Append
-                                // mode.
-                                fs = new BackupFileStream(useableFile, FileMode.Append);
+                                // Method 2 opens the existing file through a BackupFileStream,
+                                // positioned at its start.
+                                fs = new BackupFileStream(useableFile, FileMode.Open);
                                 gotFile = true;
                             }
                             catch (Exception exc)
