@@ -133,8 +133,8 @@ namespace MeltaLio.Client.Windows.FileSystem
         }
 
         /// <summary>
-        /// Returns one FsFolder per system-state folder whose snapshot path exists; any exception
-        /// ends the scan and returns the folders gathered so far.
+        /// Returns one FsFolder per system-state folder whose snapshot path exists; a folder that
+        /// throws is left out and the rest are scanned. Each failure goes to warningCallback.
         /// </summary>
         public override FsFolder[] ScanFolder(long syncId, string mpath, string fileFilters, string pathFilters, NotifyPathUsageError warningCallback)
         {
@@ -152,55 +152,67 @@ namespace MeltaLio.Client.Windows.FileSystem
                     var scanCount = 0;
                     foreach (var folderSetting in fs)
                     {
-                        // Enumeration reads the snapshot replacement path, but Root and Path are
-                        // taken from the original path so results map back to live locations.
-                        var folder = gVss.ReplacementPath(syncId, folderSetting.AbsolutePath, this.pathUsageErrorCallback, out isReusable);
-
-                        if (Alphaleonis.Win32.Filesystem.Directory.Exists(folder))
+                        try
                         {
+                            // Enumeration reads the snapshot replacement path, but Root and Path are
+                            // taken from the original path so results map back to live locations.
+                            var folder = gVss.ReplacementPath(syncId, folderSetting.AbsolutePath, warningCallback, out isReusable);
 
-                            var f = new FsFolder();
-                            f.Root = Alphaleonis.Win32.Filesystem.Directory.GetDirectoryRoot(folderSetting.AbsolutePath).TrimEnd(new char[] {'\\', '/'});
-
-                            f.Name = "";
-                            f.SubFolders = new List<string>();
-                            f.Files = new List<FsFileInfo>();
-                            f.ErrorMesage = "";
-
-                            f.Path = folderSetting.GetRelativePath().TrimEnd(new char[] {'\\', '/'});
-
-                            // by multiple the file filters (putting a ; between them), we can scan all data in one parse
-                            foreach (var ff in folderSetting.ScanPattern.Split(new char[] {';'}))
+                            if (Alphaleonis.Win32.Filesystem.Directory.Exists(folder))
                             {
-                                foreach (var fi in Alphaleonis.Win32.Filesystem.Directory.EnumerateFileSystemEntryInfos<Alphaleonis.Win32.Filesystem.FileSystemEntryInfo>(folder, ff, Alphaleonis.Win32.Filesystem.DirectoryEnumerationOptions.FilesAndFolders))
-                                {
-                                    if (fi.IsDirectory)
-                                    {
-                                        f.SubFolders.Add(fi.FileName);
-                                    }
-                                    else
-                                    {
-                                        var finf = new FsFileInfo()
-                                        {
-                                            Name = fi.FileName,
-                                            Attribs = fi.Attributes,
-                                            Size = fi.FileSize,
-                                            Modified = fi.LastWriteTimeUtc,
-                                            Created = fi.CreationTimeUtc
-                                        };
-                                        f.Files.Add(finf);
-                                    }
-                                    // Make sure we don't trash the file system pretty bad by giving it some breathing room
-                                    if (++scanCount == scanDiceLimit)
-                                    {
-                                        System.Threading.Thread.Sleep(scanDiceSleep);
-                                        scanCount = 0;
-                                    }
-                                   
-                                }
-                            }
 
-                            result.Add(f);
+                                var f = new FsFolder();
+                                f.Root = Alphaleonis.Win32.Filesystem.Directory.GetDirectoryRoot(folderSetting.AbsolutePath).TrimEnd(new char[] {'\\', '/'});
+
+                                f.Name = "";
+                                f.SubFolders = new List<string>();
+                                f.Files = new List<FsFileInfo>();
+                                f.ErrorMesage = "";
+
+                                f.Path = folderSetting.GetRelativePath().TrimEnd(new char[] {'\\', '/'});
+
+                                // by multiple the file filters (putting a ; between them), we can scan all data in one parse
+                                foreach (var ff in folderSetting.ScanPattern.Split(new char[] {';'}))
+                                {
+                                    foreach (var fi in Alphaleonis.Win32.Filesystem.Directory.EnumerateFileSystemEntryInfos<Alphaleonis.Win32.Filesystem.FileSystemEntryInfo>(folder, ff, Alphaleonis.Win32.Filesystem.DirectoryEnumerationOptions.FilesAndFolders))
+                                    {
+                                        if (fi.IsDirectory)
+                                        {
+                                            f.SubFolders.Add(fi.FileName);
+                                        }
+                                        else
+                                        {
+                                            var finf = new FsFileInfo()
+                                            {
+                                                Name = fi.FileName,
+                                                Attribs = fi.Attributes,
+                                                Size = fi.FileSize,
+                                                Modified = fi.LastWriteTimeUtc,
+                                                Created = fi.CreationTimeUtc
+                                            };
+                                            f.Files.Add(finf);
+                                        }
+                                        // Make sure we don't trash the file system pretty bad by giving it some breathing room
+                                        if (++scanCount == scanDiceLimit)
+                                        {
+                                            System.Threading.Thread.Sleep(scanDiceSleep);
+                                            scanCount = 0;
+                                        }
+                                   
+                                    }
+                                }
+
+                                result.Add(f);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A folder that cannot be read is reported and left out; the scan
+                            // goes on with the next one.
+                            if (warningCallback != null)
+                            {
+                                warningCallback(String.Format("System state folder {0}: {1}", folderSetting.AbsolutePath, ex.Message));
+                            }
                         }
                     }
 
@@ -210,6 +222,10 @@ namespace MeltaLio.Client.Windows.FileSystem
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                if (warningCallback != null)
+                {
+                    warningCallback(String.Format("System state scan: {0}", ex.Message));
+                }
             }
 
             return result.ToArray();

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MeltaLio.Client.Windows.FileSystem;
+using MeltaLio.Client.Windows.FileSystem.Vss;
 using Xunit;
 
 namespace Tests.FileSystem
@@ -22,6 +25,11 @@ namespace Tests.FileSystem
         }
 
         public void Dispose() { Directory.Delete(dir, true); }
+
+        static readonly string Writers = Path.Combine(Path.GetDirectoryName(typeof(Alphaleonis.Win32.Vss.VssUtils).Assembly.Location), "AlphaVSS.Writers.txt");
+
+        // The writer metadata is read once per process; the tests below write their own.
+        static void Rescan() => typeof(Snapshots).GetField("m_bSystemStateChecksDone", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 
         static byte[] ReadAll(Stream s) { using (s) { var m = new MemoryStream(); s.CopyTo(m); return m.ToArray(); } }
 
@@ -104,6 +112,45 @@ namespace Tests.FileSystem
                 Assert.DoesNotContain(folders, x => x.Path.EndsWith("sub"));
             }
             finally { File.Delete(writers); }
+        }
+    
+
+        [Fact]
+        public void SystemStateScanReportsAFolderItCannotListAndGoesOn()
+        {
+            string bad = Path.Combine(dir, "bad");
+            Directory.CreateDirectory(bad);
+            // a file name that is not UTF-8: Mono cannot read its attributes, so listing its folder
+            // throws (and Directory.Delete cannot remove it)
+            Action<string> sh = command => Process.Start("sh", "-c \"cd '" + bad + "' && " + command + " $(printf '\\377')\"").WaitForExit();
+            sh("touch");
+            File.WriteAllLines(Writers, new[] {
+                "{0f5e3b53-6c43-4b8e-9b1e-2b7f3c1d6a01}|BootableSystemState|Registry|" + bad + "|*",
+                "{0f5e3b53-6c43-4b8e-9b1e-2b7f3c1d6a01}|BootableSystemState|Registry|" + dir + "|*.txt" });
+            Rescan();
+            try
+            {
+                var warnings = new List<string>();
+                var folders = new WindowsSystemStateApi().ScanFolder(7, "", "", "", warnings.Add);
+                Assert.Equal(new[] { "a.txt" }, folders.Single(x => x.Path == dir.TrimStart('/')).Files.Select(x => x.Name));
+                Assert.Contains(bad, Assert.Single(warnings));
+            }
+            finally { sh("rm"); File.Delete(Writers); Rescan(); }
+        }
+
+        [Fact]
+        public void FailedSystemStateProbeLeavesNoSnapshotSetOpen()
+        {
+            // a writer file without its folder fails the probe after it has started a snapshot set
+            File.WriteAllLines(Writers, new[] { "{0f5e3b53-6c43-4b8e-9b1e-2b7f3c1d6a01}|BootableSystemState|Registry||*" });
+            Rescan();
+            try
+            {
+                Assert.Empty(new WindowsSystemStateApi().GetDrives(7));
+                Assert.True(fs.NotifyPathUsage(4713, @"C:\Data", true, null));
+                fs.NotifyPathRelease(4713, null);
+            }
+            finally { File.Delete(Writers); Rescan(); }
         }
     }
 }

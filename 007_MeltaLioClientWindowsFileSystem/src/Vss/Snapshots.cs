@@ -41,6 +41,7 @@ namespace MeltaLio.Client.Windows.FileSystem.Vss
         private static List<string> gSystemStateDrives;
         private static IUIHost gSnapshotLog = new LogWriter();
         private static bool m_bSystemStateChecksDone = false;
+        private static object gSystemStateLock = new object();
 
         public Snapshots()
         {
@@ -51,10 +52,13 @@ namespace MeltaLio.Client.Windows.FileSystem.Vss
             Log.Debug("FileSystem.Snapshot", "SystemStateFolders", "Sync ID: {0}", syncId);
             // System-state results are cached in statics after the first successful probe. If the
             // probe throws, the flag stays false, so the next call probes again; until then the
-            // returned list may be null.
-            if (!m_bSystemStateChecksDone)
+            // returned list may be null. One probe runs at a time.
+            lock (gSystemStateLock)
             {
-                getSystemStateProvider(syncId);
+                if (!m_bSystemStateChecksDone)
+                {
+                    getSystemStateProvider(syncId);
+                }
             }
             return gSystemStateFolders;
         }
@@ -62,9 +66,12 @@ namespace MeltaLio.Client.Windows.FileSystem.Vss
         public List<string> SystemStateDrives(long syncId)
         {
             Log.Debug("FileSystem.Snapshot", "SystemStateDrives", "Sync ID: {0}", syncId);
-            if (!m_bSystemStateChecksDone)
+            lock (gSystemStateLock)
             {
-                getSystemStateProvider(syncId);
+                if (!m_bSystemStateChecksDone)
+                {
+                    getSystemStateProvider(syncId);
+                }
             }
             return gSystemStateDrives;
         }
@@ -278,9 +285,10 @@ namespace MeltaLio.Client.Windows.FileSystem.Vss
         private void getSystemStateProvider(long syncId)
         {
             Log.Debug("Windows.FileSystem", "getSystemStateProvider", "Start - Sync ID: {0}", syncId);
+            VssClient vssClient = null;
             try
             {
-                VssClient vssClient = new VssClient(gSnapshotLog);
+                vssClient = new VssClient(gSnapshotLog);
                 IVssImplementation vss = VssClient.Implementation;
                 VssVolumeSnapshotAttributes attr = VssVolumeSnapshotAttributes.None;
 
@@ -416,10 +424,25 @@ namespace MeltaLio.Client.Windows.FileSystem.Vss
             catch (Exception ex)
             {
                 // On any failure the provider ID is cleared and the done flag is not set, so the
-                // whole probe reruns on the next request.
+                // whole probe reruns on the next request. A set started here is aborted and the
+                // backup component disposed, so the rerun can start its own.
                 gProviderId = Guid.Empty;
                 Log.Debug("Windows.FileSystem", "getSystemStateProvider", "Exception Sync ID: {0}", syncId);
                 Log.Debug("Windows.FileSystem", "getSystemStateProvider", ex.ToString());
+                if (vssClient != null && vssClient.BackupComponent != null)
+                {
+                    lock (gSyncInProgressLock)
+                    {
+                        try
+                        {
+                            vssClient.BackupComponent.AbortBackup();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        vssClient.BackupComponent.Dispose();
+                    }
+                }
             }
 
 
