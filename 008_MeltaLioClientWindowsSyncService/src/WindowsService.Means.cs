@@ -304,15 +304,16 @@ namespace MeltaLio.Client.Windows.SyncService
 		protected override void OnStop()
 		{
 			base.OnStop();
-			gWatchdog.Stop();
-			sManager.Stop();
-			iManager.Dispose();
+			// A part that startup did not reach (null) is skipped.
+			gWatchdog?.Stop();
+			sManager?.Stop();
+			iManager?.Dispose();
 			// The watchdog and scheduler are stopped before running syncs are aborted. A fixed
 			// one-second pause follows before the account is logged off and disposed.
-			syncControl.AbortAllSyncs(StringContants.SYNC_SERVICE_SHUTDOWN);
+			syncControl?.AbortAllSyncs(StringContants.SYNC_SERVICE_SHUTDOWN);
 			Thread.Sleep(1000);
-			aManger.Logoff(false);
-			aManger.Dispose();
+			aManger?.Logoff(false);
+			aManger?.Dispose();
 		}
 
 		/// <summary>
@@ -515,7 +516,7 @@ namespace MeltaLio.Client.Windows.SyncService
 					Log.Info("", "", "ZalrovelDebug: {0}", ConfigurationManager.AppSettings["ZalrovelDebug"]);
 				}
 
-				if (ConfigurationManager.AppSettings["ZalrovelDebug"] != null)
+				if (ConfigurationManager.AppSettings["TestingAgent"] != null)
 				{
 					Log.Info("", "", "TestingAgent: {0}", ConfigurationManager.AppSettings["TestingAgent"]);
 				}
