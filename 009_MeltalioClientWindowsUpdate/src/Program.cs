@@ -86,7 +86,9 @@ namespace Meltalio.Client.Windows.Update
             File.AppendAllText(log, "Errors:" + p.StandardError.ReadToEnd() + Environment.NewLine);
             p.WaitForExit();
             File.AppendAllText(log, "Exit Code:" + p.ExitCode + Environment.NewLine);
-            File.AppendAllText(log, "Updated." + Environment.NewLine);
+            // Only a successful install (exit code 0) is logged as done.
+            if (p.ExitCode == 0)
+                File.AppendAllText(log, "Updated." + Environment.NewLine);
         }
         #endregion
     }

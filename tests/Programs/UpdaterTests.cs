@@ -42,14 +42,14 @@ namespace Tests.Programs
         [Fact]
         public void UpdateUninstallsThenInstallsAndLogsBothRuns()
         {
-            Run("ZalsaRia.Client.Windows.Update.exe", "zalsariaupdate.bin \"" + work + "\" \"{AB\\\"CD}\"", "7");
+            Run("ZalsaRia.Client.Windows.Update.exe", "zalsariaupdate.bin \"" + work + "\" \"{AB\\\"CD}\"");
 
             string log = Read("upgrade.log");
             Assert.Contains("Parameters : zalsariaupdate.bin " + work + " {AB\"CD}", log);
             Assert.Contains("Running Uninstaller : msiexec /x \"{ABCD}\" /quiet /norestart /log \"" + Path.Combine(work, "uninstall.log") + "\"", log);
             Assert.Contains("Running Installer : msiexec /i \"" + Path.Combine(work, "zalsariaupdate.bin") + "\"", log);
             Assert.True(log.IndexOf("Running Uninstaller") < log.IndexOf("Running Installer"));
-            Assert.Equal(2, log.Split(new[] { "Exit Code:7" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(2, log.Split(new[] { "Exit Code:0" }, StringSplitOptions.None).Length - 1);
             Assert.EndsWith("Updated." + Environment.NewLine, log);
             // each quoted argument reached msiexec whole, the quote in the guid stripped
             Assert.StartsWith("msiexec arguments: [/x] [{ABCD}] [/quiet] [/norestart] [/log] [" + Path.Combine(work, "uninstall.log") + "]", Read("uninstall.log"));
