@@ -44,8 +44,12 @@ namespace MeltaLio.Client.Windows.ConnectSilent
 
             foreach (var item in words)
             {
-                // A token without a colon makes IndexOf return -1, and Substring then throws;
-                // nothing here catches that.
+                // A token without a colon is a format error.
+                if (item.IndexOf(':') < 0)
+                {
+                    Console.WriteLine(formatError);
+                    return;
+                }
                 optionstList.Add( item.Substring(0, item.IndexOf(':') ));
                 valList.Add(item.Substring(item.IndexOf(':')+1));
             }
