@@ -22,36 +22,37 @@ namespace MeltaLio.Client.Windows.EventLogs
                 // list with totalCount 0.
                 if ((logName == "application") || (logName == "system") || (logName == "security"))
                 {
-                    EventLog log = new EventLog(logName, machineName);
-
-                    // this is an array, do not do OrderBy or anything on it.
-                    EventLogEntry entry;
-                    EventLogEntryCollection entries = log.Entries;
-                    totalCount = entries.Count;
-
-                    // start at this index
-                    int ix = totalCount - (index + 1);
-
-                    // Walks backwards toward the oldest entry, stopping at limit or position 0; a
-                    // limit of zero or less returns an empty list.
-                    while (list.Count < limit && ix >= 0)
+                    using (EventLog log = new EventLog(logName, machineName))
                     {
-                        entry = entries[ix];
+                        // this is an array, do not do OrderBy or anything on it.
+                        EventLogEntry entry;
+                        EventLogEntryCollection entries = log.Entries;
+                        totalCount = entries.Count;
 
-                        // use MeltaLio's abstraction
-                        EventLogItem item = new EventLogItem();
-                        item.Category = entry.Category;
-                        item.CategoryNumber = entry.CategoryNumber;
-                        item.EntryType = (int)(entry.EntryType);
-                        item.Index = entry.Index;
-                        item.Message = entry.Message;
-                        item.Source = entry.Source;
-                        // Entry times are local, so they are converted to UTC.
-                        item.TimeGenerated = entry.TimeGenerated.ToUniversalTime();
-                        item.UserName = entry.UserName;
+                        // start at this index
+                        int ix = totalCount - (index + 1);
 
-                        list.Add(item);
-                        ix--;
+                        // Walks backwards toward the oldest entry, stopping at limit or position 0; a
+                        // limit of zero or less returns an empty list.
+                        while (list.Count < limit && ix >= 0)
+                        {
+                            entry = entries[ix];
+
+                            // use MeltaLio's abstraction
+                            EventLogItem item = new EventLogItem();
+                            item.Category = entry.Category;
+                            item.CategoryNumber = entry.CategoryNumber;
+                            item.EntryType = (int)(entry.EntryType);
+                            item.Index = entry.Index;
+                            item.Message = entry.Message;
+                            item.Source = entry.Source;
+                            // Entry times are local, so they are converted to UTC.
+                            item.TimeGenerated = entry.TimeGenerated.ToUniversalTime();
+                            item.UserName = entry.UserName;
+
+                            list.Add(item);
+                            ix--;
+                        }
                     }
                 }
             }
