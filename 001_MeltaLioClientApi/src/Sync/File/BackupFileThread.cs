@@ -380,10 +380,12 @@ namespace MeltaLio.Client.Api.Sync.File {
                                     break;
                                 }
                                 // Each entry is "source,destination" within the same bucket. The
-                                // copy must come before the delete, or the base data would be
-                                // lost. The error text from these calls is not checked.
+                                // source is deleted only after its copy succeeded; a failed copy of
+                                // a source still there fails the upload, so the base data is kept.
                                 string[] pairNode = pair.Split(',');
-                                S3.CopyFile(syncS3UploadFilePackageByClient.BucketName, pairNode[0], syncS3UploadFilePackageByClient.BucketName, pairNode[1], out ErrorMsg);
+                                if (!S3.CopyFile(syncS3UploadFilePackageByClient.BucketName, pairNode[0], syncS3UploadFilePackageByClient.BucketName, pairNode[1], out ErrorMsg) && S3.FileExist(syncS3UploadFilePackageByClient.BucketName, pairNode[0])) {
+                                    throw new Exception(ErrorMsg);
+                                }
                                 S3.DeleteFile(syncS3UploadFilePackageByClient.BucketName, pairNode[0], out ErrorMsg);
                             }
                         }
@@ -391,7 +393,9 @@ namespace MeltaLio.Client.Api.Sync.File {
 
                         // Moving base file to archive in host only when customer had scheduled multiple backups and base file is full backup
                         if (!syncS3UploadFilePackageByClient.S3BaseFileDeleted && !isPartialBackupConfigSaved && !this.gSyncState.Abort) {
-                            S3.CopyFile(syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FilePath, syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FileArchivePath, out ErrorMsg);
+                            if (!S3.CopyFile(syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FilePath, syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FileArchivePath, out ErrorMsg) && S3.FileExist(syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FilePath)) {
+                                throw new Exception(ErrorMsg);
+                            }
                             S3.DeleteFile(syncS3UploadFilePackageByClient.BucketName, syncS3UploadFilePackageByClient.S3FilePath, out ErrorMsg);
                         }
 
@@ -522,11 +526,13 @@ namespace MeltaLio.Client.Api.Sync.File {
                             // Moving base file to archive in host only when customer had scheduled multiple backups and base file is full backup
                             var ChunkUploadErrorMessage = "";
                             // The value has the form "source,destination". Copy followed by delete
-                            // moves the object, and the move's error text is overwritten and not
-                            // reported.
+                            // moves the object; a failed copy of a source still there fails the
+                            // upload before the delete.
                             if (syncS3UploadFile.MoveBaseFileToArchive != null && syncS3UploadFile.MoveBaseFileToArchive != "" && !this.gSyncState.Abort) {
                                 var pairNode = syncS3UploadFile.MoveBaseFileToArchive.Split(',');
-                                S3.CopyFile(syncS3UploadFile.BucketName, pairNode[0], syncS3UploadFile.BucketName, pairNode[1], out ChunkUploadErrorMessage);
+                                if (!S3.CopyFile(syncS3UploadFile.BucketName, pairNode[0], syncS3UploadFile.BucketName, pairNode[1], out ChunkUploadErrorMessage) && S3.FileExist(syncS3UploadFile.BucketName, pairNode[0])) {
+                                    throw new Exception(ChunkUploadErrorMessage);
+                                }
                                 S3.DeleteFile(syncS3UploadFile.BucketName, pairNode[0], out ChunkUploadErrorMessage);
                             }
 
@@ -543,7 +549,9 @@ namespace MeltaLio.Client.Api.Sync.File {
                                         break;
                                     }
                                     string[] pairNode = pair.Split(',');
-                                    S3.CopyFile(syncS3UploadFile.BucketName, pairNode[0], syncS3UploadFile.BucketName, pairNode[1], out ChunkUploadErrorMessage);
+                                    if (!S3.CopyFile(syncS3UploadFile.BucketName, pairNode[0], syncS3UploadFile.BucketName, pairNode[1], out ChunkUploadErrorMessage) && S3.FileExist(syncS3UploadFile.BucketName, pairNode[0])) {
+                                        throw new Exception(ChunkUploadErrorMessage);
+                                    }
                                     S3.DeleteFile(syncS3UploadFile.BucketName, pairNode[0], out ChunkUploadErrorMessage);
                                 }
                             }
@@ -1138,13 +1146,16 @@ namespace MeltaLio.Client.Api.Sync.File {
                         //Bahamut - Move modified chunks to archive
                         var ChunkUploadErrorMessage = string.Empty;
                         // Each entry is "source,destination". Every chunk is moved to the archive
-                        // before its replacement is uploaded, so the previous content is kept.
+                        // before its replacement is uploaded, so the previous content is kept; a
+                        // failed copy of a chunk still there fails the upload before the delete.
                         foreach (var pair in syncS3UploadChuncksModified.MoveChunksToArchiveList) {
                             if (this.gSyncState.Abort) {
                                 break;
                             }
                             string[] pairNode = pair.Split(',');
-                            S3.CopyFile(syncS3UploadChuncksModified.BucketName, pairNode[0], syncS3UploadChuncksModified.BucketName, pairNode[1], out ChunkUploadErrorMessage);
+                            if (!S3.CopyFile(syncS3UploadChuncksModified.BucketName, pairNode[0], syncS3UploadChuncksModified.BucketName, pairNode[1], out ChunkUploadErrorMessage) && S3.FileExist(syncS3UploadChuncksModified.BucketName, pairNode[0])) {
+                                throw new Exception(ChunkUploadErrorMessage);
+                            }
                             S3.DeleteFile(syncS3UploadChuncksModified.BucketName, pairNode[0], out ChunkUploadErrorMessage);
                         }
 
