@@ -1,7 +1,14 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using MeltaLio.Client.Api.Channel;
 using MeltaLio.Client.Api.Sync;
+using MeltaLio.Client.Api.Sync.File;
+using MeltaLio.Client.Windows.FileSystem;
 using MeltaLio.Common.Machine;
+using MeltaLio.Common.Messaging;
+using MeltaLio.Common.Messaging.Sync;
 using Tests.Backup;
 using Tests.ClientApiSync;
 using Xunit;
@@ -90,6 +97,39 @@ namespace Tests.Restore
 
             Assert.Contains("FAILED restore of " + c, R.Server.Output);
             Assert.Equal("changed", File.ReadAllText(c));
+        }
+
+        [Fact]
+        public void FileSentWithAWrongChecksumDoesNotReplaceTheExistingOne()
+        {
+            string f = R.Write("encrypted.txt", "original");
+
+            restoreFile(new RestoreFileInit { MsgVersion = 3, FullPath = f, FileSize = 3, ModifiedDate = Modified, Attributes = FileAttributes.Encrypted },
+                new SyncFilePackage { Data = Encoding.ASCII.GetBytes("bad"), MD5 = MD5.Create().ComputeHash(Encoding.ASCII.GetBytes("new")) });
+
+            Assert.Equal("original", File.ReadAllText(f));
+        }
+
+        [Fact]
+        public void FileRebuiltFromPatchesGetsTheBackedUpTime()
+        {
+            string f = R.Write("patched.txt", "old");
+            byte[] data = Encoding.ASCII.GetBytes("new");
+
+            restoreFile(new RestoreFileInit { FullPath = f, FileSize = 3, ModifiedDate = Modified },
+                new SyncPatchPackage { PackageLength = 3, Data = data }, new SyncFileMD5 { Checksum = MD5.Create().ComputeHash(data) });
+
+            Assert.Equal("new", File.ReadAllText(f));
+            Assert.Equal(Modified, File.GetLastWriteTimeUtc(f));
+        }
+
+        /// <summary>One RestoreFileThread, off line, handles the messages of a transfer from the server.</summary>
+        private void restoreFile(params SMessage[] ms)
+        {
+            var t = new RestoreFileThread(new Connection("Test", false), new WindowsFileSystemApi(), 1, 1, new SyncState.Sync(1, EnumSyncType.FileSync, true, R.Folder, ""));
+            foreach (SMessage m in ms)
+                t.EventQueue.Add(new SMsgTransport(m.Serialize()));
+            t.Start();
         }
     }
 }

@@ -96,7 +96,8 @@ namespace MeltaLio.Client.Api.Sync.File
                 }
                 while (o != null);
             }
-            shutdown(gOffset, "");
+            // A file not yet reported when an abort ends the loop is reported as failed.
+            shutdown(gOffset, gSyncState.Abort ? "Sync aborted" : "");
             eventQ.Shutdown(true);
         }
 
@@ -542,7 +543,8 @@ namespace MeltaLio.Client.Api.Sync.File
                     }
                     try
                     {
-                        if (gTempFileStream != null)
+                        // A temp file that failed the checksum replaces nothing; shutdown deletes it.
+                        if (gTempFileStream != null && errorMessage == "")
                         {
                             closeFiles(false);
                             fileSystem.ChangeFileModified(gTempFilePath, gRestoreDate);
@@ -569,7 +571,7 @@ namespace MeltaLio.Client.Api.Sync.File
                                 fileSystem.MoveFile(gSyncId, gTempFilePath, gPath);
                             }
                         }
-                        else
+                        else if (gTempFileStream == null)
                         {
                             closeFiles(true);
                             fileSystem.ChangeFileModified(gPath, gRestoreDate);
@@ -603,8 +605,8 @@ namespace MeltaLio.Client.Api.Sync.File
             }
             else
             {
-                fileSystem.ChangeFileModified(gTempFilePath, gRestoreDate);
                 closeFiles(false);
+                fileSystem.ChangeFileModified(gTempFilePath, gRestoreDate);
                 fileSystem.DeleteFile(gSyncId, gPath);
                 fileSystem.MoveFile(gSyncId, gTempFilePath, gPath);
             }
@@ -625,6 +627,7 @@ namespace MeltaLio.Client.Api.Sync.File
             if (gFileStream == null)
             {
                 skipFile(offset, "file not open for read");
+                return null;
             }
 
             if (gFileStream.Position != offset)
