@@ -117,9 +117,9 @@ namespace MeltaLio.Client.Api.Sync.File
                 FileSystemApi.FsFolder currentFolders = null;
                 try{
                     string s = PathUtils.GetFileName(usePath);
-                    // A last segment with a dot is taken to be a file name, so the scan runs on
-                    // its parent folder; a folder whose name holds a dot is handled the same way.
-                    if (s.Contains(".")) {
+                    // A last segment with a dot that is not an existing folder is taken to be a
+                    // file name, so the scan runs on its parent folder.
+                    if (s.Contains(".") && !fileSystem.FolderExists(syncId, usePath)) {
                         s = PathUtils.GetPath(usePath, Path.DirectorySeparatorChar);
                     }
                     else {
@@ -135,10 +135,10 @@ namespace MeltaLio.Client.Api.Sync.File
                 // remove orphan files
                 if (currentFolders != null) {
                     string curFile = "";
-                    try {
-                        // One failed delete ends the loop, so the orphan files after it stay in
-                        // place and only the failing path is reported.
-                        foreach (FileSystemApi.FsFileInfo file in currentFolders.Files) {
+                    // A failed delete is reported for its path, and the loop goes on with the
+                    // other orphan files.
+                    foreach (FileSystemApi.FsFileInfo file in currentFolders.Files) {
+                        try {
                             // Names are compared with ==, which is case-sensitive, so a file whose
                             // name differs from the restore set only in case is deleted.
                             if (files.Exists(delegate(SyncState.DataItem f) { return f.Name == file.Name; }) == false) {
@@ -147,26 +147,25 @@ namespace MeltaLio.Client.Api.Sync.File
                                 fileSystem.DeleteFile(syncId, curFile);
                             }
                         }
-                    }
-                    catch (Exception ex) {
-                        addErrorToSync(curFile, String.Format("Could not delete file: {0}", ex.Message));
+                        catch (Exception ex) {
+                            addErrorToSync(curFile, String.Format("Could not delete file: {0}", ex.Message));
+                        }
                     }
 
                     // remove non existent sub folders
                     string curFolder = "";
-                    try{
-                        // As with files, the first failed folder delete stops the remaining folder
-                        // deletes.
-                        foreach (string folder in currentFolders.SubFolders) {
+                    // As with files, a failed folder delete does not stop the other folder deletes.
+                    foreach (string folder in currentFolders.SubFolders) {
+                        try{
                             if (subFolders.Exists( delegate(SyncState.DataItem f) { return f.Name == folder; } ) == false) {
                                 // folder does no longer exist
                                 curFolder = PathUtils.Combine(usePath, folder);
                                 fileSystem.DeleteFolder(syncId, curFolder);
                             }
                         }
-                    }
-                    catch (Exception ex) {
-                        addErrorToSync(curFolder, String.Format("Could not delete folder: {0}", ex.Message));
+                        catch (Exception ex) {
+                            addErrorToSync(curFolder, String.Format("Could not delete folder: {0}", ex.Message));
+                        }
                     }
 
                 }
@@ -174,9 +173,8 @@ namespace MeltaLio.Client.Api.Sync.File
         }
 
         private void addErrorToSync(string fullPath, string msg) {
-            // fullPath must begin with BasePath; a shorter path makes Remove throw, and a path
-            // under AltRootPath yields a relative path cut at the length of BasePath.
-            string relPath = fullPath.Remove(0, gInfo.BasePath.Length);
+            // A path that does not begin with BasePath, such as one under AltRootPath, is kept whole.
+            string relPath = fullPath.StartsWith(gInfo.BasePath, StringComparison.OrdinalIgnoreCase) ? fullPath.Remove(0, gInfo.BasePath.Length) : fullPath;
 
             SyncState.Sync.FolderError error = new SyncState.Sync.FolderError();
             error.Message = msg;
