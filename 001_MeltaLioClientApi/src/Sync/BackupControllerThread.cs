@@ -73,10 +73,11 @@ namespace MeltaLio.Client.Api.Sync
                 gUserEvent = new AutoResetEvent(false);
                 gCommRetries = 0;
                 gStarted = false;
-                gConn.Logon(gCommsChanel, gInfo.SyncId);
-                // This must come after Logon is requested and before the wait array is built,
-                // because gSyncState.AbortEvent is read from it.
+                // This must come before Logon, so that the finally block has gSyncState even when
+                // Logon throws, and before the wait array is built, because gSyncState.AbortEvent
+                // is read from it.
                 syncInit();
+                gConn.Logon(gCommsChanel, gInfo.SyncId);
 				waitHandles=new WaitHandle[] { eventQ.WaitEvent, gSyncState.AbortEvent, gUserEvent };
                 while(eventQ.Running)
 				{
