@@ -432,7 +432,9 @@ namespace MeltaLio.Client.Api.Sync.File
                             }
                         }
                     }
+                    nobackupKey.Close();
                 }
+                registryKey.Close();
                 List<string> regexFilePaths = new List<string>();
                 foreach (string exFolder in lExcludeFolder)
                 {
@@ -506,11 +508,11 @@ namespace MeltaLio.Client.Api.Sync.File
 
             SyncFolderStructureDone done = new SyncFolderStructureDone();
             done.Message = "";
-            done.Success = true;
+            done.Success = !gSyncState.Abort && gConn.Authenticated;
 
             // The done message is addressed to the controller's own queue id, not to a scan or
             // file operation. It is sent with Success true even when there were no scan items or a
-            // folder threw.
+            // folder threw, and with false when an abort or a lost logon stopped the scan.
             done.TargetId = eventQ.QueueId;
             gConn.Send(done);
 

@@ -287,6 +287,7 @@ namespace MeltaLio.Client.Api.Sync.File
             {
                 Log.Error("SystemStateBackupController", "Backing up BCD", "bcdedit failed: {0}", ex.Message);
             }
+            bcdEditProcess.Dispose();
 
             // With shadow copy the claim covers BasePath; with live files it covers AltRootPath.
             // With any other read type no path is claimed before the scan.
@@ -310,11 +311,10 @@ namespace MeltaLio.Client.Api.Sync.File
             // whole tree has been sent.
             scanFolder((long)gInfo.SyncId, eventQ.QueueId, "");
 
-            // Success is sent as true even when the scan returned early because of an abort or a
-            // lost connection.
+            // Success is false when the scan returned early because of an abort or a lost logon.
             SyncFolderStructureDone m = new SyncFolderStructureDone();
             m.Message = "";
-            m.Success = true;
+            m.Success = !gSyncState.Abort && gConn.Authenticated;
             m.TargetId = eventQ.QueueId;
             gConn.Send(m);
             Log.Debug("SystemStateBackupController", "SyncGo", "sent scan done  (" + gInfo.SyncId + ")");
