@@ -51,7 +51,9 @@ namespace Meltalio.Client.Windows.AgentUpdate
             setup.WaitForExit();
             File.AppendAllText(log, "Exit Code:" + setup.ExitCode + Environment.NewLine);
 
-            File.AppendAllText(log, "Updated." + Environment.NewLine);
+            // Only a successful install (exit code 0) is logged as done.
+            if (setup.ExitCode == 0)
+                File.AppendAllText(log, "Updated." + Environment.NewLine);
         }
     }
 }

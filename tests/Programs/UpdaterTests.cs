@@ -71,7 +71,7 @@ namespace Tests.Programs
             string log = Read("upgrade.log");
             Assert.DoesNotContain("Uninstaller", log);
             Assert.Contains("Running Installer : msiexec /i \"" + Path.Combine(work, "zalsariaupdate.bin") + "\" /quiet /norestart /log \"" + Path.Combine(work, "install.log") + "\"", log);
-            Assert.Contains("Exit Code:3" + Environment.NewLine + "Updated.", log);
+            Assert.EndsWith("Exit Code:3" + Environment.NewLine, log);
             Assert.False(File.Exists(Path.Combine(work, "uninstall.log")));
             Assert.StartsWith("msiexec arguments: [/i] [" + Path.Combine(work, "zalsariaupdate.bin") + "] [/quiet] [/norestart] [/log] [" + Path.Combine(work, "install.log") + "]", Read("install.log"));
         }
