@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using MeltaLio.Client.Api;
+using Tests.Server;
 using Xunit;
 
 namespace Tests.Programs
@@ -74,6 +78,41 @@ namespace Tests.Programs
             Assert.Contains("Exit Code:3" + Environment.NewLine + "Updated.", log);
             Assert.False(File.Exists(Path.Combine(work, "uninstall.log")));
             Assert.StartsWith("msiexec arguments: [/i] [" + Path.Combine(work, "zalsariaupdate.bin") + "] [/quiet] [/norestart] [/log] [" + Path.Combine(work, "install.log") + "]", Read("install.log"));
+        }
+
+        // The service's update check over the server stand-in (Linux branch): the package's update
+        // script notes the folder it runs in, which only the service's user may use.
+        [Fact]
+        public void UpdateFromTheServerRunsInAPrivateFolder()
+        {
+            string note = Path.Combine(work, "note"), package = Path.Combine(work, "package.tar");
+            foreach (string script in new[] { "install", "uninstall", "update" })
+                File.WriteAllText(Path.Combine(work, script), "#!/bin/sh\n" + (script == "update" ? "echo \"$(pwd) $(stat -c '%a %U' .)\" > '" + note + "'\n" : ""));
+            using (Process tar = Process.Start("tar", "-cf \"" + package + "\" -C \"" + work + "\" install uninstall update"))
+                tar.WaitForExit();
+            using (var server = new StandInServer())
+            {
+                server.Server.Config.UpdatePackage = package;
+                var api = new XDSApi("Test", null, null, null);
+                var arrived = new ManualResetEventSlim();
+                api.MachineServiceConfigArrived += cfg => arrived.Set();
+                string[] ran = null;
+                try
+                {
+                    api.SetAccount(server.MachineId, server.Key, false, false, false);
+                    Assert.True(arrived.Wait(20000), server.Output);
+                    api.CheckForUpdate();
+                    for (int i = 0; i < 300 && !File.Exists(note); i++) Thread.Sleep(100);
+                    ran = File.ReadAllText(note).Trim().Split(' ');
+                    Assert.StartsWith("/tmp/ZalsaRia.", ran[0]);
+                    Assert.Equal(new[] { "700", Environment.UserName }, ran.Skip(1));
+                }
+                finally
+                {
+                    api.Close();
+                    if (ran != null) Directory.Delete(ran[0], true);
+                }
+            }
         }
     }
 }

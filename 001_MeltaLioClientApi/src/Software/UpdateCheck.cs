@@ -31,6 +31,7 @@ namespace MeltaLio.Client.Api.Software
         private System.IO.Stream gMsiFileStream;
         private bool gOk;
         private long gSize;
+        private string gTempPath;
 
         public UpdateCheck()
         {
@@ -100,6 +101,7 @@ namespace MeltaLio.Client.Api.Software
             {
                 if (gMsiFileStream == null)
                 {
+                    gTempPath = null;
                     if (!Directory.Exists(tempPackagePath))
                         Directory.CreateDirectory(tempPackagePath);
 
@@ -141,7 +143,17 @@ namespace MeltaLio.Client.Api.Software
                         return Path.Combine(PathUtils.GetCommonApplicationDataPath(), "ZalsaRia");
                     case OS.Mac:
                     case OS.Linux:
-                        return "/tmp/ZalsaRia";
+                        // A private folder (mode 700, a name no one can guess) that mktemp makes
+                        // anew for each download.
+                        if (gTempPath == null)
+                        {
+                            ProcessStartInfo info = new ProcessStartInfo("mktemp", "-d /tmp/ZalsaRia.XXXXXX");
+                            info.UseShellExecute = false;
+                            info.RedirectStandardOutput = true;
+                            using (Process proc = Process.Start(info))
+                                gTempPath = proc.StandardOutput.ReadLine() ?? throw new IOException("mktemp made no folder");
+                        }
+                        return gTempPath;
 
                 }
                 return "";
