@@ -144,5 +144,32 @@ namespace Tests.ClientApi
             }
             finally { c.Close(); }
         }
+
+        [Fact]
+        public void EmptyFrameIsPassedOnAndTheNextFrameStillArrives()
+        {
+            ClientSettings.Ensure();
+            var c = new Connection("Test", false);
+            var arrived = new BlockingCollection<IMsgTransport>();
+            c.IMessageArrived += m => arrived.Add(m);
+            try
+            {
+                c.Domain = "127.0.0.1";
+                c.Port = Port;
+                c.Logon(1234, AES.GenerateKey(32), false, false);
+                using (TcpClient peer = gListener.AcceptTcpClient())
+                {
+                    NetworkStream s = peer.GetStream();
+                    var note = new MachineNotification { MachineId = 1234, NotifyType = 2 };
+                    s.Write(BitConverter.GetBytes(0), 0, 4);
+                    writeFrame(s, 1, packed(note));
+                    Assert.True(arrived.TryTake(out IMsgTransport m, 5000));
+                    Assert.Equal(0, m.MsgType);
+                    Assert.True(arrived.TryTake(out m, 5000));
+                    Assert.Equal(note.MsgId, m.MsgId);
+                }
+            }
+            finally { c.Close(); }
+        }
     }
 }

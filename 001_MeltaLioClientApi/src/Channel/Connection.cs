@@ -409,7 +409,7 @@ namespace MeltaLio.Client.Api.Channel
           dataType = DataHeader.DType(data[0]);
         }
 
-        var uds = new MemoryStream(data, 1, data.Length - 1);
+        var uds = data.Length != 0 ? new MemoryStream(data, 1, data.Length - 1) : new MemoryStream();
 
         switch (dataType)
         {
