@@ -330,6 +330,11 @@ namespace MeltaLio.Client.Api
                     result.Totalbytes = -2;
                     Log.Info(ServiceName, "Zalrovel Log Compression", "Waiting for zip file '{0}'", dstFile);
                 }
+                else if (!File.Exists(dstFile))
+                {
+                    // Neither the marker nor the zip: no compression runs for this folder, or it failed.
+                    result.Totalbytes = -1;
+                }
                 else
                 {
                     result.Totalbytes = (int)(new FileInfo(dstFile)).Length;

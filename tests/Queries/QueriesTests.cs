@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using MeltaLio.Client.Api;
 using MeltaLio.Client.Windows.EventLogs;
+using MeltaLio.Common.Functions;
 using Tests.Server;
 using Xunit;
 
@@ -55,7 +56,7 @@ namespace Tests.Queries
         }
 
         [Fact]
-        public void LogDownloadRefusesAFolderOutsideTheCache()
+        public void LogDownloadRefusesAFolderOutsideTheCacheAndTheCacheItself()
         {
             string folder = Path.Combine(gF.Server.Folder, "not-cache");
             Directory.CreateDirectory(folder);
@@ -63,6 +64,24 @@ namespace Tests.Queries
 
             Assert.Contains("0 bytes (Totalbytes 0)", reply("logdownload " + folder, "689 ClientRetDownloadZalrovelLogs"));
             Assert.True(File.Exists(Path.Combine(folder, "armalogs.zip")));
+
+            // The cache root, named with a trailing separator, holding another request's folder.
+            string cache = Path.Combine(PathUtils.GetZalrovelTempPath(), "Cache"), other = Path.Combine(cache, "Log_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(other);
+            try
+            {
+                Assert.Contains("0 bytes (Totalbytes 0)", reply("logdownload " + cache + Path.DirectorySeparatorChar, "689 ClientRetDownloadZalrovelLogs"));
+                Assert.True(Directory.Exists(other));
+            }
+            finally { if (Directory.Exists(other)) Directory.Delete(other, true); }
+        }
+
+        [Fact]
+        public void LogProgressOfAFolderWithNeitherMarkerNorZipIsMinusOne()
+        {
+            string folder = Path.Combine(gF.Server.Folder, "no-zip");
+            Directory.CreateDirectory(folder);
+            Assert.Contains("{Totalbytes=-1}", reply("logprogress " + folder, "693 ClientRetProgressZalrovelLogs"));
         }
 
         [Fact]

@@ -188,7 +188,8 @@ namespace MeltaLio.Client.Api.ZalrovelLog
             }
             string cacheRoot = Path.GetFullPath(String.Format("{0}{1}{2}", PathUtils.GetZalrovelTempPath(), Path.DirectorySeparatorChar, "Cache"))
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(folderName);
+            // Trailing separators are trimmed, so the cache root itself does not match.
+            string fullPath = Path.GetFullPath(folderName).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             return fullPath.StartsWith(cacheRoot, StringComparison.OrdinalIgnoreCase);
         }
 
