@@ -47,5 +47,26 @@ namespace Tests.Backup
                 }
             }
         }
+
+        [S3rverFact]
+        public void FailingTickLeavesTheScheduleTicking()
+        {
+            using (var rig = new SyncRig("<Profiles><Profile Id=\"1\" Name=\"Bad\"><Path LastSyncTime=\"1\">{0}</Path></Profile></Profiles>"))
+            {
+                var p = rig.Api.DeviceConfig.Profiles[0];
+                p.FindFirstChild(p.FindSettings("FS_Path")[0].Id, "LastSyncTime").Value = "not a number";
+                var scheduler = new MeltaLio.Client.Api.Scheduler.Manager(rig.Api, rig.Control);
+                try
+                {
+                    rig.Api.DoUpdateCheck = false;
+                    MethodInfo tick = typeof(MeltaLio.Client.Api.Scheduler.Manager).GetMethod("gTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var e = Assert.Throws<TargetInvocationException>(() => tick.Invoke(scheduler, new object[] { null, null }));
+                    Assert.IsType<FormatException>(e.InnerException);
+                    var timer = (System.Timers.Timer)typeof(MeltaLio.Client.Api.Scheduler.Manager).GetField("gTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scheduler);
+                    Assert.True(timer.Enabled);
+                }
+                finally { scheduler.Stop(); }
+            }
+        }
     }
 }

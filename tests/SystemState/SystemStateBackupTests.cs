@@ -84,5 +84,50 @@ namespace Tests.SystemState
                 }
             }
         }
+
+        // The scheduler starts a due profile that has no paths once; the config sent again
+        // (which drops the drive paths the start added) does not start it again.
+        [S3rverFact]
+        public void DueProfileWithoutPathsIsNotStartedAgainWhenTheConfigComesAgain()
+        {
+            using (var s3 = new S3rver())
+            using (var server = new StandInServer("<Profiles><Profile Id=\"2\" Name=\"System\" SyncType=\"SystemState\" IncludeSystemState=\"true\"><Schedule Type=\"Daily\" Start=\"2024-01-01T02:00:00\" RecurDays=\"1\" /></Profile></Profiles>"))
+            {
+                server.Server.Config.S3.Url = "http://127.0.0.1:" + s3.Port;
+                var api = new XDSApi("Test", new WindowsFileSystemApi(), new WindowsSystemStateApi(), null);
+                var control = new Controller(api);
+                var scheduler = new MeltaLio.Client.Api.Scheduler.Manager(api, control);
+                MethodInfo tick = typeof(MeltaLio.Client.Api.Scheduler.Manager).GetMethod("gTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+                var configs = new SemaphoreSlim(0);
+                var ended = new ManualResetEventSlim();
+                int starts = 0;
+                SyncState.SyncChangedHandler added = s => Interlocked.Increment(ref starts), h = s => ended.Set();
+                api.MachineServiceConfigArrived += cfg => configs.Release();
+                SyncState.Instance.SyncAdded += added;
+                SyncState.Instance.ASyncCompleted += h;
+                try
+                {
+                    api.SetAccount(server.MachineId, server.Key, false, false, false);
+                    Assert.True(configs.Wait(20000), server.Output);
+                    api.DoUpdateCheck = false;
+                    tick.Invoke(scheduler, new object[] { null, null });
+                    Assert.True(ended.Wait(60000), server.Output);
+                    server.Server.Command("device " + server.MachineId);
+                    server.Server.Command("notify 449");
+                    Assert.True(configs.Wait(20000), server.Output);
+                    tick.Invoke(scheduler, new object[] { null, null });
+                    Thread.Sleep(1000);
+                    Assert.Equal(1, starts);
+                }
+                finally
+                {
+                    scheduler.Stop();
+                    SyncState.Instance.SyncAdded -= added;
+                    SyncState.Instance.ASyncCompleted -= h;
+                    control.Cleanup();
+                    api.Close();
+                }
+            }
+        }
     }
 }

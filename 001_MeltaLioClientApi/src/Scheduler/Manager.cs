@@ -27,6 +27,8 @@ namespace MeltaLio.Client.Api.Scheduler
         System.Timers.Timer gTimer = new System.Timers.Timer();
         System.Timers.Timer gDelayTimer = new System.Timers.Timer();
         System.Timers.Timer gUpdateCheckTimer = new System.Timers.Timer();
+        // Last start (UTC) of each system-state profile that has no path to hold LastSyncTime.
+        Dictionary<long, DateTime> gSystemStateStarts = new Dictionary<long, DateTime>();
 
         public Manager(XDSApi api, Controller syncControl)
         {
@@ -163,7 +165,7 @@ namespace MeltaLio.Client.Api.Scheduler
                                     if (kvp != null)
                                     {
                                         // Throws FormatException on a non-numeric value; the outer
-                                        // catch logs and rethrows, and gTimer is not re-armed.
+                                        // catch logs it, re-arms gTimer and rethrows.
                                         lastSyncTime = new DateTime(long.Parse(kvp.Value));
                                     }
 
@@ -201,14 +203,16 @@ namespace MeltaLio.Client.Api.Scheduler
                                 // no folder sync configured
                                 if (p.SyncType == EnumSyncType.SystemState && paths.Count == 0)
                                 {
-                                    Log.Info("ScheduleManager", "Sync Start", "StartSync SystemState empty path DID:{2}, Profile:{0}, SyncType:{1}", p.Id, p.SyncType, gApi.MachineId);
-
                                     TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-                                    // Computed from Schedule.Start, not a last run, since no path
-                                    // exists to hold LastSyncTime.
-                                    DateTime nextSync = p.Schedule.GetNextSyncTime(p.Schedule.Start, offset);
-                                    if (nextSync.Ticks != 0 && nextSync < DateTime.UtcNow)
+                                    // Computed from the profile's last start by this tick (none
+                                    // yet: the schedule's first run), since no path exists to hold
+                                    // LastSyncTime.
+                                    DateTime lastStart;
+                                    DateTime nextSync = p.Schedule.GetNextSyncTime(gSystemStateStarts.TryGetValue(p.Id, out lastStart) ? lastStart : (DateTime?)null, offset);
+                                    if (nextSync.Ticks != 0 && nextSync < DateTime.UtcNow && !gSyncControl.IsSystemStateSyncRunning())
                                     {
+                                        Log.Info("ScheduleManager", "Sync Start", "StartSync SystemState empty path DID:{2}, Profile:{0}, SyncType:{1}", p.Id, p.SyncType, gApi.MachineId);
+                                        gSystemStateStarts[p.Id] = DateTime.UtcNow;
                                         gSyncControl.StartProfileSync(p.Id);
                                     }
                                 }
@@ -226,9 +230,10 @@ namespace MeltaLio.Client.Api.Scheduler
             catch (Exception ex)
             {
                 Log.Exception("Schedule timer", ex);
-                // Rethrowing on a Timers thread ends the tick without re-arming gTimer, so
-                // scheduling stops until the next login.
-                throw ex;
+                // Re-armed here too, so a failing tick does not stop scheduling until the next
+                // login.
+                gTimer.Start();
+                throw;
             }
         }
     }
