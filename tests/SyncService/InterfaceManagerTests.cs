@@ -114,5 +114,32 @@ namespace Tests.SyncService
             Assert.Equal(5151, saved.MachineID);
             Assert.Equal(code.AesKey, saved.Key);
         }
+
+        // A file left behind that is no licence stays; a licence written over it is imported.
+        [Fact]
+        public void LicenceWrittenOverAFileLeftBehindIsImported()
+        {
+            string file = Path.Combine(Path.GetDirectoryName(Account.GetPath()), "licence.change");
+            try
+            {
+                LicenceFile.Write("no licence");
+                System.Threading.Thread.Sleep(6000);
+                Assert.True(File.Exists(file));
+                LicenceFile.Write(new LicenceCode(5252).ToString());
+                for (int i = 0; i < 150 && File.Exists(file); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.False(File.Exists(file));
+                Assert.Equal(5252, Account.Load().MachineID);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void AccountWhoseKeyCannotBeDecryptedIsNotLoaded()
+        {
+            using (var f = new FileStream(Account.GetPath(), FileMode.Create))
+                new System.Xml.Serialization.XmlSerializer(typeof(Account)).Serialize(f, new Account { MachineID = 5353, Key = AES.GenerateKey(32), MachineName = "pc" });
+            Assert.Null(Account.Load());
+        }
 }
 }

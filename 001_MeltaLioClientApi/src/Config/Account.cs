@@ -44,12 +44,12 @@ namespace MeltaLio.Client.Api.Config
 				// Serialise the object and send it to the file
 				XmlSerializer ser = new XmlSerializer(typeof(Account));
 
-                FileStream fw = new FileStream(backupSingle, FileMode.Create);
                 this.MachineName = System.Environment.MachineName;
                 byte[] plainKey = this.Key;
                 // Key is encrypted only for the duration of serialisation and restored in the
                 // finally block, so callers never see the encrypted form.
                 this.Key = Convert.FromBase64String(KeysEncryptor.Encrypt(Convert.ToBase64String(this.Key)));
+                FileStream fw = new FileStream(backupSingle, FileMode.Create);
 				try
 				{
 					ser.Serialize(fw, this);
@@ -57,10 +57,9 @@ namespace MeltaLio.Client.Api.Config
 				finally
 				{
 					this.Key = plainKey;
+					// If Serialize throws, the .tmp file stays behind; the exception is only logged.
+					fw.Close();
 				}
-				// If Serialize throws, fw is never closed and the .tmp file stays behind; the
-				// exception is only logged.
-				fw.Close();
                 // The file is written to .tmp first and then copied over the real file, so a
                 // failed write leaves the real file untouched.
                 File.Copy(backupSingle, path, true);
@@ -97,6 +96,8 @@ namespace MeltaLio.Client.Api.Config
                 catch (Exception e)
                 {
                     Log.Exception("Account File", e);
+                    // A key that cannot be decrypted is no key: the account counts as unreadable.
+                    ac = null;
                 }
                 finally 
                 {

@@ -31,6 +31,8 @@ namespace MeltaLio.Client.Api.Config
             // It's more complex but it's a 1 line reaction to detection, wait for detect inside thread means sleeping/polling continuously
             gWatcher = new FileSystemWatcher(Path.GetDirectoryName(Account.GetPath()), cFileName);
             gWatcher.Created += new FileSystemEventHandler(gWatcher_Created);
+            // A file written over one left behind raises no Created, only Changed.
+            gWatcher.Changed += new FileSystemEventHandler(gWatcher_Created);
             gWatcher.EnableRaisingEvents = true;
 
             // Check we don't already have it
@@ -42,8 +44,14 @@ namespace MeltaLio.Client.Api.Config
 
         private void gWatcher_Created(object sender, FileSystemEventArgs e)
         {
-            // Read the data
-            readLicenceFile(e.FullPath);
+            // One write can raise several events, on several threads: they are taken one at a
+            // time, and one that comes after the file was imported and deleted finds it gone.
+            lock (gWatcher)
+            {
+                // Read the data
+                if (File.Exists(e.FullPath))
+                    readLicenceFile(e.FullPath);
+            }
         }
 
         /// <summary>
@@ -110,6 +118,7 @@ namespace MeltaLio.Client.Api.Config
         public void Dispose()
         {
             gWatcher.Created -= new FileSystemEventHandler(gWatcher_Created);
+            gWatcher.Changed -= new FileSystemEventHandler(gWatcher_Created);
             gWatcher.EnableRaisingEvents = false;
             gWatcher.Dispose();
         }
