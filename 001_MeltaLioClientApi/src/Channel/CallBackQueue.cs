@@ -72,12 +72,10 @@ namespace MeltaLio.Client.Api.Channel
             return fi;
         }
 
-        /// <summary>
-        /// Not under the lock, unlike the other members.
-        /// </summary>
         public void Clear()
         {
-            queue.Clear();
+            lock (queue)
+                queue.Clear();
         }
     }
 }

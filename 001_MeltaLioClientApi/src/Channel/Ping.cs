@@ -100,8 +100,7 @@ namespace MeltaLio.Client.Api.Channel
           info.Stats.Add(0, dblVer, "HW_OSName", os.ToString());
           info.Stats.Add(0, dblVer, "HW_OSEdition", "-");
           info.Stats.Add(0, dblVer, "HW_OSPack", "-");
-          // A non-Windows system always reports 32-bit architecture.
-          info.Stats.Add(0, dblVer, "HW_OSArc", "32");
+          info.Stats.Add(0, dblVer, "HW_OSArc", Environment.Is64BitOperatingSystem ? "64" : "32");
         }
         //
         var tzinfo = TimeZoneInfo.Local;

@@ -33,8 +33,8 @@ namespace MeltaLio.Client.Api.Config
 				FileStream fi = new FileStream(path, FileMode.Open, FileAccess.Read);
 				XmlSerializer ser = new XmlSerializer(typeof(PhysicalClient));
 
-				cl = (PhysicalClient)ser.Deserialize(fi);
-				fi.Close();
+				using (fi)
+					cl = (PhysicalClient)ser.Deserialize(fi);
 
 				// Any mismatch with the configuration, including an empty domain, rewrites the
 				// file; the Id is kept.
@@ -69,9 +69,8 @@ namespace MeltaLio.Client.Api.Config
 
 			// Serialise the object and send it to the file
 			XmlSerializer ser = new XmlSerializer(typeof(PhysicalClient));
-			FileStream fw = new FileStream(path, FileMode.Create);
-			ser.Serialize(fw, this);
-			fw.Close();
+			using (FileStream fw = new FileStream(path, FileMode.Create))
+				ser.Serialize(fw, this);
 		}
 
 		private static string getPath()
