@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests.Backup
 {
     /// <summary>
-    /// The service's sync code (XDSApi, SyncControl.Controller, the 007 file system) logged on to
+    /// The service's sync code (XDSApi, SyncControl.Controller, the Windows file system part) logged on to
     /// the backup server stand-in, which sends it to s3rver for storage. Folder is a fresh folder
     /// the profiles may name as {0}.
     /// </summary>

@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Tests.Connect
 {
-    // 004's FormMain on an X display: the one of the environment, else an Xvfb started here, which
+    // The Connect window's FormMain on an X display: the one of the environment, else an Xvfb started here, which
     // a shell ends once this process has gone.
     public class ConnectFormTests : IDisposable
     {

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests.Connect
 {
-    // 005 through Program.Main and AgentConnectUtil, with a service end of the local channel in the test.
+    // The silent connect through Program.Main and AgentConnectUtil, with a service end of the local channel in the test.
     public class ConnectSilentTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "gui " + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;

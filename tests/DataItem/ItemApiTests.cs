@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests.DataItem
 {
     /// <summary>
-    /// The archive item API (001 DataItem.Api on the XDSApi connection) against the backup server
+    /// The archive item API (DataItem.Api on the XDSApi connection) against the backup server
     /// stand-in, which holds two versions of a.txt and one of sub/b.txt for the device.
     /// </summary>
     public class ItemApiTests : IDisposable

@@ -19,7 +19,7 @@ using Xunit;
 namespace Tests.DiskTransfer
 {
     /// <summary>
-    /// The service's disk transfer (008 TransferToDisk) of one profile folder, reporting its progress
+    /// The service's disk transfer (TransferToDisk) of one profile folder, reporting its progress
     /// over the local channel to a client end; each test on its own folders.
     /// </summary>
     public class TransferToDiskTests : IDisposable

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests.Programs
 {
-    // 003 through its Main, on Mono's file-backed registry (test.sh points MONO_REGISTRY_PATH at bin/registry).
+    // The configurator through its Main, on Mono's file-backed registry (test.sh points MONO_REGISTRY_PATH at bin/registry).
     public class ConfiguratorTests
     {
         const string OleKey = @"SOFTWARE\Microsoft\Ole", ValueName = "DefaultAccessPermission";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Programs
 {
-    // 009 and 011 run as exes under mono, with the msiexec stand-in (stubs/msiexec) first on PATH.
+    // The updaters (Update, AgentUpdate) run as exes under mono, with the msiexec stand-in (stubs/msiexec) first on PATH.
     public class UpdaterTests : IDisposable
     {
         static readonly string Bin = Path.GetDirectoryName(typeof(UpdaterTests).Assembly.Location);

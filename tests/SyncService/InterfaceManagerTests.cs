@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests.SyncService
 {
     /// <summary>
-    /// The service's interface manager (008 Interface.Manager with a real XDSApi and account manager)
+    /// The service's interface manager (Interface.Manager with a real XDSApi and account manager)
     /// answering a client end of the local channel. The message folder is a throwaway one; the
     /// system-wide Account.xml this class writes is put back as it was afterwards.
     /// </summary>

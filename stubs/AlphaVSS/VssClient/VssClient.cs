@@ -1,5 +1,5 @@
 // Stand-in for the project's VssClient, the helper over AlphaVSS that Snapshots.cs calls (its source is not
-// in the repository). It is compiled into 007 (see 007's csproj) because it takes 007's IUIHost.
+// in the repository). It is compiled into MeltaLio.Client.Windows.FileSystem (see its csproj) because it takes its IUIHost.
 using System;
 using System.Collections.Generic;
 using System.Linq;

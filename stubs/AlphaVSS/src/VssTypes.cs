@@ -1,5 +1,5 @@
 // Stand-in for AlphaVSS (Alphaleonis.Win32.Vss): the enums, property classes, writer-metadata types and
-// exceptions that 007 uses.
+// exceptions that MeltaLio.Client.Windows.FileSystem uses.
 using System;
 using System.Collections.Generic;
 

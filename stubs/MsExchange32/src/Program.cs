@@ -1,5 +1,5 @@
 // Stand-in for ZalsaRia.Client.MsExchange32.exe, the Exchange helper that the service starts from
-// its own folder (001 Sync/MsExchange/ExInterface.cs). The real helper reads mailboxes through MAPI
+// its own folder (MeltaLio.Client.Api Sync/MsExchange/ExInterface.cs). The real helper reads mailboxes through MAPI
 // (Windows only) and serves the service on the message-mode named pipe "zalsaria\client\exchange".
 // Mono has no message mode, so this one opens the pipe in byte mode: the service connects, fails to
 // switch the pipe to message mode and logs that failure. It ends on the shutdown message (700) or

@@ -1,5 +1,5 @@
 // Stand-in for AlphaFS Alphaleonis.Win32.Filesystem.Directory, DirectoryInfo, DirectoryEnumerationOptions
-// and FileSystemEntryInfo: the members 007 calls, through System.IO.
+// and FileSystemEntryInfo: the members MeltaLio.Client.Windows.FileSystem calls, through System.IO.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for AlphaFS Alphaleonis.Win32.Filesystem.File, FileInfo, CopyOptions, BackupFileStream and
-// DiskSpaceInfo: the members 007 calls, through System.IO. Backup reads are plain reads; there is no EFS
+// DiskSpaceInfo: the members MeltaLio.Client.Windows.FileSystem calls, through System.IO. Backup reads are plain reads; there is no EFS
 // here, so the raw export/import copies the file's bytes as they are.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for AlphaFS Alphaleonis.Win32.Filesystem.Path: the members 007 calls, through System.IO.Path.
+// Stand-in for AlphaFS Alphaleonis.Win32.Filesystem.Path: the members MeltaLio.Client.Windows.FileSystem calls, through System.IO.Path.
 // Long paths are kept as they are (no \\?\ prefix off Windows).
 namespace Alphaleonis.Win32.Filesystem
 {
