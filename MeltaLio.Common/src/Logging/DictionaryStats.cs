@@ -5,7 +5,7 @@ namespace MeltaLio.Common.Logging
     /// <summary>
     /// Keeps per-name duration statistics and logs them all at most once per LogEverySeconds.
     /// </summary>
-    public class DictionayStats
+    public class DictionaryStats
     {
         #region Public properties
         public string ModuleName { get; set; }
@@ -16,7 +16,7 @@ namespace MeltaLio.Common.Logging
         private DateTime _lastLogDateTime;
         private ConcurrentDictionary<string, MsgStat> _msgStats = new ConcurrentDictionary<string, MsgStat>();
 
-        public DictionayStats()
+        public DictionaryStats()
         {
             _lastLogDateTime = System.DateTime.Now;
             //Default log every 2 minutes
