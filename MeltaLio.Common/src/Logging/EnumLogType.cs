@@ -22,9 +22,6 @@ namespace MeltaLio.Common.Logging
         System = 20,
         Warning = 30,
         Error = 40,
-        Exception = 50,
-
-        // Other name a caller uses for Warning.
-        ReadFileWarning = Warning
+        Exception = 50
     }
 }

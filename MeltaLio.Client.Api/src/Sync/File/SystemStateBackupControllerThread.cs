@@ -323,7 +323,7 @@ namespace MeltaLio.Client.Api.Sync.File
         }
 
         private void pathUsageErrorCallback(string msg) {
-            sendLogMessage(Common.Logging.EnumLogType.ReadFileWarning, msg);
+            sendLogMessage(Common.Logging.EnumLogType.Warning, msg);
             Log.Warning("System State Thread", "VSS", msg);
         }
 
