@@ -45,7 +45,7 @@ namespace MeltaLio.Client.Api.Authentication
             else
                 msg = new Authenticate { MsgVersion = 7, MachineId = gConn.MachineId, MachineName = Environment.MachineName, PhysicalId = PhysicalId, IsService = isService, ClientApiVersion = XDSApi.ApiVersion, Data = proof, NewKey = NewKey };
             Log.Info(ModuleName, "AttemptLogin", "Logging on MachineId:{0} SyncId:{1}", gConn.MachineId, syncId);
-            gConn.Send(DataHeader.DataType.NonEncrypted, msg);
+            gConn.Send(DataHeader.DataType.IMsg, msg);
         }
 
         /// <summary>

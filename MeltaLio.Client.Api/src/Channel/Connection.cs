@@ -295,7 +295,7 @@ namespace MeltaLio.Client.Api.Channel
         // Every send attempt resets the keep-alive, even one that is then dropped.
         gKeepAlive.Reset();
       }
-      var dataTypeValid = dataType == DataHeader.DataType.NonEncrypted || gAuthenticated;
+      var dataTypeValid = dataType == DataHeader.DataType.IMsg || gAuthenticated;
 
       if (gTcpClient.Connected && dataTypeValid)
       {
@@ -306,12 +306,12 @@ namespace MeltaLio.Client.Api.Channel
         byte[] enc = null;
         switch (dataType)
         {
-          case DataHeader.DataType.NonEncrypted:
+          case DataHeader.DataType.IMsg:
             enc = Data.StreamToBytes(compressed);
             System.Console.WriteLine(" >> sending IMsg...");
             break;
 
-          case DataHeader.DataType.Encrypted:
+          case DataHeader.DataType.IMsgAes:
             enc = AES.Encrypt(gAesKey, gSessionCode, Data.StreamToBytes(compressed));
             break;
 
@@ -342,7 +342,7 @@ namespace MeltaLio.Client.Api.Channel
 
         byte[] p = new byte[enc.Length + 1];
         Buffer.BlockCopy(enc, 0, p, 1, enc.Length);
-        p[0] = (byte)DataHeader.DataType.Encrypted;
+        p[0] = (byte)DataHeader.DataType.IMsgAes;
         return gTcpClient.Write(p);
       }
       return false;
@@ -361,7 +361,7 @@ namespace MeltaLio.Client.Api.Channel
       }
       if (gTcpClient.Connected && gAuthenticated)
       {
-        var dataType = DataHeader.DataType.Stream;
+        var dataType = DataHeader.DataType.SMsgAes;
         var smsg = msg.Serialize();
         gBytesDataTx += smsg.Length;
         var compressed = Compression.Compress(smsg);
@@ -402,7 +402,7 @@ namespace MeltaLio.Client.Api.Channel
       try
       {
         var isImg = true;
-        var dataType = DataHeader.DataType.Invalid;
+        var dataType = DataHeader.DataType.Unknown;
         // An empty frame keeps the Invalid type. It is passed through undecoded.
         if (data.Length != 0)
         {
@@ -413,11 +413,11 @@ namespace MeltaLio.Client.Api.Channel
 
         switch (dataType)
         {
-          case DataHeader.DataType.NonEncrypted:
+          case DataHeader.DataType.IMsg:
             uds = Compression.Decompress(uds);
             break;
 
-          case DataHeader.DataType.Encrypted:
+          case DataHeader.DataType.IMsgAes:
             var mem_AES = AES.Decrypt(gAesKey, gSessionCode, Data.StreamToBytes(uds));
             // If decryption fails, uds keeps the raw undecrypted bytes and parsing goes ahead on
             // them.
@@ -425,7 +425,7 @@ namespace MeltaLio.Client.Api.Channel
               uds = Compression.Decompress(new MemoryStream(mem_AES));
             break;
 
-          case DataHeader.DataType.Stream:
+          case DataHeader.DataType.SMsgAes:
             var msgData = AES.Decrypt(gAesKey, gSessionCode, Data.StreamToBytes(uds));
             if (msgData != null)
               uds = Compression.Decompress(new MemoryStream(msgData));

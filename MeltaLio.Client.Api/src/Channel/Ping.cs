@@ -145,7 +145,7 @@ namespace MeltaLio.Client.Api.Channel
       }
       // Sent even after an exception, so the server gets whatever stats were gathered. The send is
       // dropped unless the connection is authenticated.
-      conn.Send(DataHeader.DataType.Encrypted, info);
+      conn.Send(DataHeader.DataType.IMsgAes, info);
       gSentFullInfo = true;
     }
 
@@ -162,7 +162,7 @@ namespace MeltaLio.Client.Api.Channel
       {
         Log.Exception("Ping-Small", ex);
       }
-      conn.Send(DataHeader.DataType.Encrypted, info);
+      conn.Send(DataHeader.DataType.IMsgAes, info);
     }
 
     private void Conn_LogonStateChanged(bool? b, string m)

@@ -50,7 +50,7 @@ namespace BackupServerStandIn
             try
             {
                 // The client sends nothing before it has the session code.
-                Send(new SessionCode { Code = gSessionCode }, DataHeader.DataType.NonEncrypted);
+                Send(new SessionCode { Code = gSessionCode }, DataHeader.DataType.IMsg);
                 byte[] header = new byte[4];
                 while (readFully(header))
                 {
@@ -82,16 +82,16 @@ namespace BackupServerStandIn
         /// <summary>
         /// Plain frames are allowed for the logon only; everything else goes out encrypted.
         /// </summary>
-        public bool Send(IMessage msg, DataHeader.DataType type = DataHeader.DataType.Encrypted)
+        public bool Send(IMessage msg, DataHeader.DataType type = DataHeader.DataType.IMsgAes)
         {
             MemoryStream compressed = Compression.Compress(msg.Serialize());
-            byte[] body = type == DataHeader.DataType.NonEncrypted ? compressed.ToArray() : AES.Encrypt(gKey, gSessionCode, compressed);
+            byte[] body = type == DataHeader.DataType.IMsg ? compressed.ToArray() : AES.Encrypt(gKey, gSessionCode, compressed);
             return write((byte)type, body);
         }
 
         public bool Send(SMessage msg)
         {
-            return write((byte)DataHeader.DataType.Stream, AES.Encrypt(gKey, gSessionCode, Compression.Compress(msg.Serialize())));
+            return write((byte)DataHeader.DataType.SMsgAes, AES.Encrypt(gKey, gSessionCode, Compression.Compress(msg.Serialize())));
         }
 
         private bool write(byte type, byte[] body)
@@ -118,7 +118,7 @@ namespace BackupServerStandIn
         {
             var type = DataHeader.DType(frame[0]);
             var body = new MemoryStream(frame, 1, frame.Length - 1);
-            if (type == DataHeader.DataType.NonEncrypted)
+            if (type == DataHeader.DataType.IMsg)
             {
                 var msg = new IMsgTransport(Compression.Decompress(body));
                 if (msg.MsgType == IMsgType.MachineAthenticate || msg.MsgType == IMsgType.MachineAthenticateSync)
@@ -127,7 +127,7 @@ namespace BackupServerStandIn
                     gServer.Print("{0}: plain message {1} ignored", Name, msg.MsgType);
                 return;
             }
-            if (!Authenticated || (type != DataHeader.DataType.Encrypted && type != DataHeader.DataType.Stream))
+            if (!Authenticated || (type != DataHeader.DataType.IMsgAes && type != DataHeader.DataType.SMsgAes))
             {
                 gServer.Print("{0}: frame type {1} ignored (authenticated: {2})", Name, (int)type, Authenticated);
                 return;
@@ -139,7 +139,7 @@ namespace BackupServerStandIn
                 return;
             }
             MemoryStream data = Compression.Decompress(new MemoryStream(plain));
-            if (type == DataHeader.DataType.Encrypted)
+            if (type == DataHeader.DataType.IMsgAes)
                 gServer.HandleIMessage(this, new IMsgTransport(data));
             else
                 gServer.HandleSMessage(this, new SMsgTransport(data));
@@ -204,7 +204,7 @@ namespace BackupServerStandIn
                 Job = job;
                 Authenticated = true;
             }
-            Send(ack, DataHeader.DataType.NonEncrypted);
+            Send(ack, DataHeader.DataType.IMsg);
             gServer.Print("{0}: AuthenticateAck Success {1}{2}", ack.Success ? Name : Id.ToString(), ack.Success, why == null ? "" : " (" + why + ")");
             if (ack.Success)
                 gServer.SessionAuthenticated(this);

@@ -19,13 +19,6 @@ namespace MeltaLio.Common.Machine.Messaging
             RSA = 2,
             IMsgAes = 3,
             SMsgAes = 32,
-            Invalid = Unknown,
-            NonEncrypted = IMsg,
-            Encrypted = IMsgAes,
-            Stream = SMsgAes,
-            Message = IMsgAes,
-            MachineMessage = IMsgAes,
-            Info = IMsgAes,
         };
 
         public static byte DType(DataType type)
