@@ -117,7 +117,7 @@ namespace Tests.Backup
         {
             foreach (string f in new[] { "S3StorageURL=127.0.0.1:" + gRig.S3.Port, "S3StorageKey=S3RVER", "S3StorageSecret=S3RVER", "S3RegionEndPoint=us-east-1", "S3UseHttp=true", "S3ForcePathStyle=true", "EncryptionType=0", "BucketName=" + gRig.Server.Server.Config.S3.Bucket })
                 m.GetType().GetField(f.Split('=')[0]).SetValue(m, f.Split('=')[1]);
-            var t = new BackupFileThread(new Connection("Test", false), new WindowsFileSystemApi(), 1, 1, new SyncState.Sync(1, EnumSyncType.FileSync, false, gRig.Folder, ""));
+            var t = new BackupFileThread(new Connection("Test", false), new WindowsFileSystemApi(), 1, 1, new SyncState.Sync(1, EnumSyncType.File, false, gRig.Folder, ""));
             t.EventQueue.Add(new SMsgTransport(m.Serialize()));
             t.Start();
         }

@@ -23,7 +23,7 @@ namespace Tests.ClientApiSync
     {
         readonly XDSApi gApi;
         readonly Controller gControl;
-        readonly Profile gFiles = new Profile { Id = 71, Name = "Files", Enabled = true, SyncType = EnumSyncType.FileSync };
+        readonly Profile gFiles = new Profile { Id = 71, Name = "Files", Enabled = true, SyncType = EnumSyncType.File };
         readonly Profile gSystem = new Profile { Id = 72, Name = "System", Enabled = true, SyncType = EnumSyncType.SystemState };
 
         public SyncControlTests()
@@ -48,7 +48,7 @@ namespace Tests.ClientApiSync
         [Fact]
         public void ItemDoneAfterPartialProgressBringsTheTotalToItsSize()
         {
-            var sync = new SyncState.Sync(1, EnumSyncType.FileSync, false, "/p", "");
+            var sync = new SyncState.Sync(1, EnumSyncType.File, false, "/p", "");
             sync.AddDataItem("/p/a", 1000, DateTime.UtcNow);
             sync.UpdateDataItem("/p/a", 400);
             sync.DataItemDone("/p/a", 1000, true, "");
@@ -58,8 +58,8 @@ namespace Tests.ClientApiSync
         [Fact]
         public void SecondSyncOnAStoredPathEndingLeavesTheStoredOne()
         {
-            var first = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.FileSync, false, "/twice", "");
-            var second = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.FileSync, false, "/twice", "");
+            var first = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.File, false, "/twice", "");
+            var second = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.File, false, "/twice", "");
             second.SyncDone("", false);
             Assert.Same(first, SyncState.Instance.GetSyncByPath("/twice"));
         }
@@ -67,7 +67,7 @@ namespace Tests.ClientApiSync
         [Fact]
         public void AbortStopsTheRunningSyncAndDropsTheQueuedPath()
         {
-            var running = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.FileSync, false, "/running", "");
+            var running = SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.File, false, "/running", "");
             gControl.StartSync(gFiles, "/queued", true);
             gControl.AbortProfileSync(gFiles.Id);
             Assert.Equal(0, gControl.SyncQueueCount());
@@ -85,7 +85,7 @@ namespace Tests.ClientApiSync
             system.SyncDone("", false);
             Assert.Equal(0, gControl.SyncQueueCount());
             // ...and no system state while anything else runs.
-            SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.FileSync, false, "/files", "");
+            SyncState.Instance.AddSync(gFiles.Id, EnumSyncType.File, false, "/files", "");
             gControl.StartSync(gSystem, "/system");
             gControl.CheckQueuedSyncs();
             Assert.Equal(1, gControl.SyncQueueCount());

@@ -57,7 +57,7 @@ namespace Tests.Restore
 
         private SyncState.Sync restore(string query)
         {
-            return R.Run(() => R.Control.StartRestore(EnumSyncType.FileSync, "basePath=" + R.Folder + "&restorePoint=0&" + query));
+            return R.Run(() => R.Control.StartRestore(EnumSyncType.File, "basePath=" + R.Folder + "&restorePoint=0&" + query));
         }
 
         [S3rverFact]
@@ -138,7 +138,7 @@ namespace Tests.Restore
         /// <summary>One RestoreFileThread, off line, handles the messages of a transfer from the server.</summary>
         private void restoreFile(params SMessage[] ms)
         {
-            var t = new RestoreFileThread(new Connection("Test", false), new WindowsFileSystemApi(), 1, 1, new SyncState.Sync(1, EnumSyncType.FileSync, true, R.Folder, ""));
+            var t = new RestoreFileThread(new Connection("Test", false), new WindowsFileSystemApi(), 1, 1, new SyncState.Sync(1, EnumSyncType.File, true, R.Folder, ""));
             foreach (SMessage m in ms)
                 t.EventQueue.Add(new SMsgTransport(m.Serialize()));
             t.Start();

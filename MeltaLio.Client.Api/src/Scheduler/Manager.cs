@@ -148,7 +148,7 @@ namespace MeltaLio.Client.Api.Scheduler
                             if (p.Enabled)
                             {
                                 // Exclude SystemState from FileSync if profile has IncludedSystemState flag(WizardForms)
-                                if (p.IncludeSystemState && p.SyncType == EnumSyncType.FileSync)
+                                if (p.IncludeSystemState && p.SyncType == EnumSyncType.File)
                                 {
                                     // Changes the profile's type in memory so later start
                                     // decisions route it as system state.
@@ -179,7 +179,7 @@ namespace MeltaLio.Client.Api.Scheduler
                                     // UTC.
                                     if (nextSync.Ticks != 0 && nextSync < DateTime.UtcNow && !gSyncControl.IsPathSyncingorQueued(p.Id, p.SyncType, path.Value, p.IncludeSystemState))
                                     {
-                                        EnumSyncType manualSync = EnumSyncType.All;
+                                        EnumSyncType manualSync = EnumSyncType.Unknown;
                                         // A profile in the manual-start tracker is skipped here so
                                         // a scheduled start does not double a manual one.
                                         if (!SyncState.Instance.ManualSyncStartsTracker.TryGetValue(p.Id, out manualSync))

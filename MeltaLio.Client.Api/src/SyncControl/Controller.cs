@@ -126,7 +126,7 @@ namespace MeltaLio.Client.Api.SyncControl
             {
                 switch (profile.SyncType)
                 {
-                    case EnumSyncType.FileSync:
+                    case EnumSyncType.File:
                         startFileSync(profile, path, retrySync);
                         break;
                     case EnumSyncType.SystemState:
@@ -188,7 +188,7 @@ namespace MeltaLio.Client.Api.SyncControl
 
                             switch (path.SyncType)
                             {
-                                case EnumSyncType.FileSync:
+                                case EnumSyncType.File:
                                     Log.Info("SyncController", "CheckQueuedSyncs", "DeQueue Profile: {0}, Path: {1}", path.ProfileId, path.Path);
                                     gApi.ApiSync.FilesSync(path.ProfileId, path.Path, path.FileFilters, path.PathFilters, true);
                                     break;
@@ -235,7 +235,7 @@ namespace MeltaLio.Client.Api.SyncControl
             List<KeyValue> pathFilters = profile.FindSettings("FS_FolderFilter");
             string fileFilter = patternMerge(fileFilters);
             string pathFilter = patternMerge(pathFilters);
-            EnumSyncType syncType = EnumSyncType.FileSync;
+            EnumSyncType syncType = EnumSyncType.File;
 
             Log.Info("SyncController", "StartFileSync", "Device Queue setting: {0}, Sync Running: {1}", gQueueSyncs.ToString(), IsAnySyncsRunning().ToString());
             // Retries always go through the queue, so they start from CheckQueuedSyncs after the
@@ -326,8 +326,8 @@ namespace MeltaLio.Client.Api.SyncControl
         {
             if (syncType == EnumSyncType.Exchange)
                 gApi.ApiSync.MsExchangeRestore(query);
-            else if (syncType == EnumSyncType.FileSync)
-                gApi.ApiSync.RestoreFiles(query, EnumSyncType.FileSync);
+            else if (syncType == EnumSyncType.File)
+                gApi.ApiSync.RestoreFiles(query, EnumSyncType.File);
             else if (syncType == EnumSyncType.SystemState)
                 gApi.ApiSync.RestoreFiles(query, EnumSyncType.SystemState);
         }

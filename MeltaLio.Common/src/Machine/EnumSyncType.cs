@@ -40,12 +40,5 @@ namespace MeltaLio.Common.Machine
         /// This is for harvesting system state information
         /// </summary>
         SystemState,
-
-        // Other names the callers use for the same values.
-        FileSync = File,
-        MS_Exchange = Exchange,
-        SystemCfg = SystemState,
-        // Only an initial value for an out variable; never sent.
-        All = Unknown,
     }
 }
