@@ -76,7 +76,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
       private void scanDoneEvent()
       {
-         gExSyncState = EnumExSyncStatus.Scanned;
+         gExSyncState = EnumExSyncStatus.ScanDone;
          gUserEvent.Set();
       }
 
@@ -161,7 +161,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
             {
                // do nothing - scan is updating Q - its ok
             }
-            else if (gExSyncState == EnumExSyncStatus.Scanned)
+            else if (gExSyncState == EnumExSyncStatus.ScanDone)
             {
                requestMasterChecks();
             }
@@ -218,7 +218,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          if ((int)gApi.Check_GetItemCount() != (long)mst.ItemsCount ||
             !MeltaLio.Common.Functions.Compare.Equals(mst.Md5, gApi.Check_GetTotalMd5(mst.PageSize)))
          {
-            gExSyncState = EnumExSyncStatus.CheckFailed;
+            gExSyncState = EnumExSyncStatus.CheckFail;
             Console.WriteLine(" >> Check failed");
             // The copy must exist before the per-item checks start, because Check_RemoveUnchecked
             // later drops every entry that no check touched.
@@ -228,7 +228,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          else
          {
             // check good
-            gExSyncState = EnumExSyncStatus.Backup;
+            gExSyncState = EnumExSyncStatus.CheckOk;
             Console.WriteLine(" >> Check passed");
             checkQueueChanges();//add q to loop
          }

@@ -54,11 +54,6 @@ namespace MeltaLio.Common.Machine.DataInterfaces.MsExchange
         /// Failed, but atleast we tried
         /// </summary>
         CheckFail,
-
-        // Other names the callers use for the same values.
-        Scanned = ScanDone,
-        CheckFailed = CheckFail,
-        Backup = CheckOk,
     }
 
     /// <summary>
