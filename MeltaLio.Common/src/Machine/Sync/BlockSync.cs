@@ -225,7 +225,7 @@ namespace MeltaLio.Common.Machine.Sync
                 // The read window is about 50 blocks but is capped at 1 MiB. MapFile then rounds
                 // it up to a whole number of blocks, so 700-byte blocks give 35001 rounded up to
                 // 35700.
-                Int32 blockSize = (Int32)(Math.Min((Int64)s.blength * 50 + 1, (1024 * 1024)));
+                Int32 blockSize = (Int32)(Math.Min(s.blength * FileSyncConstants.MaxChecksumBufferCount + 1, FileSyncConstants.MaxMapSize));
                 mbuf = SyncCommon.MapFile(len, blockSize, s.blength);
             }
 
@@ -243,7 +243,7 @@ namespace MeltaLio.Common.Machine.Sync
                 // With no receiver sums, or with an empty local file, the data is flushed as
                 // literal in 32 KiB steps (-2 means data only, no token). The final call with -1
                 // sends the end-of-file token.
-                for (Int64 offset = gLastMatch + 32768; offset < len; offset += 32768)
+                for (Int64 offset = gLastMatch + FileSyncConstants.ChunkSize; offset < len; offset += FileSyncConstants.ChunkSize)
                 {
                     matched(mbuf, offset, -2);
                 }
@@ -267,7 +267,7 @@ namespace MeltaLio.Common.Machine.Sync
         /// </summary>
         private int[] buildHashTable()
         {
-            Int32[] hashTable = new Int32[65536];
+            Int32[] hashTable = new Int32[FileSyncConstants.TableSize];
 
             for (Int32 h = 0; h < hashTable.Length; h++)
             {
@@ -296,7 +296,7 @@ namespace MeltaLio.Common.Machine.Sync
             Int64 end;
             Int32 k;
             Int32 backup;
-            Byte[] sum2 = new Byte[16];
+            Byte[] sum2 = new Byte[FileSyncConstants.SumLength];
             UInt32 s1, s2, sum;
             SyncCommon.ByteWindow map;
             Int32 i;
@@ -379,7 +379,7 @@ namespace MeltaLio.Common.Machine.Sync
                             {
                                 // 1 = canonical match possible
                                 // !(s.offset < offset) = canonical match is yet to come
-                                if (s.sums[backup].offset >= offset || (s.sums[backup].flags & 1) > 0)
+                                if (s.sums[backup].offset >= offset || (s.sums[backup].flags & FileSyncConstants.SumFlgSameOffset) > 0)
                                 {
                                     if (sum == s.sums[backup].sum1 && SyncCommon.ByteEquals(sum2, s.sums[backup].sum2, s.s2length) && backup > 0)
                                     {
@@ -430,18 +430,18 @@ namespace MeltaLio.Common.Machine.Sync
 
                 UInt32 c;
                 map.Offset += back;
-                c = (UInt32)(map.BaseData[map.Offset]);
+                c = map.BaseData[map.Offset];
                 // Rolls the checksum forward by one byte: it removes the outgoing byte (biased by
                 // 5, matching Checksum.GetChecksum1's per-byte offset as this arithmetic implies)
                 // and adds the incoming one. At end of file no byte comes in, so the window
                 // shrinks instead.
-                s1 -= c + 5;
-                s2 -= (UInt32)(k * (c + 5));
+                s1 -= c + FileSyncConstants.CharOffset;
+                s2 -= (UInt32)(k * (c + FileSyncConstants.CharOffset));
 
                 if (more > 0)
                 {
-                    c = (UInt32)(map.BaseData[map.Offset + k]);
-                    s1 += c + 5;
+                    c = map.BaseData[map.Offset + k];
+                    s1 += c + FileSyncConstants.CharOffset;
                     s2 += s1;
                 }
                 else
@@ -450,7 +450,7 @@ namespace MeltaLio.Common.Machine.Sync
                 }
                 // Once the literal backlog reaches one block plus 32 KiB, it is flushed early so
                 // it stays bounded, but not when the scan is within 32 KiB of the end.
-                if (back >= (s.blength + 32768) && (end - offset) > 32768)
+                if (back >= (s.blength + FileSyncConstants.ChunkSize) && (end - offset) > FileSyncConstants.ChunkSize)
                 {
                     matched(mbuf, offset - s.blength, -2);
                 }
@@ -486,9 +486,9 @@ namespace MeltaLio.Common.Machine.Sync
             {
                 n += s.sums[i].len;
             }
-            for (Int64 j = 0; j < n; j += 32768)
+            for (Int64 j = 0; j < n; j += FileSyncConstants.ChunkSize)
             {
-                Int32 n1 = (Int32)(Math.Min(32768L, (n - j)));
+                Int32 n1 = (Int32)(Math.Min(FileSyncConstants.ChunkSize, (n - j)));
                 SyncCommon.ByteWindow map = SyncCommon.MapPtr(mbuf, (gLastMatch + j), n1, readFromFile);
                 gMD5Hasher.TransformBlock(map.BaseData, map.Offset, n1, null, 0);
             }
@@ -518,7 +518,7 @@ namespace MeltaLio.Common.Machine.Sync
                 Int64 l = 0;
                 while (l < n)
                 {
-                    Int32 n1 = (Int32)(Math.Min(128000L, (n - l)));
+                    Int32 n1 = (Int32)(Math.Min(FileSyncConstants.MaxPackageSize, (n - l)));
                     Int64 n2 = (offset + l);
                     SyncCommon.ByteWindow map = SyncCommon.MapPtr(mbuf, n2, n1, readFromFile);
                     Byte[] p = new Byte[map.Length];
@@ -684,7 +684,7 @@ namespace MeltaLio.Common.Machine.Sync
                 }
                 // Reuses i as the byte count, capped at 128000, the largest package the sender
                 // produces.
-                i = Math.Min(128000L, (Int64)packagesize);
+                i = Math.Min(FileSyncConstants.MaxPackageSize, packagesize);
                 gMD5Hasher.TransformBlock(data, 0, (Int32)i, data, 0);
 
                 if (!writeToFile(data, 0, (Int32)i))
@@ -1071,7 +1071,7 @@ namespace MeltaLio.Common.Machine.Sync
         public bool Restore(Int64 patchId, ArchiveHeader arc, Int64 orgFileLength)
         {
             Int64 offsetPatchFile = 0;
-            Int32 blockSize = (int)Math.Min(orgFileLength, 1048576L);
+            Int32 blockSize = (int)Math.Min(orgFileLength, FileSyncConstants.MaxMapSize);
             FileSyncStructures.MapStruct mapStructOrg = SyncCommon.MapFile(orgFileLength, blockSize, blockSize);
 
             foreach (ArchiveHeader.PatchDetails p in arc.Patches)
@@ -1345,7 +1345,7 @@ namespace MeltaLio.Common.Machine.Sync
                         }
                         c >>= 1;
                     } while (c >= 8);
-                    blength = (Int32)(Math.Max(blength, 700));
+                    blength = Math.Max(blength, old_blength);
                 }
             }
 
