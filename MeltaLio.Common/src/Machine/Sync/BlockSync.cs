@@ -519,8 +519,7 @@ namespace MeltaLio.Common.Machine.Sync
                 while (l < n)
                 {
                     Int32 n1 = (Int32)(Math.Min(FileSyncConstants.MaxPackageSize, (n - l)));
-                    Int64 n2 = (offset + l);
-                    SyncCommon.ByteWindow map = SyncCommon.MapPtr(mbuf, n2, n1, readFromFile);
+                    SyncCommon.ByteWindow map = SyncCommon.MapPtr(mbuf, offset + l, n1, readFromFile);
                     Byte[] p = new Byte[map.Length];
                     Buffer.BlockCopy(map.BaseData, map.Offset, p, 0, map.Length);
                     sendPackage(n1, 1, p);
@@ -1253,7 +1252,7 @@ namespace MeltaLio.Common.Machine.Sync
                 window_size = window_size - window_remain;  // remaining size
 
                 //Simply shift the window over */
-                Buffer.BlockCopy(map.p, (Int32)(map.p_len - window_remain), map.p, 0, (Int32)window_remain);
+                Buffer.BlockCopy(map.p, map.p_len - window_remain, map.p, 0, window_remain);
             }
             else
             {
@@ -1286,7 +1285,7 @@ namespace MeltaLio.Common.Machine.Sync
 
                 numRead = bytes.Length;
 
-                Buffer.BlockCopy(bytes, 0, map.p, (Int32)window_remain, numRead);
+                Buffer.BlockCopy(bytes, 0, map.p, window_remain, numRead);
 
                 if (numRead <= 0)
                 {
