@@ -18,10 +18,10 @@ namespace MeltaLio.Common.Functions
             MemoryStream retMs = new MemoryStream();
 
             //initialize the deflater with compression level 2 and without zlib headers
-            Deflater deflaterWithHeaders = new Deflater(2, true);
+            Deflater deflater = new Deflater(2, true);
             // The true flag means raw deflate with no zlib header or checksum; Decompress must use
             // the same setting.
-            DeflaterOutputStream defStream = new DeflaterOutputStream(retMs, deflaterWithHeaders);
+            DeflaterOutputStream defStream = new DeflaterOutputStream(retMs, deflater);
 
             //write everything and close
             defStream.Write(data.ToArray(), 0, (int)data.Length);
@@ -36,8 +36,7 @@ namespace MeltaLio.Common.Functions
             //return data
             byte[] byteArray = retMs.ToArray();
             // The returned stream is positioned at 0 and ready to read.
-            MemoryStream retMs2 = new MemoryStream(byteArray);
-            return retMs2;
+            return new MemoryStream(byteArray);
         }
 
         /// <summary>
@@ -51,10 +50,10 @@ namespace MeltaLio.Common.Functions
             MemoryStream result = new MemoryStream();
 
             //initialize the inflater without zlib headers
-            Inflater infWithHeaders = new Inflater(true);
+            Inflater inflater = new Inflater(true);
             // Raw inflate matches the headerless format written by Compress; disposing this also
             // closes the input stream.
-            using (Stream inflaterStream = new InflaterInputStream(data, infWithHeaders))
+            using (Stream inflaterStream = new InflaterInputStream(data, inflater))
             {
                 inflaterStream.CopyTo(result);
             }      
