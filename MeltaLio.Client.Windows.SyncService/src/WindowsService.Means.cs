@@ -375,7 +375,7 @@ namespace MeltaLio.Client.Windows.SyncService
 		{
 			MachineNotification ret = new MachineNotification();
 			((IMessage)ret).Deserialize(((MsgTransport)m).Payload);
-			MeltalioLogger.log(ret, MeltalioLogger.MessageDirection.IN);
+			MeltalioLogger.log(ret, MeltalioLogger.MessageDirection.In);
 
 			// Notification types not listed here are ignored.
 			switch (ret.NotifyType)

@@ -70,7 +70,7 @@ namespace MeltaLio.Client.Windows.SyncService.Interface
 
         private void processGuiMsg(long guiId, IMsgTransport msg)
         {
-            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.inbound);            
+            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);            
 
             IMessage ret = null;
             // Unhandled message types get no reply.

@@ -8,11 +8,6 @@ namespace MeltaLio.Common.Messaging {
         public enum MessageDirection {
             In,
             Out,
-            IN = In,
-            inbound = In,
-            Incoming = In,
-            Receive = In,
-            OUT = Out,
         }
 
         public static void log(IMessage msg, MessageDirection direction) {

@@ -67,7 +67,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
       private void gPipe_MessageArrived(IMsgTransport msg)
       {
-         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.IN);
+         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);
          switch (msg.MsgType)
          {
             case MsgDefines.TypeClientMsExchangeStatus:
@@ -107,7 +107,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
       public void Shutdown()
       {
          ClientExShutdown shutdownMsg = new ClientExShutdown();
-         MeltalioLogger.log(shutdownMsg, MeltalioLogger.MessageDirection.OUT);
+         MeltalioLogger.log(shutdownMsg, MeltalioLogger.MessageDirection.Out);
          gPipe.Write(shutdownMsg);
       }
 
@@ -246,7 +246,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          {
             ret = connect();
          }
-         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.OUT);
+         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Out);
          gPipe.Write(msg);
          return ret;
       }

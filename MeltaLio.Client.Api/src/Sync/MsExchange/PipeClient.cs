@@ -90,7 +90,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
            if (IsConnected)
            {
                byte[] buff = msg.Serialize().ToArray();
-               MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.OUT);
+               MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Out);
                // Writes are not awaited, so failures surface only through pipe_writeCallback.
                // Overlapping writes are not ordered.
                gPipe.BeginWrite(buff, 0, buff.Length, pipe_writeCallback, gPipe);
@@ -129,7 +129,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
            try
            {
                // msg is always null at this point, so this logs an empty entry.
-               MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.IN);
+               MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);
 
                // read the data
                int numBytesRead = pipe.EndRead(iar);
