@@ -1,0 +1,14 @@
+namespace MeltaLio.Common.Messaging {
+    /// <summary>
+    /// Messages the connection handles before anyone else sees them.
+    /// </summary>
+    public enum ServerMsgType {
+        MTPasscode = IMsgType.GeneralSessionCode,
+        MTAuthenticateAck = IMsgType.MachineAthenticateAck,
+        MTMachineLoginToAnotherNode = IMsgType.MachineLoginToAnotherNode,
+        /// <summary>
+        /// The server leaves the connection; the client drops the message.
+        /// </summary>
+        MTServerLeaveReq = 470,
+    }
+}
