@@ -15,7 +15,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public int Pos;
         public ClientGetDownloadZalrovelLogs()
         {
-            MsgType = 0x2B0;
+            MsgType = IMsgType.ClientGetDownloadZalrovelLogs;
         }
         protected override void serialize(iStream payload)
         {
@@ -37,7 +37,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetDownloadZalrovelLogs()
         {
-            MsgType = 0x2B1;
+            MsgType = IMsgType.ClientRetDownloadZalrovelLogs;
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
     {
         public ClientGetCompressZalrovelLogs()
         {
-            MsgType = 0x2B2;
+            MsgType = IMsgType.ClientGetCompressZalrovelLogs;
         }
         protected override void serialize(iStream payload)
         {
@@ -80,7 +80,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetCompressZalrovelLogs()
         {
-            MsgType = 0x2B3;
+            MsgType = IMsgType.ClientRetCompressZalrovelLogs;
         }
 
         protected override void serialize(iStream payload)
@@ -100,7 +100,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientGetProgressZalrovelLogs()
         {
-            MsgType = 0x2B4;
+            MsgType = IMsgType.ClientGetProgressZalrovelLogs;
         }
 
         protected override void serialize(iStream payload)
@@ -120,7 +120,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetProgressZalrovelLogs()
         {
-            MsgType = 0x2B5;
+            MsgType = IMsgType.ClientRetProgressZalrovelLogs;
         }
 
         protected override void serialize(iStream payload)
@@ -138,7 +138,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
     {
         public ClientGetAccount()
         {
-            MsgType = 0x262; //610
+            MsgType = IMsgType.ClientGetAccount; //610
         }
     }
     public class ClientRetAccount : IMessage
@@ -151,7 +151,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public ClientRetAccount()
         {
             MsgVersion = 1;
-            MsgType = 0x263; //611
+            MsgType = IMsgType.ClientRetAccount; //611
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public int Limit;
         public ClientGetEventLogs()
         {
-            MsgType = 0x2AA;
+            MsgType = IMsgType.ClientGetEventLogs;
         }
         protected override void serialize(iStream payload)
         {
@@ -206,7 +206,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public List<MachineEventLogs.EventLogItem> Logs;
         public ClientRetEventLogs()
         {
-            MsgType = 0x2AB;
+            MsgType = IMsgType.ClientRetEventLogs;
         }
         protected override void serialize(iStream payload)
         {
@@ -248,7 +248,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public string Path;
         public ClientGetFolders()
         {
-            MsgType = 0x2AC;
+            MsgType = IMsgType.ClientGetFolders;
         }
         protected override void serialize(iStream payload)
         {
@@ -265,7 +265,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public string Error;
         public ClientRetFolders()
         {
-            MsgType = 0x2AD;
+            MsgType = IMsgType.ClientRetFolders;
         }
         protected override void serialize(iStream payload)
         {
@@ -288,11 +288,11 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public Stream MsgPayload;
         public ClientServiceQuery()
         {
-            MsgType = 0x14;
+            MsgType = IMsgType.ClientServiceQuery;
         }
         public ClientServiceQuery(long machineId, System.IO.Stream payload)
         {
-            MsgType = 0x14;
+            MsgType = IMsgType.ClientServiceQuery;
             MachineId = machineId;
             MsgPayload = payload;
         }
@@ -313,7 +313,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
     {
         public ClientGetServiceStatus() //601
         {
-            MsgType = 0x259;
+            MsgType = IMsgType.ClientGetServiceStatus;
         }
     }
     public class ClientRetServiceStatus : IMessage
@@ -332,7 +332,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
         public ClientRetServiceStatus() //602
         {
             MsgVersion = 2;
-            MsgType = 0x25A;
+            MsgType = IMsgType.ClientRetServiceStatus;
         }
         /// <summary>
         /// Reads from the transport without setting MsgType or MsgVersion in this constructor.
@@ -407,7 +407,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientTestSMBStorageSettings()
         {
-            MsgType = 0x2AE;
+            MsgType = IMsgType.ClientTestSMBStorageSettings;
         }
 
         protected override void serialize(iStream payload)
@@ -430,7 +430,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetTestResultSMBStorageSettings()
         {
-            MsgType = 0x2AF;
+            MsgType = IMsgType.ClientRetTestResultSMBStorageSettings;
         }
 
         protected override void serialize(iStream payload)
@@ -451,7 +451,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferStart()
         {
-            MsgType = 0x29E; //670
+            MsgType = IMsgType.ClientDiskTransferStart; //670
         }
 
         protected override void serialize(iStream payload)
@@ -476,7 +476,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferTotalProgress()
         {
-            MsgType = 0x2A2; //674
+            MsgType = IMsgType.ClientDiskTransferTotalProgress; //674
         }
 
         protected override void serialize(iStream payload)
@@ -500,7 +500,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferFolderProgress()
         {
-            MsgType = 0x29F; //671
+            MsgType = IMsgType.ClientDiskTransferFolderProgress; //671
         }
         protected override void serialize(iStream payload)
         {
@@ -520,7 +520,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferFilesProgress()
         {
-            MsgType = 0x2A1; //673
+            MsgType = IMsgType.ClientDiskTransferFilesProgress; //673
         }
 
         protected override void serialize(iStream payload)
@@ -542,7 +542,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferFilesTotals()
         {
-            MsgType = 0x2A0; //672
+            MsgType = IMsgType.ClientDiskTransferFilesTotals; //672
         }
 
         protected override void serialize(iStream payload)
@@ -565,7 +565,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientDiskTransferError()
         {
-            MsgType = 0x2A3; //675
+            MsgType = IMsgType.ClientDiskTransferError; //675
         }
 
         protected override void serialize(iStream payload)
@@ -586,7 +586,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientGetProfileSyncStatus()
         {
-            MsgType = 0x28B;
+            MsgType = IMsgType.ClientGetProfileSyncStatus;
         }
         protected override void serialize(iStream payload)
         {
@@ -613,7 +613,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientProfileSyncStatus()
         {
-            MsgType = 0x28A;
+            MsgType = IMsgType.ClientProfileSyncStatus;
         }
         protected override void serialize(iStream payload)
         {
@@ -645,7 +645,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
     {
         public ClientGetServiceInfo()
         {
-            MsgType = 0x2A8; //680
+            MsgType = IMsgType.ClientGetServiceInfo; //680
         }
         protected override void serialize(iStream payload)
         {
@@ -667,7 +667,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientRetServiceInfo()
         {
-            MsgType = 0x2A9; //681
+            MsgType = IMsgType.ClientRetServiceInfo; //681
         }
 
         protected override void serialize(iStream payload)
@@ -694,7 +694,7 @@ namespace MeltaLio.Common.Messaging.Info.ClientService
 
         public ClientSyncButtonClicked()
         {
-            MsgType = 0x294;
+            MsgType = IMsgType.ClientSyncButtonClicked;
         }
 
         protected override void serialize(iStream payload)

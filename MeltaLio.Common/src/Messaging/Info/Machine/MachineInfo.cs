@@ -16,7 +16,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetDelete()
         {
-            MsgType = 0x1BA; //442
+            MsgType = IMsgType.MachineRetDelete; //442
         }
         /// <summary>
         /// Field order here is the wire format; deserialize must read in exactly this order.
@@ -39,7 +39,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineGetLicence()
         {
-            MsgType = 0x1BB; //443
+            MsgType = IMsgType.MachineGetLicence; //443
         }
         /// <summary>
         /// Sets MsgType as well, since this overload does not chain to the parameterless
@@ -48,7 +48,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public MachineGetLicence(long macId)
         {
             MachineId = macId;
-            MsgType = 0x1BB;
+            MsgType = IMsgType.MachineGetLicence;
         }
         protected override void serialize(iStream payload)
         {
@@ -67,7 +67,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetLicence()
         {
-            MsgType = 0x1BC; //444
+            MsgType = IMsgType.MachineRetLicence; //444
         }
 
         protected override void serialize(iStream payload)
@@ -91,7 +91,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public ItemRollbackStart()
         {
-            MsgType = 0x1CC; //460
+            MsgType = IMsgType.MachineItemRollbackStart; //460
         }
         protected override void serialize(iStream payload)
         {
@@ -119,7 +119,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public ItemRollbackStartAck()
         {
-            MsgType = 0x1CD; //461
+            MsgType = IMsgType.MachineItemRollbackStartAck; //461
         }
 
         protected override void serialize(iStream payload)
@@ -145,7 +145,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public ItemGetRollbackProgress()
         {
-            MsgType = 0x1CE; //462
+            MsgType = IMsgType.MachineItemGetRollbackProgress; //462
         }
 
         protected override void serialize(iStream payload)
@@ -172,7 +172,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public ItemRetRollbackProgress()
         {
-            MsgType = 0x1CF; //463
+            MsgType = IMsgType.MachineItemRetRollbackProgress; //463
         }
 
         protected override void serialize(iStream payload)
@@ -201,7 +201,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineWatchdogLog()
         {
-            MsgType = 0x1BD; //445
+            MsgType = IMsgType.MachineWatchdogLog; //445
         }
 
         protected override void serialize(iStream payload)
@@ -225,7 +225,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Start;
         public SyncStart()
         {
-            MsgType = 0x1D0; //464
+            MsgType = IMsgType.MachineSyncStart; //464
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         /// </summary>
         public SyncStart(System.IO.MemoryStream payload)
         {
-            MsgType = 0x1D0; //464
+            MsgType = IMsgType.MachineSyncStart; //464
             this.Deserialize(payload);
         }
         protected override void serialize(iStream payload)
@@ -261,7 +261,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public SyncStartAck()
         {
-            MsgType = 0x1D1; //465
+            MsgType = IMsgType.MachineSyncStartAck; //465
         }
 
         protected override void serialize(iStream payload)
@@ -335,7 +335,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineGetSummary()
         {
-            MsgType = 0x19B; //411
+            MsgType = IMsgType.MachineGetSummary; //411
         }
 
         protected override void serialize(iStream payload)
@@ -370,7 +370,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetSummary()
         {
-            MsgType = 0x19C; //412
+            MsgType = IMsgType.MachineRetSummary; //412
             // Version 1 sends ClientVersion in the slot where version 0 sent PercentOfDataPlan.
             MsgVersion = 1;
         }
@@ -453,12 +453,12 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineGetSummaryList()
         {
-            MsgType = 0x199; //409
+            MsgType = IMsgType.MachineGetSummaryList; //409
         }
 
         public MachineGetSummaryList(int pageNumber, int itemsPerPage, string filter, string sortBy, int utcOffset, long orgId)
         {
-            MsgType = 0x199; //409
+            MsgType = IMsgType.MachineGetSummaryList; //409
             PageNumber = pageNumber;
             ItemsPerPage = itemsPerPage;
             Filter = filter;
@@ -494,7 +494,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetSummaryList()
         {
-            MsgType = 0x19A; //410
+            MsgType = IMsgType.MachineRetSummaryList; //410
         }
 
         protected override void serialize(iStream payload)

@@ -26,7 +26,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetProfile() 
         { 
-            MsgType = 418;
+            MsgType = IMsgType.MachineRetProfile;
             Schedule = new ProfileSchedule();
             Settings = new List<KeyValue>();
             ArchivePeriod = new ArchivePeriod();
@@ -161,7 +161,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         /// <summary>
         /// Version 1 puts MachineId ahead of ProfileId; a version 0 stream holds only ProfileId.
         /// </summary>
-        public MachineDeleteProfile() { MsgType = 421; MsgVersion = 1; }
+        public MachineDeleteProfile() { MsgType = IMsgType.MachineDeleteProfile; MsgVersion = 1; }
 
         protected override void serialize(iStream payload)
         {
@@ -192,7 +192,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool             NewKey;
         public bool             DontSwitchNode;
 
-        public Authenticate() { MsgType = 403; }
+        public Authenticate() { MsgType = IMsgType.MachineAthenticate; }
 
         protected override void serialize(MeltaLio.Common.Functions.iStream payload)
         {
@@ -244,7 +244,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         /// Version 0 is set outright, so this message writes every field and has no version-gated
         /// tail.
         /// </summary>
-        public AuthenticateSync() { MsgVersion = 0;  MsgType = 446; }
+        public AuthenticateSync() { MsgVersion = 0;  MsgType = IMsgType.MachineAthenticateSync; }
 
         protected override void serialize(MeltaLio.Common.Functions.iStream payload)
         {
@@ -276,7 +276,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool             AbortSyncByClient;
         public long             SetClientReconnectTimer;
 
-        public AuthenticateAck() { MsgType = 404; MsgVersion = 0; }
+        public AuthenticateAck() { MsgType = IMsgType.MachineAthenticateAck; MsgVersion = 0; }
 
         protected override void serialize(MeltaLio.Common.Functions.iStream payload)
         {
@@ -320,7 +320,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
         public string ServerAddress;
 
-        public MachineLoginToAnotherNode() { MsgType = 469; MsgVersion = 0; }
+        public MachineLoginToAnotherNode() { MsgType = IMsgType.MachineLoginToAnotherNode; MsgVersion = 0; }
 
         protected override void serialize(MeltaLio.Common.Functions.iStream payload)
         {
@@ -340,7 +340,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public string           ServerAddress;
 		public Int32			 Port;
 
-        public SetDetails() { MsgType = 405; }
+        public SetDetails() { MsgType = IMsgType.MachineSetDetails; }
 
         protected override void serialize(MeltaLio.Common.Functions.iStream payload)
         {
@@ -380,7 +380,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
     public class RetUnassignedMachines : IMessage
     {
-        public RetUnassignedMachines() { MsgType = 408; }
+        public RetUnassignedMachines() { MsgType = IMsgType.MachineRetUnassignedMachines; }
 
 		public MachineBasic[] Machines;
 
@@ -432,7 +432,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public LogicalDrive[] Drives;
         
 
-        public Hardware() {  MsgType = 406;   }
+        public Hardware() {  MsgType = IMsgType.MachineHardware;   }
 
         protected override void serialize(iStream payload)
         {
@@ -528,7 +528,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public long     VirtualRamUsed;
         public TimeSpan Uptime;
 
-        public HardwareUpdate() { MsgType = 407; }
+        public HardwareUpdate() { MsgType = IMsgType.MachineHardwareUpdate; }
 
         protected override void serialize(iStream payload)
         {
@@ -548,7 +548,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
         public long ProfileId;
 
-        public MachineGetProfileStatus() { MsgType = 419; }
+        public MachineGetProfileStatus() { MsgType = IMsgType.MachineGetProfileStatus; }
 
         protected override void serialize(iStream payload)
         {
@@ -601,7 +601,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineRetProfileStatus() 
         { 
-            MsgType = 420; 
+            MsgType = IMsgType.MachineRetProfileStatus; 
             LastFolderSyncs = new List<ProfileLastSync>();
         }
 
@@ -685,7 +685,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public long Item;
         public UInt16[] MsgTypes;
         
-        public MachineUpdateNotification() { MsgType = 900; }
+        public MachineUpdateNotification() { MsgType = IMsgType.MachineUpdateNotification; }
 
         protected override void serialize(iStream payload)
         {
@@ -725,7 +725,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public DateTime DateStamp;
 
-        public MachineNotification() { MsgType = 901; }
+        public MachineNotification() { MsgType = IMsgType.MachineNotification; }
 
         protected override void serialize(iStream payload)
         {
@@ -751,7 +751,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
         public long MachineId;
 
-        public MachineGetOptions() { MsgType = 422; }
+        public MachineGetOptions() { MsgType = IMsgType.MachineGetOptions; }
 
         protected override void serialize(iStream payload)
         {
@@ -771,7 +771,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public Version ClientApiVersion;
         public KeyValueList Settings;
 
-        public MachineRetOptions() { MsgType = 423; }
+        public MachineRetOptions() { MsgType = IMsgType.MachineRetOptions; }
 
         protected override void serialize(iStream payload)
         {
@@ -797,7 +797,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
         public long MachineId;
 
-        public MachineSetUpdate() { MsgType = 440; }
+        public MachineSetUpdate() { MsgType = IMsgType.MachineSetUpdate; }
 
         protected override void serialize(iStream payload)
         {
@@ -816,7 +816,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public string TargetPlatform;
         public MeltaLio.Common.Functions.Platform.OS Os = OS.Unknown;
 
-        public CheckClientUpdate() { MsgType = 424; MsgVersion = 1; }
+        public CheckClientUpdate() { MsgType = IMsgType.MachineCheckClientUpdate; MsgVersion = 1; }
 
         protected override void serialize(iStream payload)
         {
@@ -844,7 +844,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Done;
         public byte[] Bin;
 
-        public ReturnClientUpdate() { MsgType = 425; }
+        public ReturnClientUpdate() { MsgType = IMsgType.MachineRetClientUpdate; }
 
         protected override void serialize(iStream payload)
         {
@@ -867,7 +867,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         /// Path starts as an empty string so serialize never writes a null path when the caller
         /// sets only Id.
         /// </summary>
-        public GetItemsData() { MsgType = 450; Path = ""; }
+        public GetItemsData() { MsgType = IMsgType.MachineGetItemsData; Path = ""; }
 
         protected override void serialize(iStream payload)
         {
@@ -973,12 +973,12 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public long Id;
         public ObjectData[] Objects;
         
-        public RetItemsData() { MsgType = 451; }
+        public RetItemsData() { MsgType = IMsgType.MachineRetItemsData; }
         /// <summary>
         /// Lets the sender pick the version that controls whether archive entries carry Deleted, so
         /// it can match what the receiving side reads.
         /// </summary>
-        public RetItemsData(byte msgVersion) { MsgVersion = msgVersion; MsgType = 451; }
+        public RetItemsData(byte msgVersion) { MsgVersion = msgVersion; MsgType = IMsgType.MachineRetItemsData; }
 
         protected override void serialize(iStream payload)
         {
@@ -1017,7 +1017,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Archive;
         public string FullPath;
 
-        public ItemDelete() { MsgType = 452; }
+        public ItemDelete() { MsgType = IMsgType.MachineItemDelete; }
         
         protected override void serialize(iStream payload)
         {
@@ -1039,7 +1039,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Ok;
         public string Message;
 
-        public ItemDeleteAck() { MsgType = 453; }
+        public ItemDeleteAck() { MsgType = IMsgType.MachineItemDeleteAck; }
         
         protected override void serialize(iStream payload)
         {
@@ -1063,7 +1063,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public string Name;
         public EnumDataItemType ItemType;
 
-        public ItemNew() { MsgType = 456; }
+        public ItemNew() { MsgType = IMsgType.MachineItemNew; }
         protected override void serialize(iStream payload)
 		{
             payload.Add(ParentId);
@@ -1086,7 +1086,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Ok;
         public string Message;
 
-        public ItemNewAck() { MsgType = 457; }
+        public ItemNewAck() { MsgType = IMsgType.MachineItemNewAck; }
         protected override void serialize(iStream payload)
         {
             payload.Add(ItemId);
@@ -1109,7 +1109,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public string ItemPath;
         public string NewName;
 
-        public ItemRename() { MsgType = 454; }
+        public ItemRename() { MsgType = IMsgType.MachineItemRename; }
         protected override void serialize(iStream payload)
 		{
             payload.Add(ParentId);
@@ -1131,7 +1131,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Ok;
         public string Message;
 
-        public ItemRenameAck() { MsgType = 455; }
+        public ItemRenameAck() { MsgType = IMsgType.MachineItemRenameAck; }
         protected override void serialize(iStream payload)
 		{
 			payload.Add(ItemId);
@@ -1155,7 +1155,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public long NewParentId;
         public string NewParentPath;
 
-        public ItemMove() { MsgType = 458; }
+        public ItemMove() { MsgType = IMsgType.MachineItemMove; }
         
 		protected override void serialize(iStream payload)
 		{
@@ -1180,7 +1180,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
         public bool Ok;
         public string Message;
 
-        public ItemMoveAck() { MsgType = 459; }
+        public ItemMoveAck() { MsgType = IMsgType.MachineItemMoveAck; }
         protected override void serialize(iStream payload)
 		{
 			payload.Add(ItemId);
@@ -1201,7 +1201,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 		public long MachineId;
         public long Parent;
 
-        public GetMachineData() { MsgType = 434; }
+        public GetMachineData() { MsgType = IMsgType.MachineGetMachineData; }
 
         protected override void serialize(iStream payload)
         {
@@ -1221,7 +1221,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public RetMachineData() 
 		{ 
-			MsgType = 435;
+			MsgType = IMsgType.MachineRetMachineData;
 			Stats = new KeyValueList(); 
 		}
 
@@ -1243,7 +1243,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
         public MachineKeepAlive() 
 		{ 
-			MsgType = 499;
+			MsgType = IMsgType.MachineKeepAlive;
 			Stats = new KeyValueList(); 
 		}
 
@@ -1263,7 +1263,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
 		public long MachineId;
 
-        public MachineGetServiceActivity() { MsgType = 438; }
+        public MachineGetServiceActivity() { MsgType = IMsgType.MachineGetServiceActivity; }
 
         protected override void serialize(iStream payload)
         {
@@ -1282,7 +1282,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 		public bool     Syncing;
         public Version  ClientApiVersion;
 
-        public MachineRetServiceActivity() { MsgType = 439; }
+        public MachineRetServiceActivity() { MsgType = IMsgType.MachineRetServiceActivity; }
 
         protected override void serialize(iStream payload)
         {
@@ -1304,12 +1304,12 @@ namespace MeltaLio.Common.Messaging.Info.Machine
     {
 		public long MachineId;
 
-        public MachineSetDelete() { MsgType = 441; }
+        public MachineSetDelete() { MsgType = IMsgType.MachineSetDelete; }
 		/// <summary>
 		/// Sets the message type here too, since this constructor does not call the parameterless
 		/// one.
 		/// </summary>
-		public MachineSetDelete(long id) { MachineId = id; MsgType = 441; }
+		public MachineSetDelete(long id) { MachineId = id; MsgType = IMsgType.MachineSetDelete; }
 
         protected override void serialize(iStream payload)
         {
