@@ -66,7 +66,7 @@ namespace MeltaLio.Common.Messaging.Sync {
         public byte[] Md5;
 
         public GetExchangeObjHeader() {
-            MsgType = 412;
+            MsgType = EnumMsgType.GetExchangeObjHeader;
         }
 
         public GetExchangeObjHeader(SMsgTransport t) {

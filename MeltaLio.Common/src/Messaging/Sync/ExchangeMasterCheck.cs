@@ -17,7 +17,7 @@ namespace MeltaLio.Common.Messaging.Sync {
         public long TotalSize;
 
         public ExchangeMasterCheck() {
-            MsgType = 416;
+            MsgType = EnumMsgType.ExchangeMasterCheck;
         }
 
         public ExchangeMasterCheck(SMsgTransport t) {
@@ -114,7 +114,7 @@ namespace MeltaLio.Common.Messaging.Sync {
         public List<ExchangeCheckItem> Items;
 
         public RetExchangeChecks() {
-            MsgType = 418;
+            MsgType = EnumMsgType.RetExchangeChecks;
         }
 
         public RetExchangeChecks(SMsgTransport t) {

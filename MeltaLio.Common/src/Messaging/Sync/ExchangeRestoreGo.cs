@@ -116,7 +116,7 @@ namespace MeltaLio.Common.Messaging.Sync {
         public bool EncryptedOnDisk;
 
         public RestoreFromS3ByClient() {
-            MsgType = 231;
+            MsgType = EnumMsgType.RestoreFromS3ByClient;
         }
 
         protected override void serialize(iStream payload) {
@@ -180,7 +180,7 @@ namespace MeltaLio.Common.Messaging.Sync {
         public string ErrorMsg;
 
         public RestoreFromS3Done() {
-            MsgType = 232;
+            MsgType = EnumMsgType.RestoreFromS3Done;
         }
 
         protected override void serialize(iStream payload) {

@@ -34,7 +34,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public RestoreFromS3InChunks()
         {
-            MsgType = 233;
+            MsgType = EnumMsgType.RestoreFromS3InChunks;
         }
 
         protected override void serialize(iStream payload)

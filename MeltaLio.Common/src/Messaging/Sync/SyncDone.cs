@@ -20,7 +20,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncDone()
         {
-            MsgType = 211;
+            MsgType = EnumMsgType.SyncDone;
         }
 
         protected override void serialize(iStream payload)

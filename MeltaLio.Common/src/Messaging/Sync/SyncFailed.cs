@@ -16,7 +16,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncFailed()
         {
-            MsgType = 216;
+            MsgType = EnumMsgType.SyncFailed;
         }
 
         protected override void serialize(iStream payload)

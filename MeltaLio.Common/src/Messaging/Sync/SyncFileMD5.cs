@@ -13,7 +13,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncFileMD5()
         {
-            MsgType = 113;
+            MsgType = EnumMsgType.SyncFileMD5;
         }
 
         protected override void serialize(iStream payload)

@@ -54,7 +54,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncFolderStructure()
         {
-            MsgType = 102;
+            MsgType = EnumMsgType.SyncFolderStructure;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncFolderStructureDone()
         {
-            MsgType = 210;
+            MsgType = EnumMsgType.SyncFolderStructureDone;
         }
 
         protected override void serialize(iStream payload)

@@ -12,7 +12,7 @@ namespace MeltaLio.Common.Messaging.Sync
     {
         public SyncGo()
         {
-            MsgType = 100;
+            MsgType = EnumMsgType.SyncGo;
         }
 
         protected override void serialize(iStream payload)

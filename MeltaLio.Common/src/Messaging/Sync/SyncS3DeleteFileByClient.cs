@@ -30,7 +30,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3DeleteFileByClient()
         {
-            MsgType = 129;
+            MsgType = EnumMsgType.SyncS3DeleteFileByClient;
         }
 
         /// <summary>

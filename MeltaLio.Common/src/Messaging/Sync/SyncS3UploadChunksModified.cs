@@ -31,7 +31,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3UploadChunksModified()
         {
-            MsgType = 125;
+            MsgType = EnumMsgType.SyncS3UploadChunksModified;
         }
 
         /// <summary>

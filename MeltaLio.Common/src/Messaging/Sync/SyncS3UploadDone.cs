@@ -14,7 +14,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3UploadDone()
         {
-            MsgType = 117;
+            MsgType = EnumMsgType.SyncS3UploadDone;
         }
         protected override void serialize(iStream payload)
         {

@@ -31,7 +31,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3UploadFileByClient()
         {
-            MsgType = 116;
+            MsgType = EnumMsgType.SyncS3UploadFileByClient;
         }
 
         protected override void serialize(iStream payload)

@@ -38,7 +38,7 @@ namespace MeltaLio.Common.Messaging.Sync
             // Version 1 turns on the ReInitiateUploadWithNewFileSize field. A sender at version 0
             // leaves it off, and the receiver must then read at version 0 too.
             MsgVersion = 1;
-            MsgType = 121;
+            MsgType = EnumMsgType.SyncS3UploadFileInChunks;
         }
 
         protected override void serialize(iStream payload)

@@ -38,7 +38,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3UploadFilePackageByClient()
         {
-            MsgType = 118;
+            MsgType = EnumMsgType.SyncS3UploadFilePackageByClient;
         }
 
         protected override void serialize(iStream payload)

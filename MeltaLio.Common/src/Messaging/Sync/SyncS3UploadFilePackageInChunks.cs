@@ -34,7 +34,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncS3UploadFilePackageInChunks()
         {
-            MsgType = 123;
+            MsgType = EnumMsgType.SyncS3UploadFilePackageInChunks;
         }
 
         protected override void serialize(iStream payload)

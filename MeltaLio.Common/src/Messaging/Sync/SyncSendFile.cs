@@ -18,7 +18,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncSendFile()
         {
-            MsgType = 103;
+            MsgType = EnumMsgType.SyncSendFile;
         }
 
         protected override void serialize(iStream payload)

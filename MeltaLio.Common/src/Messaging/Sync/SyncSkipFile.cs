@@ -13,7 +13,7 @@ namespace MeltaLio.Common.Messaging.Sync
 
         public SyncSkipFile()
         {
-            MsgType = 201;
+            MsgType = EnumMsgType.SyncSkipFile;
         }
 
         protected override void serialize(iStream payload)
