@@ -25,7 +25,7 @@ namespace MeltaLio.Common.Messaging.Rds {
 		/// </summary>
 		public Authentication() {
 			// The type is set here so any Authentication that is serialized carries code 1.
-			MsgType = (ushort)RMsgType.Authentication;
+			MsgType = RMsgType.Authentication;
 		}
 
 		///<inheritdoc/>
@@ -72,7 +72,7 @@ namespace MeltaLio.Common.Messaging.Rds {
             payload.Add(Rnd);
             // The inner message is embedded as a stream, checksum included, so it can be rebuilt
             // as a transport on the other side.
-            payload.Add((Stream)Message.Payload);
+            payload.Add(Message.Payload);
         }
 
 		/// <summary>
