@@ -48,7 +48,6 @@ namespace MeltaLio.Common.Messaging {
         public const ushort msgMachineRetProfileWebSummarys = IMsgType.MachineRetProfileWebSummarys;
         public const ushort msgMachineGetServiceConfig = IMsgType.MachineGetServiceConfig;
         public const ushort msgMachineRetServiceConfig = IMsgType.MachineRetServiceConfig;
-        public const ushort msgMachineSetSyncitEngineScriptStart = IMsgType.MachineRestoreStart;
         public const ushort ClientGetOrgs = IMsgType.UserGetOrgs;
         public const ushort ClientRetOrgs = IMsgType.UserRetOrgs;
         public const ushort msgMachineGetExchangeUtil = IMsgType.MachineGetExchangeUtil;

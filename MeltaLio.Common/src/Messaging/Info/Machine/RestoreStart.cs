@@ -17,7 +17,7 @@ namespace MeltaLio.Common.Messaging.Info.Machine
 
 		public RestoreStart()
 		{
-			MsgType = EnumMsgType.msgMachineSetSyncitEngineScriptStart;
+			MsgType = IMsgType.MachineRestoreStart;
 		}
 
 		/// <summary>
