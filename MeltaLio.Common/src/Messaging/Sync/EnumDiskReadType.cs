@@ -26,15 +26,6 @@ namespace MeltaLio.Common.Messaging.Sync
         /// This will copy db files and remaining file handles open.
         /// This method is experimental at best
         /// </summary>
-        ShaddowCopy,
-
-        // Other names the callers use for the same values.
-        UseShaddowCopy = ShaddowCopy,
-        SHADOW = ShaddowCopy,
-        ReadShadowCopy = ShaddowCopy,
-        // Reading the files under AltRootPath, a copy outside the synced path.
-        UseAltLocation = ExternalCopy,
-        ALTERNATIVE = ExternalCopy,
-        ReadLiveFiles = ExternalCopy
+        ShaddowCopy
     }
 }
