@@ -1484,10 +1484,10 @@ namespace MeltaLio.Client.Api.Sync.File {
             extInfo.TargetId = eventQ.QueueId;
             // The attributes and the creation time in ticks are always sent. The store size is
             // added only for files copied from encrypted storage.
-            extInfo.Info.Add(SyncExtendedInfo.EnumParameter.FattribXp, new SyncExtendedInfo.PValue((Int32)attribs));
-            extInfo.Info.Add(SyncExtendedInfo.EnumParameter.CreatedXp, new SyncExtendedInfo.PValue(created.Ticks));
+            extInfo.Info.Add(SyncExtendedInfo.EnumParameter.FileAttributes, new SyncExtendedInfo.PValue((Int32)attribs));
+            extInfo.Info.Add(SyncExtendedInfo.EnumParameter.FileCreated, new SyncExtendedInfo.PValue(created.Ticks));
             if (storeSize != -1) {
-                extInfo.Info.Add(SyncExtendedInfo.EnumParameter.VCSizeUnc, new SyncExtendedInfo.PValue(storeSize));
+                extInfo.Info.Add(SyncExtendedInfo.EnumParameter.XDSStoreSize, new SyncExtendedInfo.PValue(storeSize));
             }
             this.gConn.Send(extInfo);
         }

@@ -15,13 +15,9 @@ namespace MeltaLio.Common.Messaging.Sync
         {
             FileAttributes = 0x0001,
             FileCreated = 0x0002,
-            // Other names the callers use for the same keys.
-            FattribXp = FileAttributes,
-            CreatedXp = FileCreated,
 
             //XDSStore
-            XDSStoreSize = 400,
-            VCSizeUnc = XDSStoreSize
+            XDSStoreSize = 400
         }
 
         /// <summary>
