@@ -234,7 +234,7 @@ namespace MeltaLio.Common.Messaging.Sync
             }
             else
             {
-                payload.Add((Int32)0);
+                payload.Add(0);
             }
         }
 

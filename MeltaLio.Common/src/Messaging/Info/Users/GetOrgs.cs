@@ -62,7 +62,7 @@ namespace MeltaLio.Common.Messaging.Info.Users
             }
             else
             {
-                payload.Add((int)0);
+                payload.Add(0);
             }
         }
 
