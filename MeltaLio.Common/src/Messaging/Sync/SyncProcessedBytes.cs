@@ -1,3 +1,0 @@
-namespace MeltaLio.Common.Messaging.Sync
-{
-}
