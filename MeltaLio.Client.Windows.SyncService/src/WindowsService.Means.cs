@@ -201,7 +201,7 @@ namespace MeltaLio.Client.Windows.SyncService
 				WindowsSystemStateApi wssa = new WindowsSystemStateApi();
 				// gApi must exist before the watchdog and the managers, which all take it. Both
 				// the TCP client and the watchdog route restart requests to RestartService.
-				gApi = new XDSApi(StringContants.SYNC_SERVICE_CONNECTION_NAME, fsApi, wssa, eventLogs);
+				gApi = new XDSApi(StringConstants.SYNC_SERVICE_CONNECTION_NAME, fsApi, wssa, eventLogs);
 				gApi.GetConnection.GetTCPClient.RestartSyncService += new MeltaLio.Client.Api.Channel.TCPClient.RestartSyncServiceHandler(RestartService);
 				gWatchdog = new WatchDog(gApi);
 				gWatchdog.DoReset = new WatchDog.DoResetDelegate(RestartService);
@@ -310,7 +310,7 @@ namespace MeltaLio.Client.Windows.SyncService
 			iManager?.Dispose();
 			// The watchdog and scheduler are stopped before running syncs are aborted. A fixed
 			// one-second pause follows before the account is logged off and disposed.
-			syncControl?.AbortAllSyncs(StringContants.SYNC_SERVICE_SHUTDOWN);
+			syncControl?.AbortAllSyncs(StringConstants.SYNC_SERVICE_SHUTDOWN);
 			Thread.Sleep(1000);
 			aManger?.Logoff(false);
 			aManger?.Dispose();

@@ -155,7 +155,7 @@ namespace Tests.Backup
                 var sync = gRig.Run(() => gRig.Control.StartProfileSync(1));
 
                 Assert.True(sync.Errors);
-                Assert.Contains("FAILED " + a + ": " + StringContants.STORAGE_CONNECTION_FAILED, gRig.Server.Output);
+                Assert.Contains("FAILED " + a + ": " + StringConstants.STORAGE_CONNECTION_FAILED, gRig.Server.Output);
                 // The failed backup is queued for one retry; the abort drops it.
                 Assert.Equal(1, gRig.Control.SyncQueueCount());
                 gRig.Control.AbortProfileSync(1);

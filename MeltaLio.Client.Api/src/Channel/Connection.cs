@@ -584,7 +584,7 @@ namespace MeltaLio.Client.Api.Channel
       {
         // After 40 ticks, about 20 minutes at 30 seconds, only the sync service connection asks
         // for a process restart.
-        if (gCurrReconnectTimerCnt >= gMaxReconnectTimerCnt && gConnName.Equals(StringContants.SYNC_SERVICE_CONNECTION_NAME, StringComparison.OrdinalIgnoreCase))
+        if (gCurrReconnectTimerCnt >= gMaxReconnectTimerCnt && gConnName.Equals(StringConstants.SYNC_SERVICE_CONNECTION_NAME, StringComparison.OrdinalIgnoreCase))
         {
           Log.Info("TCPConnection", "Reconnect", "Restarting service. Service not connected for long time. gCurrReconnectTimerCnt:{0}", gCurrReconnectTimerCnt);
           gTcpClient.InvokeSyncServiceRestart();

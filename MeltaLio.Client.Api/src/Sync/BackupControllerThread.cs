@@ -404,7 +404,7 @@ namespace MeltaLio.Client.Api.Sync
             }
             if (!string.IsNullOrEmpty(errorString))
             {
-                errorString = StringContants.STORAGE_CONNECTION_FAILED;
+                errorString = StringConstants.STORAGE_CONNECTION_FAILED;
             }
             return errorString;
         }

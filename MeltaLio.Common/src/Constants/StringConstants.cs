@@ -3,7 +3,7 @@ namespace MeltaLio.Common.Constants
     /// <summary>
     /// Fixed message texts shared by the sync service.
     /// </summary>
-    public static class StringContants
+    public static class StringConstants
     {
         /// <summary>
         /// These texts may be shown to users or sent in emails. Changing them changes that visible
