@@ -67,19 +67,19 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
       private void gPipe_MessageArrived(IMsgTransport msg)
       {
-         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.IN);
+         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);
          switch (msg.MsgType)
          {
-            case MsgDefines.TypeClientMsExchangeStatus:
+            case IMsgType.ClientExLog:
                processClientExLog(msg);
                break;
 
-            case MsgDefines.TypeClientMsExchangeQueueChanged:
+            case IMsgType.ClientExChangeNotify:
                if (QueueChangedEvent != null)
                   QueueChangedEvent();
                break;
 
-            case MsgDefines.TypeClientMsExchangeScannedFirst:
+            case IMsgType.ClientExScanDone:
                if (ScanDoneEvent != null)
                   ScanDoneEvent();
                break;
@@ -107,7 +107,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
       public void Shutdown()
       {
          ClientExShutdown shutdownMsg = new ClientExShutdown();
-         MeltalioLogger.log(shutdownMsg, MeltalioLogger.MessageDirection.OUT);
+         MeltalioLogger.log(shutdownMsg, MeltalioLogger.MessageDirection.Out);
          gPipe.Write(shutdownMsg);
       }
 
@@ -246,7 +246,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          {
             ret = connect();
          }
-         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.OUT);
+         MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Out);
          gPipe.Write(msg);
          return ret;
       }
