@@ -120,14 +120,6 @@ namespace MeltaLio.Client.Api.Sync
                 SyncAborted
             }
 
-            /// <summary>
-            /// Other name a caller uses for the status enum: EnumStatus.Complete is SyncDone.
-            /// </summary>
-            public static class EnumStatus
-            {
-                public const SyncStatus Complete = SyncStatus.SyncDone;
-            }
-
             public Sync(long profileId, EnumSyncType synctype, bool isRestore, string basePath, string altPath)
             {
                 ProfileId = profileId;

@@ -466,7 +466,7 @@ namespace MeltaLio.Client.Api.SyncControl
                 {
                     // && binds before ||, so this reads: errors, or not complete, or files counted
                     // with zero bytes sent.
-                    if (sync.Errors || sync.Status < SyncState.Sync.EnumStatus.Complete || sync.NFiles > 0 && sync.TotalBytes == 0)
+                    if (sync.Errors || sync.Status < SyncState.Sync.SyncStatus.SyncDone || sync.NFiles > 0 && sync.TotalBytes == 0)
                     {
                         // Retry goes through StartSync with retrySync true, so file syncs are
                         // queued rather than started inline.
