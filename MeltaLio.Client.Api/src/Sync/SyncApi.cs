@@ -196,26 +196,26 @@ namespace MeltaLio.Client.Api.Sync
 		public void FilesSync(long profileId,string folder,string fileFilters,string pathFilters,bool usingSnapShot)
 		{
 			filesStartSync(profileId,EnumSyncType.File,folder,fileFilters,pathFilters,(usingSnapShot) ? 
-                           EnumDiskReadType.UseShaddowCopy : EnumDiskReadType.Normal,"");
+                           EnumDiskReadType.ShaddowCopy : EnumDiskReadType.Normal,"");
 		}
 
         public void SSSync(long profileId, string folder, string fileFilters, string pathFilters, bool usingSnapShot)
         {
             // System state always reads through a shadow copy, and the usingSnapShot argument is
             // ignored.
-            filesStartSync(profileId, EnumSyncType.SystemState, folder, fileFilters, pathFilters, EnumDiskReadType.UseShaddowCopy, "");
+            filesStartSync(profileId, EnumSyncType.SystemState, folder, fileFilters, pathFilters, EnumDiskReadType.ShaddowCopy, "");
         }
 
         public void FilesSync(long profileId, string folder, string fileFilters, string pathFilters, string altRootPath)
         {
-            filesStartSync(profileId,EnumSyncType.File,folder,fileFilters,pathFilters,EnumDiskReadType.UseAltLocation,altRootPath);
+            filesStartSync(profileId,EnumSyncType.File,folder,fileFilters,pathFilters,EnumDiskReadType.ExternalCopy,altRootPath);
         }
 
 		public void FilesRestore(string[] restoreItems,DateTime restoreDate,string basePath,string altPath,
 		  EnumSyncType dataItemType,long resFromDeviceId)
 		{
 			// A null or empty altPath restores to the original location.
-			EnumDiskReadType readType = string.IsNullOrEmpty(altPath)?EnumDiskReadType.Normal:EnumDiskReadType.UseAltLocation;
+			EnumDiskReadType readType = string.IsNullOrEmpty(altPath)?EnumDiskReadType.Normal:EnumDiskReadType.ExternalCopy;
 
 			startSync(dataItemType,0,basePath,"","",readType,altPath, restoreItems, restoreDate, resFromDeviceId);
 		}

@@ -362,7 +362,7 @@ namespace MeltaLio.Client.Api.Sync.File
 
             // Shadow reads register the path with snapshot creation before scanning, so the scan
             // reads from the shadow copy.
-            if (gInfo.ReadType == EnumDiskReadType.SHADOW)
+            if (gInfo.ReadType == EnumDiskReadType.ShaddowCopy)
             {
                 gSyncState.UpdateSync("Creating shadow copy...", SyncState.Sync.SyncStatus.CreateSnapshot);
                 if (SettingsConfig.ZalrovelDebugEnabled)
@@ -380,7 +380,7 @@ namespace MeltaLio.Client.Api.Sync.File
                 }
                 gSyncState.UpdateSync("Shadow copy creation completed.", SyncState.Sync.SyncStatus.SnapshotDone);
             }
-            else if (gInfo.ReadType == EnumDiskReadType.ALTERNATIVE)
+            else if (gInfo.ReadType == EnumDiskReadType.ExternalCopy)
             {
                 // The shadow copy avail on failed to create a shadow copy but we want to read anyway - assume remote server.
                 fileSystem.NotifyPathUsage(gInfo.SyncId, gInfo.AltRootPath, false, new FileSystemApi.NotifyPathUsageError(pathUsageErrorCallback));

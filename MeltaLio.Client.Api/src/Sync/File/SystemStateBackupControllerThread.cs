@@ -291,7 +291,7 @@ namespace MeltaLio.Client.Api.Sync.File
 
             // With shadow copy the claim covers BasePath; with live files it covers AltRootPath.
             // With any other read type no path is claimed before the scan.
-            if (gInfo.ReadType == EnumDiskReadType.ReadShadowCopy) {
+            if (gInfo.ReadType == EnumDiskReadType.ShaddowCopy) {
                 gSyncState.UpdateSync("Creating shadow copy...", SyncState.Sync.SyncStatus.CreateSnapshot);
                   
                 Log.Debug("SystemStateBackupController", "SyncGo", "NotifyPathUsage (" + gInfo.SyncId + ")");
@@ -299,7 +299,7 @@ namespace MeltaLio.Client.Api.Sync.File
 
                 gSyncState.UpdateSync("Shadow copy creation done.", SyncState.Sync.SyncStatus.SnapshotDone);
             }
-            else if (gInfo.ReadType == EnumDiskReadType.ReadLiveFiles) {
+            else if (gInfo.ReadType == EnumDiskReadType.ExternalCopy) {
                 systemState.NotifyPathUsage(gInfo.SyncId, gInfo.AltRootPath, gInfo.FileFilters, pathUsageErrorCallback);
             }
 
