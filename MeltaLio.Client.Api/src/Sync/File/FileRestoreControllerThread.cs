@@ -5,6 +5,7 @@ using System.Diagnostics;
 namespace MeltaLio.Client.Api.Sync.File
 {
     using MeltaLio.Client.Api.Channel;
+    using MeltaLio.Common.Messaging;
     using MeltaLio.Common.Messaging.Sync;
     using System.IO;
     using MeltaLio.Common.Machine.DataInterfaces;
@@ -30,12 +31,12 @@ namespace MeltaLio.Client.Api.Sync.File
         {
             switch (m.MsgType)
             {
-                case 100:   syncGo();                           break;
-                case 215:   processRestoreScan(m);              break;
-                case 106:   processRestoreFileInit(m);          break;
+                case EnumMsgType.SyncGo:   syncGo();                           break;
+                case EnumMsgType.RestoreScan:   processRestoreScan(m);              break;
+                case EnumMsgType.RestoreFileInit:   processRestoreFileInit(m);          break;
 
-                case 231:   processRestoreFileFromS3Storage(m);     break;
-                case 233:   processRestoreFileFromS3InChunks(m);    break;
+                case EnumMsgType.RestoreFromS3ByClient:   processRestoreFileFromS3Storage(m);     break;
+                case EnumMsgType.RestoreFromS3InChunks:   processRestoreFileFromS3InChunks(m);    break;
             }
         }
 

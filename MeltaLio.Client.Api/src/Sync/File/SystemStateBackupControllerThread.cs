@@ -6,6 +6,7 @@ using System.Diagnostics;
 namespace MeltaLio.Client.Api.Sync.File
 {
     using MeltaLio.Client.Api.Channel;
+    using MeltaLio.Common.Messaging;
     using MeltaLio.Common.Messaging.Sync;
     using System.IO;
     using System.Linq;
@@ -37,19 +38,19 @@ namespace MeltaLio.Client.Api.Sync.File
         protected override void processXDSMessages(MeltaLio.Common.Messaging.SMsgTransport m)
         {
             switch (m.MsgType) {
-                case 100: syncGo(); break;
-                case 103: processSendFile(m); break;
+                case EnumMsgType.SyncGo: syncGo(); break;
+                case EnumMsgType.SyncSendFile: processSendFile(m); break;
 
-                case 110: processChecksumHeader(m); break;
-                case 111: processChecksums(m); break;
+                case EnumMsgType.SyncChecksumHeader: processChecksumHeader(m); break;
+                case EnumMsgType.SyncChecksumsSet: processChecksums(m); break;
 
-                case 116: processS3UploadFile(m); break;
-                case 118: processS3UploadFilePackage(m); break;
+                case EnumMsgType.SyncS3UploadFileByClient: processS3UploadFile(m); break;
+                case EnumMsgType.SyncS3UploadFilePackageByClient: processS3UploadFilePackage(m); break;
 
-                case 121:   processS3UploadFileInChunks(m);                 break;
-                case 123:   processS3UploadFilePackageInChunks(m);          break;
-                case 125:   processS3UploadChunksModified(m);               break;
-                case 129:   processS3DeleteFileByClient(m);                 break;
+                case EnumMsgType.SyncS3UploadFileInChunks:   processS3UploadFileInChunks(m);                 break;
+                case EnumMsgType.SyncS3UploadFilePackageInChunks:   processS3UploadFilePackageInChunks(m);          break;
+                case EnumMsgType.SyncS3UploadChunksModified:   processS3UploadChunksModified(m);               break;
+                case EnumMsgType.SyncS3DeleteFileByClient:   processS3DeleteFileByClient(m);                 break;
             }
         }
 

@@ -84,8 +84,8 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
                   ScanDoneEvent();
                break;
 
-            // Type 700 is dropped without waking any waiter.
-            case 700:
+            // A shutdown message is dropped without waking any waiter.
+            case IMsgType.ClientExShutdown:
                break;
 
             // Any other message is taken as a reply. An id that is not in gQueue, such as a late
