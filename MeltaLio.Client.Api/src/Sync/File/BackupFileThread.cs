@@ -82,16 +82,16 @@ namespace MeltaLio.Client.Api.Sync.File {
                         if (q != null) {
                             var m = q as SMsgTransport;
                             switch (m.MsgType) {
-                                case MsgType.SendFile: this.processSendFile(m); break;
-                                case MsgType.ChecksumHeader: this.processChecksumHeader(m); break;
-                                case MsgType.ChecksumSet: this.processChecksumSet(m); break;
-                                case MsgType.SkipFile: this.processSkipFile(m); break;
-                                case MsgType.S3UploadFileByClient: this.UploadFileToS3(m); break;
-                                case MsgType.S3UploadFilePackageByClient: this.UploadFilePackageToS3(m); break;
-                                case MsgType.S3UploadFileInChunks: this.UploadFileToS3InChunks(m); break;
-                                case MsgType.S3UploadFilePackageInChunks: this.UploadFilePackageToS3InChunks(m); break;
-                                case MsgType.S3UploadChunksModified: this.UploadFileChunksModified(m); break;
-                                case MsgType.S3DeleteFileByClient:this.DeleteFileS3ByClient(m);break;
+                                case EnumMsgType.SyncSendFile: this.processSendFile(m); break;
+                                case EnumMsgType.SyncChecksumHeader: this.processChecksumHeader(m); break;
+                                case EnumMsgType.SyncChecksumsSet: this.processChecksumSet(m); break;
+                                case EnumMsgType.SyncSkipFile: this.processSkipFile(m); break;
+                                case EnumMsgType.SyncS3UploadFileByClient: this.UploadFileToS3(m); break;
+                                case EnumMsgType.SyncS3UploadFilePackageByClient: this.UploadFilePackageToS3(m); break;
+                                case EnumMsgType.SyncS3UploadFileInChunks: this.UploadFileToS3InChunks(m); break;
+                                case EnumMsgType.SyncS3UploadFilePackageInChunks: this.UploadFilePackageToS3InChunks(m); break;
+                                case EnumMsgType.SyncS3UploadChunksModified: this.UploadFileChunksModified(m); break;
+                                case EnumMsgType.SyncS3DeleteFileByClient:this.DeleteFileS3ByClient(m);break;
                             }
                         }
                     } while (q != null);

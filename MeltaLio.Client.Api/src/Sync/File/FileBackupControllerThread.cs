@@ -49,41 +49,41 @@ namespace MeltaLio.Client.Api.Sync.File
             switch (m.MsgType)
             {
                 // Aquire folder structure from local file system.
-                case MsgTypes.MasterQueryFolderStructure:
+                case EnumMsgType.SyncGo:
                     syncGo();
                     break;
 
                 // Aquire file to put on Master.
-                case MsgTypes.MasterFileSend:
+                case EnumMsgType.SyncSendFile:
                     processSendFile(m); 
                     break;
 
                 // Set checksum header so we know how many sets around the way
-                case MsgTypes.MasterSendChecksumHeader:
+                case EnumMsgType.SyncChecksumHeader:
                     processChecksumHeader(m);
                     break;
 
                 // Set the checksums - Copy File Chunks over the network
-                case MsgTypes.MasterSendChecksums:
+                case EnumMsgType.SyncChecksumsSet:
                     processChecksums(m);
                     break;
                 //For S3 Backup (Restic/Rsync)
-                case MsgTypes.MasterFileSendS3:
+                case EnumMsgType.SyncS3UploadFileByClient:
                     processS3UploadFile(m);
                     break;
-                case MsgTypes.MasterFolderSendS3:
+                case EnumMsgType.SyncS3UploadFilePackageByClient:
                     processS3UploadFilePackage(m);
                     break;
-                case MsgTypes.MasterFileSendS3InChunks:
+                case EnumMsgType.SyncS3UploadFileInChunks:
                     processS3UploadFileInChunks(m);
                     break;
-                case MsgTypes.MasterFolderSendS3InChunks:
+                case EnumMsgType.SyncS3UploadFilePackageInChunks:
                     processS3UploadFilePackageInChunks(m);
                     break;
-                case MsgTypes.MasterS3UploadChunksModified:
+                case EnumMsgType.SyncS3UploadChunksModified:
                     processS3UploadChunksModified(m);
                     break;
-                case MsgTypes.MasterFileSendS3DeleteFile:
+                case EnumMsgType.SyncS3DeleteFileByClient:
                     processS3DeleteFileByClient(m);
                     break;
             }

@@ -68,25 +68,25 @@ namespace MeltaLio.Client.Api.Sync.File
 
                         switch (msg.MsgType)
                         {
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.RestoreFileInit:
+                            case EnumMsgType.RestoreFileInit:
                                 processRestoreFileInit(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.SyncFilePackage:
+                            case EnumMsgType.SyncFilePackage:
                                 processSyncFilePackage(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.SyncPatchPackage:
+                            case EnumMsgType.SyncPatchPackage:
                                 processPatchPackage(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.SyncFileMD5:
+                            case EnumMsgType.SyncFileMD5:
                                 processFileMD5(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.SkipFile:
+                            case EnumMsgType.SyncSkipFile:
                                 processSkipFile(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.RestoreFromS3ByClient:
+                            case EnumMsgType.RestoreFromS3ByClient:
                                 processRestoreFromS3ByClient(msg);
                                 break;
-                            case MeltaLio.Common.Messaging.Sync.SyncMsgConst.RestoreFromS3InChunks:
+                            case EnumMsgType.RestoreFromS3InChunks:
                                 processRestoreFromS3InChunks(msg);
                                 break;
                             default:

@@ -70,16 +70,16 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
          MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.IN);
          switch (msg.MsgType)
          {
-            case MsgDefines.TypeClientMsExchangeStatus:
+            case IMsgType.ClientExLog:
                processClientExLog(msg);
                break;
 
-            case MsgDefines.TypeClientMsExchangeQueueChanged:
+            case IMsgType.ClientExChangeNotify:
                if (QueueChangedEvent != null)
                   QueueChangedEvent();
                break;
 
-            case MsgDefines.TypeClientMsExchangeScannedFirst:
+            case IMsgType.ClientExScanDone:
                if (ScanDoneEvent != null)
                   ScanDoneEvent();
                break;

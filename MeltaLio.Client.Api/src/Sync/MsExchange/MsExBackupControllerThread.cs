@@ -96,19 +96,19 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
       {
          switch (m.MsgType)
          {
-            case MsgDefines.TypeMeltaLioSync:
+            case EnumMsgType.SyncGo:
                syncGo();
               break;
 
-            case MsgDefines.TypeXsdGetExchangeObjHeader:
+            case EnumMsgType.GetExchangeObjHeader:
                processGetExchangeObjHeader(m);
                break;
 
-            case MsgDefines.TypeXsdExchangeMasterCheck:
+            case EnumMsgType.ExchangeMasterCheck:
                processExchangeMasterCheck(m);
                break;
 
-            case MsgDefines.TypeXsdRetExchangeCheck:
+            case EnumMsgType.RetExchangeChecks:
                processRetExchangeChecks(m);
                break;
          }
