@@ -142,7 +142,7 @@ namespace MeltaLio.Client.Api.Sync.File {
                     // sent, so the MD5 sent with the last package still covers the whole file.
                     // They are read in steps of at most 128000 bytes. For example, a resume offset
                     // of 300000 reads 128000, 128000 and then 44000 bytes.
-                    readLength = (int)Math.Min(128000, msg.Offset - this.gOffset);
+                    readLength = (int)Math.Min(FileSyncConstants.MaxPackageSize, msg.Offset - this.gOffset);
                     var data = this.readFile(this.gOffset, readLength);
                     hash.TransformBlock(data, 0, data.Length, null, 0); // Compute MD5 for the existing data
                 }
@@ -153,7 +153,7 @@ namespace MeltaLio.Client.Api.Sync.File {
                     }
 
                     // Send the file or the rest of the file (offset is now > 0 for resumed file)
-                    readLength = (int)Math.Min(128000, size - this.gOffset);
+                    readLength = (int)Math.Min(FileSyncConstants.MaxPackageSize, size - this.gOffset);
                     var data = this.readFile(this.gOffset, readLength);
                     if (data != null) {
                         var sfp = new SyncFilePackage();

@@ -670,7 +670,7 @@ namespace MeltaLio.Client.Api.Sync.File
             {
                 gCheckSumSendBuffer.Add(checksum);
 
-                if (gCheckSumSendBuffer.Count >= 50 || last)
+                if (gCheckSumSendBuffer.Count >= FileSyncConstants.MaxChecksumBufferCount || last)
                 {
                     SyncChecksumsSet set = new SyncChecksumsSet();
                     set.TargetId = eventQ.QueueId;
