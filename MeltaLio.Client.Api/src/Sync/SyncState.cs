@@ -62,7 +62,7 @@ namespace MeltaLio.Client.Api.Sync
                     // A zero size returns 1, so empty files show as complete.
                     if (Size == 0)
                         return 1;
-                    return (double)((double)SyncPos / (double)Size);
+                    return (double)SyncPos / Size;
                 }
             }
         }
@@ -166,10 +166,10 @@ namespace MeltaLio.Client.Api.Sync
                     // totalBytes is still 0 at that point the result is infinite, and the clamp
                     // below turns it into 1.
                     if (totalPosition != 0)
-                        percent = (double)((double)totalPosition / (double)totalBytes);
+                        percent = (double)totalPosition / totalBytes;
                     // Position can run past the scanned total. Example: 750 of 500 bytes gives
                     // 1.5, reported as 1.
-                    if (percent > (double)1.0)
+                    if (percent > 1.0)
                     {
                         percent = 1;
                     }

@@ -310,7 +310,7 @@ namespace MeltaLio.Client.Api.Sync.File
 
             // The scan runs from the root of BasePath, and the done message is sent only after the
             // whole tree has been sent.
-            scanFolder((long)gInfo.SyncId, eventQ.QueueId, "");
+            scanFolder(gInfo.SyncId, eventQ.QueueId, "");
 
             // Success is false when the scan returned early because of an abort or a lost logon.
             SyncFolderStructureDone m = new SyncFolderStructureDone();

@@ -215,7 +215,7 @@ namespace MeltaLio.Client.Api.Sync.MsExchange
 
          // The local count is a ulong, and the (int) cast truncates it, so counts above
          // int.MaxValue never match.
-         if ((int)gApi.Check_GetItemCount() != (long)mst.ItemsCount ||
+         if ((int)gApi.Check_GetItemCount() != mst.ItemsCount ||
             !MeltaLio.Common.Functions.Compare.Equals(mst.Md5, gApi.Check_GetTotalMd5(mst.PageSize)))
          {
             gExSyncState = EnumExSyncStatus.CheckFailed;
