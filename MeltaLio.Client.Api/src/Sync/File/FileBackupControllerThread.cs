@@ -583,43 +583,43 @@ namespace MeltaLio.Client.Api.Sync.File
             if (SettingsConfig.ZalrovelDebugEnabled)
                 Log.Debug("Client.API", "ScanFolder", "Sync ID: {0}, Base Path: {1}", syncId, folder);
 
-            FileSystemApi.FsFolder how = fileSystem.ScanFolder(syncId, folder, lFilesToExclude, lFoldersToExclude, new FileSystemApi.NotifyPathUsageError(pathUsageErrorCallback));
+            FileSystemApi.FsFolder scanned = fileSystem.ScanFolder(syncId, folder, lFilesToExclude, lFoldersToExclude, new FileSystemApi.NotifyPathUsageError(pathUsageErrorCallback));
             // State is updated with the scan result before the abort check, so counts reflect
             // folders scanned even when the send is skipped.
-            gSyncState.UpdateSync(how);
+            gSyncState.UpdateSync(scanned);
 
             if (SettingsConfig.ZalrovelDebugEnabled)
-                Log.Debug("Client.API", "ScanFolder", "START- Sync ID: {0}, Base Path: {1}, Folders: {2}, Files: {3}, Error: {4}", syncId, folder, how.SubFolders.Count, how.Files.Count, how.ErrorMesage);
+                Log.Debug("Client.API", "ScanFolder", "START- Sync ID: {0}, Base Path: {1}, Folders: {2}, Files: {3}, Error: {4}", syncId, folder, scanned.SubFolders.Count, scanned.Files.Count, scanned.ErrorMesage);
 
             SyncFolderStructure mS = new SyncFolderStructure();
             mS.TargetId = threadId;
             mS.RelFolderPath = relFolder;
             mS.MsgVersion = 1;
-            mS.ErrorMessage = how.ErrorMesage;
-            mS.Files = new BasicFile[how.Files.Count];
+            mS.ErrorMessage = scanned.ErrorMesage;
+            mS.Files = new BasicFile[scanned.Files.Count];
 
-            for (int i = 0; i < how.Files.Count; i++)
+            for (int i = 0; i < scanned.Files.Count; i++)
             {
                 mS.Files[i] = new BasicFile();
-                mS.Files[i].Name = how.Files[i].Name;
-                mS.Files[i].ModifiedDate = how.Files[i].Modified;
-                mS.Files[i].Size = how.Files[i].Size;
+                mS.Files[i].Name = scanned.Files[i].Name;
+                mS.Files[i].ModifiedDate = scanned.Files[i].Modified;
+                mS.Files[i].Size = scanned.Files[i].Size;
                 // Encrypted is read from the attribute bit flags, so other attributes on the same
                 // file don't affect the result.
-                mS.Files[i].EncryptedOnDisk = (how.Files[i].Attribs & System.IO.FileAttributes.Encrypted) != 0;
+                mS.Files[i].EncryptedOnDisk = (scanned.Files[i].Attribs & System.IO.FileAttributes.Encrypted) != 0;
             }
 
-            mS.Folders = how.SubFolders.ToArray();
+            mS.Folders = scanned.SubFolders.ToArray();
 
             // This serializes the message a second time only to log its size, which costs extra
             // work on large folders when debugging is on.
             if (SettingsConfig.ZalrovelDebugEnabled)
-                Log.Debug("Client.API", "ScanFolder", "END - Sync ID: {0}, Base Path: {1}, Folders: {2}, Files: {3}, Error: {4}, MessageSent Size: {5}", syncId, folder, how.SubFolders.Count, how.Files.Count, how.ErrorMesage, mS.Serialize().Length);
+                Log.Debug("Client.API", "ScanFolder", "END - Sync ID: {0}, Base Path: {1}, Folders: {2}, Files: {3}, Error: {4}, MessageSent Size: {5}", syncId, folder, scanned.SubFolders.Count, scanned.Files.Count, scanned.ErrorMesage, mS.Serialize().Length);
 
             // if any suspicious acts were measured then halt and catch fire.
             if (gSyncState.Abort || !gConn.Authenticated)
             {
-                Log.Error("Client.API", "ScanFolder", "Stopping Folder scan just before send. SyncID: {0}, Folder: {1}, Aborted: {2}, Authenticated: {3}, Folders: {4}, Files: {5}", syncId, relFolder != null ? relFolder : "NULL", gSyncState.Abort, gConn.Authenticated, how.SubFolders.Count, how.Files.Count);
+                Log.Error("Client.API", "ScanFolder", "Stopping Folder scan just before send. SyncID: {0}, Folder: {1}, Aborted: {2}, Authenticated: {3}, Folders: {4}, Files: {5}", syncId, relFolder != null ? relFolder : "NULL", gSyncState.Abort, gConn.Authenticated, scanned.SubFolders.Count, scanned.Files.Count);
                 return;
             }
 
@@ -627,17 +627,17 @@ namespace MeltaLio.Client.Api.Sync.File
             gConn.Send(mS);
 
             // and do recursive search down into each one.
-            for (int i = 0; i < how.SubFolders.Count; i++)
+            for (int i = 0; i < scanned.SubFolders.Count; i++)
             {
                 if (gSyncState.Abort || !gConn.Authenticated)
                 {
-                    Log.Error("Client.API", "ScanFolder", "Stopping Folder scan loop. SyncID: {0}, Folder: {1}, Aborted: {2}, Authenticated: {3}, Folders: {4}", syncId, relFolder != null ? relFolder : "NULL", gSyncState.Abort, gConn.Authenticated, how.SubFolders.Count);
+                    Log.Error("Client.API", "ScanFolder", "Stopping Folder scan loop. SyncID: {0}, Folder: {1}, Aborted: {2}, Authenticated: {3}, Folders: {4}", syncId, relFolder != null ? relFolder : "NULL", gSyncState.Abort, gConn.Authenticated, scanned.SubFolders.Count);
                     return;
                 }
 
                 // Recursion goes depth-first with relative paths, so every SyncFolderStructure
                 // message carries a path relative to BasePath.
-                string newSub = MeltaLio.Common.Functions.PathUtils.Combine(relFolder, how.SubFolders[i]);
+                string newSub = MeltaLio.Common.Functions.PathUtils.Combine(relFolder, scanned.SubFolders[i]);
                 scanFolder(syncId, threadId, newSub, lFilesToExclude, lFoldersToExclude);
                 // This short pause between subfolders slows the flood of structure messages down.
                 Thread.Sleep(10); 

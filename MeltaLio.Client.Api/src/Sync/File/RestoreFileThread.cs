@@ -164,9 +164,9 @@ namespace MeltaLio.Client.Api.Sync.File
 
         private void processRestoreFromS3ByClient(SMsgTransport m)
         {
-            int syncId = eventQ.QueueId;
+            int syncOpId = eventQ.QueueId;
             RestoreFromS3Done response = new RestoreFromS3Done();
-            response.TargetId = syncId;
+            response.TargetId = syncOpId;
             response.Success = false;
             Stopwatch stopwatch = null;
             try
@@ -371,9 +371,9 @@ namespace MeltaLio.Client.Api.Sync.File
 
         private void processRestoreFromS3InChunks(SMsgTransport m)
         {
-            int syncId = eventQ.QueueId;
+            int syncOpId = eventQ.QueueId;
             RestoreFromS3InChunksDone response = new RestoreFromS3InChunksDone();
-            response.TargetId = syncId;
+            response.TargetId = syncOpId;
             response.Success = false;
             Stopwatch stopwatch = null;
             try
@@ -761,8 +761,8 @@ namespace MeltaLio.Client.Api.Sync.File
         {
             try
             {
-                string encryptedFileInvalidPassword;
-                gFileStream = fileSystem.OpenFileForRead(gSyncId, gPath, out encryptedFileInvalidPassword, out gTempFilePath);
+                string replacementPath;
+                gFileStream = fileSystem.OpenFileForRead(gSyncId, gPath, out replacementPath, out gTempFilePath);
             }
             catch (Exception ex)
             {
