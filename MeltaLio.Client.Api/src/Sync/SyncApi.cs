@@ -139,7 +139,7 @@ namespace MeltaLio.Client.Api.Sync
 		{
 			SyncStart s=new SyncStart();
             s.Deserialize(m.Payload);
-            // If no action or type matches (for example an MS_Exchange restore), thread stays null
+            // If no action or type matches (for example an Exchange restore), thread stays null
             // and the sync ends with errors.
             BackupControllerThread thread = null;
 			if (s.SyncAction==EnumSyncAction.Backup)
@@ -148,7 +148,7 @@ namespace MeltaLio.Client.Api.Sync
                 {
                     thread = new FileBackupControllerThread(gConn, gFileSystem, s);
                 }
-                else if (s.SyncType == EnumSyncType.MS_Exchange)
+                else if (s.SyncType == EnumSyncType.Exchange)
                 {
                     thread = new MsExBackupControllerThread(gConn, gMsExchange, s);
                 }
@@ -271,7 +271,7 @@ namespace MeltaLio.Client.Api.Sync
 
 		public void MsExchangeSync(long profileId,string path,string pathFilters)
 		{
-            startSync(EnumSyncType.MS_Exchange,profileId,path,"",pathFilters,EnumDiskReadType.Normal,"", null, null, 0L);
+            startSync(EnumSyncType.Exchange,profileId,path,"",pathFilters,EnumDiskReadType.Normal,"", null, null, 0L);
 		}
 
 		public void MsExchangeRestore(string query)

@@ -503,12 +503,12 @@ namespace MeltaLio.Client.Api.Sync
         }
 
         /// <summary>
-        /// True while any unfinished sync of type SystemCfg is stored.
+        /// True while any unfinished sync of type SystemState is stored.
         /// </summary>
         public bool IsSystemStateSyncRunning()
         {
             return (from s in syncs
-                    where s.Value.SyncType == EnumSyncType.SystemCfg && s.Value.Complete == false
+                    where s.Value.SyncType == EnumSyncType.SystemState && s.Value.Complete == false
                     select s).Count() > 0;
         }
 
