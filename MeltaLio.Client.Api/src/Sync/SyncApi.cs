@@ -124,7 +124,7 @@ namespace MeltaLio.Client.Api.Sync
 					SyncState.Instance.AddSync(profileId,synctype,restore,folder,altRootPath);
 
 					//SYS-4332
-					EnumSyncType enumSyncType = unchecked((EnumSyncType)(-1));
+					EnumSyncType enumSyncType = EnumSyncType.Unknown;
 					// The profile is removed from the manual start tracker whether or not it was
 					// present.
 					bool status = SyncState.Instance.ManualSyncStartsTracker.TryRemove(profileId, out enumSyncType);
