@@ -59,31 +59,31 @@ namespace MeltaLio.Client.Api.DataItem
             // It is a bit tedious to copy all the params out, would be easier to refer to the msgtransport directly
             switch (((MsgTransport)msg).MsgType)
             {
-                    case MessageIdDataType.msgRetItemsDataMessageId:  
+                    case IMsgType.MachineRetItemsData:  
                     processRetItemsData(msg);
                     break;
 
-                case MessageIdDataType.msgItemDeleteAckMessageId:
+                case IMsgType.MachineItemDeleteAck:
                     processItemDeleteAck(msg);
                     break;
 
-                 case MessageIdDataType.msgItemNewAckMessageId:
+                 case IMsgType.MachineItemNewAck:
                     processItemNewAck(msg);
                     break;
 
-                 case MessageIdDataType.msgItemRenameAckMessageId:
+                 case IMsgType.MachineItemRenameAck:
                     processItemRenameAck(msg);
                     break;
 
-                 case MessageIdDataType.msgItemMoveAckMessageId:
+                 case IMsgType.MachineItemMoveAck:
                     processItemMoveAck(msg);
                     break;
 
-                 case MessageIdDataType.msgItemRollbackStartAckMessageId:
+                 case IMsgType.MachineItemRollbackStartAck:
                     processItemRollbackStartAck(msg);
                     break;
 
-                 case MessageIdDataType.msgItemRetRollbackProgressMessageId:
+                 case IMsgType.MachineItemRetRollbackProgress:
                     processItemRetRollbackProgress(msg);
                     break;
             }

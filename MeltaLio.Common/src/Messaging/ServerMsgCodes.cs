@@ -35,17 +35,4 @@ namespace MeltaLio.Common.Messaging {
         /// </summary>
         MTServerLeaveReq = 470,
     }
-
-    /// <summary>
-    /// Replies of the archive item API (DataItem.Api).
-    /// </summary>
-    public static class MessageIdDataType {
-        public const ushort msgRetItemsDataMessageId = IMsgType.MachineRetItemsData;
-        public const ushort msgItemDeleteAckMessageId = IMsgType.MachineItemDeleteAck;
-        public const ushort msgItemRenameAckMessageId = IMsgType.MachineItemRenameAck;
-        public const ushort msgItemNewAckMessageId = IMsgType.MachineItemNewAck;
-        public const ushort msgItemMoveAckMessageId = IMsgType.MachineItemMoveAck;
-        public const ushort msgItemRollbackStartAckMessageId = IMsgType.MachineItemRollbackStartAck;
-        public const ushort msgItemRetRollbackProgressMessageId = IMsgType.MachineItemRetRollbackProgress;
-    }
 }
