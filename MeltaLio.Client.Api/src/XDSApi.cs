@@ -208,22 +208,22 @@ namespace MeltaLio.Client.Api
 
             switch (msg.MsgType)
             {
-                case TypeOfMessage.MachineUpdateNotification:
+                case IMsgType.MachineNotification:
                     processUpdateNotification(msg);
                     break;
-                case TypeOfMessage.MachineRetServiceConfig:
+                case IMsgType.MachineRetServiceConfig:
                     DeviceConfig = new MachineRetServiceConfig(msg);
                     Log.Info("XDSAPI", "Message arrived", "Machine Ret Service Message");
                     Console.WriteLine(" >> loaded device config");                    
                     if (MachineServiceConfigArrived != null)
                         MachineServiceConfigArrived(DeviceConfig.Config);
                     break;
-                case TypeOfMessage.MachineRetSummary:
+                case IMsgType.MachineRetSummary:
                     DeviceSummary.Deserialize(msg.Payload);
                     Console.WriteLine(" >> loaded service summary");
                     if (MachineSummaryUpdated != null) MachineSummaryUpdated();
                     break;
-                case TypeOfMessage.MachineRetMachineLicence:
+                case IMsgType.MachineRetLicence:
                     {
                         MachineRetLicence m = new MachineRetLicence();
                         m.Deserialize(msg.Payload);
@@ -232,28 +232,28 @@ namespace MeltaLio.Client.Api
                         break;
                     }
                 // Msgs passed directly to external application
-                case TypeOfMessage.OnDemandBackup:
-                case TypeOfMessage.ServiceStatus:
-                case TypeOfMessage.GetServiceStatus:
-                case TypeOfMessage.GetServiceConfiguration:
+                case IMsgType.MachineSyncStart:
+                case IMsgType.MachineRestoreStart:
+                case IMsgType.ClientGetServiceInfo:
+                case IMsgType.ClientRetServiceInfo:
                     processWinServiceQuery(msg);
                     break;
-                case TypeOfMessage.ClientGetEventLogs:
+                case IMsgType.ClientGetEventLogs:
                     rsp = processEventLogQuery(msg);
                     break;
-                case TypeOfMessage.ClientGetCompressZalrovelLogs:
+                case IMsgType.ClientGetCompressZalrovelLogs:
                     rsp = processCompressZalrovelLogQuery(msg);
                     break;
-                case TypeOfMessage.ClientGetProgressZalrovelLogs:
+                case IMsgType.ClientGetProgressZalrovelLogs:
                     rsp = processProgressZalrovelLogQuery(msg);
                     break;
-                case TypeOfMessage.ClientGetDownloadZalrovelLogs:
+                case IMsgType.ClientGetDownloadZalrovelLogs:
                     rsp = processDownloadZalrovelLogQuery(msg);
                     break;
-                case TypeOfMessage.ClientGetFolders:
+                case IMsgType.ClientGetFolders:
                     rsp = processGetFolders(msg);
                     break;
-                case TypeOfMessage.ClientTestSMBStorageSettings:
+                case IMsgType.ClientTestSMBStorageSettings:
                     {
                         rsp = processTestSMBStorageSettings(msg);
                         break;
@@ -452,15 +452,16 @@ namespace MeltaLio.Client.Api
             mn.Deserialize(m.Payload);
 
             IMessage rsp = null;
+            // NotifyType holds the code of the message the notification stands for.
             switch (mn.NotifyType)
             {
-                case TypeOfMessage.MachineUpdateLicence:
+                case IMsgType.MachineRetLicence:
                     DoUpdateCheck = true;
                     break;
                 case 447:
                     processWinServiceQuery(m);
                     break;
-                case TypeOfMessage.MachineUpdateServiceConfig:
+                case IMsgType.MachineRetServiceConfig:
                     requestConfig();
                     break;
             }
