@@ -458,7 +458,7 @@ namespace MeltaLio.Client.Api
                 case IMsgType.MachineRetLicence:
                     DoUpdateCheck = true;
                     break;
-                case 447:
+                case IMsgType.MachineUninstall:
                     processWinServiceQuery(m);
                     break;
                 case IMsgType.MachineRetServiceConfig:

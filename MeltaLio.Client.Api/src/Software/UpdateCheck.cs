@@ -80,10 +80,10 @@ namespace MeltaLio.Client.Api.Software
 
             switch (((MsgTransport)m).MsgType)
             {
-                case 424:
+                case IMsgType.MachineCheckClientUpdate:
                     done();
                     break;
-                case 425:
+                case IMsgType.MachineRetClientUpdate:
                     processRetClientUpdate(m);
                     break;
             }
