@@ -443,12 +443,12 @@ namespace MeltaLio.Client.Api.Channel
         {
           var msg = new IMsgTransport(uds);
           //
-          if (msg.MsgType == (int)ServerMsgType.MTPasscode)
+          if (msg.MsgType == IMsgType.GeneralSessionCode)
             ProcessPasscode(msg);
-          if (msg.MsgType == (int)ServerMsgType.MTAuthenticateAck)
+          if (msg.MsgType == IMsgType.MachineAthenticateAck)
             if (gLogin.ProcessAuthenticateAck(msg) == false)
               StopRetryingSyncAuthenticate(msg);
-          if (msg.MsgType == (int)ServerMsgType.MTMachineLoginToAnotherNode)
+          if (msg.MsgType == IMsgType.MachineLoginToAnotherNode)
             ProcessReconnectToAnotherNode(msg);
           // Leave requests are handled here and never reach IMessageArrived.
           if (msg.MsgType == (int)ServerMsgType.MTServerLeaveReq)

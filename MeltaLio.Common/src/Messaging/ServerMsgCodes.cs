@@ -3,9 +3,6 @@ namespace MeltaLio.Common.Messaging {
     /// Messages the connection handles before anyone else sees them.
     /// </summary>
     public enum ServerMsgType {
-        MTPasscode = IMsgType.GeneralSessionCode,
-        MTAuthenticateAck = IMsgType.MachineAthenticateAck,
-        MTMachineLoginToAnotherNode = IMsgType.MachineLoginToAnotherNode,
         /// <summary>
         /// The server leaves the connection; the client drops the message.
         /// </summary>
