@@ -401,7 +401,7 @@ namespace MeltaLio.Client.Api.Channel
     {
       try
       {
-        var isImg = true;
+        var isIMsg = true;
         var dataType = DataHeader.DataType.Invalid;
         // An empty frame keeps the Invalid type. It is passed through undecoded.
         if (data.Length != 0)
@@ -429,7 +429,7 @@ namespace MeltaLio.Client.Api.Channel
             var msgData = AES.Decrypt(gAesKey, gSessionCode, Data.StreamToBytes(uds));
             if (msgData != null)
               uds = Compression.Decompress(new MemoryStream(msgData));
-            isImg = false;
+            isIMsg = false;
             break;
 
           default:
@@ -439,7 +439,7 @@ namespace MeltaLio.Client.Api.Channel
         // Counts decompressed bytes, matching gBytesDataTx, which counts bytes before compression.
         gBytesDataRx += uds.Length;
 
-        if (isImg)
+        if (isIMsg)
         {
           var msg = new IMsgTransport(uds);
           //
