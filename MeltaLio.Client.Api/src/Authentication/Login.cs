@@ -58,7 +58,7 @@ namespace MeltaLio.Client.Api.Authentication
             bool retryVal = true;
 
             AuthenticateAck ack = new AuthenticateAck();
-            ((IMessage)ack).Deserialize(((Common.Messaging.MsgTransport)msg).Payload);
+            ack.Deserialize(msg.Payload);
             String str = "";
             if (!ack.Success)
             {

@@ -57,7 +57,7 @@ namespace MeltaLio.Client.Api.DataItem
             MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Incoming);
 
             // It is a bit tedious to copy all the params out, would be easier to refer to the msgtransport directly
-            switch (((MsgTransport)msg).MsgType)
+            switch (msg.MsgType)
             {
                     case IMsgType.MachineRetItemsData:  
                     processRetItemsData(msg);
@@ -221,7 +221,7 @@ namespace MeltaLio.Client.Api.DataItem
         {
             // Deserialise
             RetItemsData m = new RetItemsData();
-            m.Deserialize(((MsgTransport)msg).Payload);
+            m.Deserialize(msg.Payload);
 
             // create a new DataItem at once
             MeltaLio.Client.Api.Sync.SyncState.DataItem myDataItem = new MeltaLio.Client.Api.Sync.SyncState.DataItem(m.Id, -1);
@@ -275,7 +275,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemDeleteAck(IMsgTransport m)
         {
             ItemDeleteAck im = new ItemDeleteAck();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             if (ItemDeleted != null) ItemDeleted(im.ItemId, im.Ok, im.Message, true, 1.0f);
 
@@ -284,7 +284,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemNewAck(IMsgTransport m)
         {
             ItemNewAck im = new ItemNewAck();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             if (ItemCreated != null) ItemCreated(im.ItemId, im.Ok, im.Message, true, 1.0f);
         }
@@ -292,7 +292,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemRenameAck(IMsgTransport m)
         {
             ItemRenameAck im = new ItemRenameAck();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             if (ItemRenamed != null) ItemRenamed(im.ItemId, im.Ok, im.Message, true, 1.0f);
         }
@@ -300,7 +300,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemMoveAck(IMsgTransport m)
         {
             ItemMoveAck im = new ItemMoveAck();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             if (ItemMoved != null) ItemMoved(im.ItemId, im.Ok, im.Message, true, 1.0f);
         }
@@ -308,7 +308,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemRollbackStartAck(IMsgTransport m)
         {
             ItemRollbackStartAck im = new ItemRollbackStartAck();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             // A rollback start ack carries no progress, so 0 is reported together with done=true.
             if (ItemRollingBack != null) ItemRollingBack(im.SyncId, im.Ok, im.Message, true, 0);
@@ -317,7 +317,7 @@ namespace MeltaLio.Client.Api.DataItem
         private void processItemRetRollbackProgress(IMsgTransport m)
         {
             ItemRetRollbackProgress im = new ItemRetRollbackProgress();
-            im.Deserialize(((MsgTransport)m).Payload);
+            im.Deserialize(m.Payload);
 
             if (ItemRollingBackProgress != null) ItemRollingBackProgress(im.SyncId, im.Ok, im.Message, im.Done, im.Progress);
         }

@@ -78,7 +78,7 @@ namespace MeltaLio.Client.Api.Software
         {
             MeltalioLogger.log(m, MeltalioLogger.MessageDirection.Incoming);
 
-            switch (((MsgTransport)m).MsgType)
+            switch (m.MsgType)
             {
                 case IMsgType.MachineCheckClientUpdate:
                     done();
@@ -92,7 +92,7 @@ namespace MeltaLio.Client.Api.Software
         private void processRetClientUpdate(IMsgTransport m)
         {
             ReturnClientUpdate ret = new ReturnClientUpdate();
-            ret.Deserialize(((MsgTransport)m).Payload);
+            ret.Deserialize(m.Payload);
 
             gSize += ret.Bin.Length / 1024;
 

@@ -23,7 +23,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExServiceConfig(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -71,7 +71,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExCheck_GetItemCount(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -98,7 +98,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExCheck_GetTotalMd5(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -122,7 +122,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExCheck_CreateCopy(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -142,7 +142,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExCheck_RemoveUnchecked(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -172,7 +172,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExCheck_ItemMd5(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -209,7 +209,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExLog(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -247,7 +247,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExProcessing_GetNextQueueItems(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
             
         protected override void serialize(iStream payload)
@@ -309,7 +309,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExProcessing_GetFullItem(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
             
         protected override void serialize(iStream payload)
@@ -344,7 +344,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExProcessing_RetFullItem(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
             
         protected override void serialize(iStream payload)
@@ -415,7 +415,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExProcessing_UpdateItem(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -460,7 +460,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExProcessing_DeleteItem(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -498,7 +498,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExScan(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -530,7 +530,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExScanDone(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -554,7 +554,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExShutdown(IMsgTransport m)
         {
-            Deserialize(((MsgTransport)m).Payload);
+            Deserialize(m.Payload);
         }
 
         protected override void serialize(iStream payload)
@@ -581,7 +581,7 @@ namespace MeltaLio.Client.Api.Messaging.Info.ClientMsExchange
 
         public ClientExUtilCommand(IMsgTransport t)
         {
-            Deserialize(((MsgTransport)t).Payload);
+            Deserialize(t.Payload);
         }
 
         protected override void serialize(iStream payload)
