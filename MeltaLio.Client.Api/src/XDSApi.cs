@@ -176,14 +176,14 @@ namespace MeltaLio.Client.Api
         void requestConfig()
         {
             MachineGetServiceConfig msg = new MachineGetServiceConfig();
-            gConn.Send(DataHeader.DataType.Message, msg);
+            gConn.Send(DataHeader.DataType.Encrypted, msg);
 
         }
 
         public void RequestMachineSummary()
         {
             MachineGetSummary msg = new MachineGetSummary();
-            gConn.Send(DataHeader.DataType.Message, msg);
+            gConn.Send(DataHeader.DataType.Encrypted, msg);
         }
 
         #endregion
@@ -263,7 +263,7 @@ namespace MeltaLio.Client.Api
             if (rsp != null)
             {
                 rsp.MsgId = msg.MsgId;
-                gConn.Send(DataHeader.DataType.Message, rsp);
+                gConn.Send(DataHeader.DataType.Encrypted, rsp);
             }
         }
 
@@ -273,7 +273,7 @@ namespace MeltaLio.Client.Api
             {
                 IMessage op = ServiceInteract(msg);
                 if (op!=null)
-                    gConn.Send(DataHeader.DataType.Message, op);
+                    gConn.Send(DataHeader.DataType.Encrypted, op);
             }
         }
 
@@ -467,9 +467,9 @@ namespace MeltaLio.Client.Api
             }
 
             if (rsp != null)
-                gConn.Send(DataHeader.DataType.Message, rsp);
+                gConn.Send(DataHeader.DataType.Encrypted, rsp);
 
-            gConn.Send(DataHeader.DataType.Message, mn);
+            gConn.Send(DataHeader.DataType.Encrypted, mn);
         }
         #endregion
         public void SendMessage(IMsgTransport msg)

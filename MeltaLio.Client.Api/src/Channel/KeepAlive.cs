@@ -65,7 +65,7 @@ namespace MeltaLio.Client.Api.Channel
 
                     // Send the keep alive
                     if (!this.conn.GetTCPClient.HasQueuedItems())
-                        conn.Send(DataHeader.DataType.MachineMessage, machKeep);
+                        conn.Send(DataHeader.DataType.Encrypted, machKeep);
                 }
                 catch (Exception ex)
                 {

@@ -100,7 +100,7 @@ namespace MeltaLio.Client.Api.DataItem
                 GetItemsData gm = new GetItemsData();
                 gm.Id = Id;
 
-                gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
         }
 
@@ -111,7 +111,7 @@ namespace MeltaLio.Client.Api.DataItem
                 GetItemsData gm = new GetItemsData();
                 gm.Path = folder;
 
-                gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
         }
 
@@ -129,7 +129,7 @@ namespace MeltaLio.Client.Api.DataItem
                 gm.Archive = archive;
                 gm.FullPath = fullPath;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
             return false;
         }
@@ -144,7 +144,7 @@ namespace MeltaLio.Client.Api.DataItem
                 gm.ItemType = itemType;
                 gm.ParentPath = parentPath;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
                 
             }
 
@@ -161,7 +161,7 @@ namespace MeltaLio.Client.Api.DataItem
                 gm.ItemPath = existFullPath;
                 gm.ParentId = parentId;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
 
             return false;
@@ -177,7 +177,7 @@ namespace MeltaLio.Client.Api.DataItem
                 gm.ItemPath = existFullPath;
                 gm.NewParentPath = newParentPath;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
 
             return false;
@@ -196,7 +196,7 @@ namespace MeltaLio.Client.Api.DataItem
                 gm.ItemPath = itemPath;
                 gm.RestorePoint = restorePoint;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
 
             return false;
@@ -210,7 +210,7 @@ namespace MeltaLio.Client.Api.DataItem
                 ItemGetRollbackProgress gm = new ItemGetRollbackProgress();
                 gm.SyncId = syncId;
 
-                return gConn.Send(DataHeader.DataType.MachineMessage, gm);
+                return gConn.Send(DataHeader.DataType.Encrypted, gm);
             }
 
             return false;

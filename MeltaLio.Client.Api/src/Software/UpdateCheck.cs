@@ -49,7 +49,7 @@ namespace MeltaLio.Client.Api.Software
             info.ClientApiVersion = gCurrentVersion;
             info.TargetPlatform = getTargetPlatfrom();
             info.Os = gOs;
-            gConn.Send(DataHeader.DataType.Info, info);
+            gConn.Send(DataHeader.DataType.Encrypted, info);
             gOk = true;
         }
         public void Stop(string reason)

@@ -23,9 +23,6 @@ namespace MeltaLio.Common.Machine.Messaging
             NonEncrypted = IMsg,
             Encrypted = IMsgAes,
             Stream = SMsgAes,
-            Message = IMsgAes,
-            MachineMessage = IMsgAes,
-            Info = IMsgAes,
         };
 
         public static byte DType(DataType type)
