@@ -204,7 +204,7 @@ namespace MeltaLio.Client.Api
         void conn_IMessageArrived(IMsgTransport msg)
         {
             IMessage rsp = null;
-            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Receive);
+            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);
 
             switch (msg.MsgType)
             {

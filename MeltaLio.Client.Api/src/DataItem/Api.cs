@@ -54,7 +54,7 @@ namespace MeltaLio.Client.Api.DataItem
         /// </summary>
         void gConn_IMessageArrived(IMsgTransport msg)
         {
-            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.Incoming);
+            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);
 
             // It is a bit tedious to copy all the params out, would be easier to refer to the msgtransport directly
             switch (msg.MsgType)

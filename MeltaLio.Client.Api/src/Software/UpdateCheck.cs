@@ -76,7 +76,7 @@ namespace MeltaLio.Client.Api.Software
 
         void gConn_IMessageArrived(IMsgTransport m)
         {
-            MeltalioLogger.log(m, MeltalioLogger.MessageDirection.Incoming);
+            MeltalioLogger.log(m, MeltalioLogger.MessageDirection.In);
 
             switch (m.MsgType)
             {

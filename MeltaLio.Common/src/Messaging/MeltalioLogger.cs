@@ -10,8 +10,6 @@ namespace MeltaLio.Common.Messaging {
             Out,
             IN = In,
             inbound = In,
-            Incoming = In,
-            Receive = In,
             OUT = Out,
         }
 
