@@ -451,7 +451,6 @@ namespace MeltaLio.Client.Api
             MachineNotification mn = new MachineNotification();
             mn.Deserialize(m.Payload);
 
-            IMessage rsp = null;
             // NotifyType holds the code of the message the notification stands for.
             switch (mn.NotifyType)
             {
@@ -465,9 +464,6 @@ namespace MeltaLio.Client.Api
                     requestConfig();
                     break;
             }
-
-            if (rsp != null)
-                gConn.Send(DataHeader.DataType.Encrypted, rsp);
 
             gConn.Send(DataHeader.DataType.Encrypted, mn);
         }

@@ -361,7 +361,6 @@ namespace MeltaLio.Client.Api.Channel
       }
       if (gTcpClient.Connected && gAuthenticated)
       {
-        var dataType = DataHeader.DataType.Stream;
         var smsg = msg.Serialize();
         gBytesDataTx += smsg.Length;
         var compressed = Compression.Compress(smsg);
@@ -369,7 +368,7 @@ namespace MeltaLio.Client.Api.Channel
 
         byte[] p = new byte[enc.Length + 1];
         Buffer.BlockCopy(enc, 0, p, 1, enc.Length);
-        p[0] = (byte)dataType;
+        p[0] = (byte)DataHeader.DataType.Stream;
         return gTcpClient.Write(p);
       }
       return false;

@@ -126,8 +126,7 @@ namespace MeltaLio.Client.Api.Scheduler
                 {
                     if (gStatTimer.Elapsed > gStatOutput)
                     {
-                        int counter = gSyncControl.SyncQueueCount();
-                        if (counter > 0 || gSyncControl.RunningSyncCount() > 0)
+                        if (gSyncControl.SyncQueueCount() > 0 || gSyncControl.RunningSyncCount() > 0)
                         {
                             Log.Info("ScheduleManager", "Stats", "Sync Queue Size:{0}, Syncs Running Count:{1}", gSyncControl.SyncQueueCount(), gSyncControl.RunningSyncCount());
                             gStatTimer.Restart();
