@@ -47,7 +47,7 @@ namespace MeltaLio.Client.Api.Software
             gConn.IMessageArrived += gConn_IMessageArrived;
             CheckClientUpdate info = new CheckClientUpdate();
             info.ClientApiVersion = gCurrentVersion;
-            info.TargetPlatform = getTargetPlatfrom();
+            info.TargetPlatform = getTargetPlatform();
             info.Os = gOs;
             gConn.Send(DataHeader.DataType.Encrypted, info);
             gOk = true;
@@ -58,7 +58,7 @@ namespace MeltaLio.Client.Api.Software
             done();
         }
 
-        private string getTargetPlatfrom()
+        private string getTargetPlatform()
         {
             if (gOs == OS.Mac)
                 return "64";
