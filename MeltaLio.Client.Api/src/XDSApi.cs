@@ -451,22 +451,19 @@ namespace MeltaLio.Client.Api
             MachineNotification mn = new MachineNotification();
             mn.Deserialize(m.Payload);
 
-            IMessage rsp = null;
+            // NotifyType holds the code of the message the notification stands for.
             switch (mn.NotifyType)
             {
                 case IMsgType.MachineRetLicence:
                     DoUpdateCheck = true;
                     break;
-                case 447:
+                case IMsgType.MachineUninstall:
                     processWinServiceQuery(m);
                     break;
                 case IMsgType.MachineRetServiceConfig:
                     requestConfig();
                     break;
             }
-
-            if (rsp != null)
-                gConn.Send(DataHeader.DataType.IMsgAes, rsp);
 
             gConn.Send(DataHeader.DataType.IMsgAes, mn);
         }

@@ -361,7 +361,6 @@ namespace MeltaLio.Client.Api.Channel
       }
       if (gTcpClient.Connected && gAuthenticated)
       {
-        var dataType = DataHeader.DataType.SMsgAes;
         var smsg = msg.Serialize();
         gBytesDataTx += smsg.Length;
         var compressed = Compression.Compress(smsg);
@@ -369,7 +368,7 @@ namespace MeltaLio.Client.Api.Channel
 
         byte[] p = new byte[enc.Length + 1];
         Buffer.BlockCopy(enc, 0, p, 1, enc.Length);
-        p[0] = (byte)dataType;
+        p[0] = (byte)DataHeader.DataType.SMsgAes;
         return gTcpClient.Write(p);
       }
       return false;
@@ -401,9 +400,9 @@ namespace MeltaLio.Client.Api.Channel
     {
       try
       {
-        var isImg = true;
+        var isIMsg = true;
         var dataType = DataHeader.DataType.Unknown;
-        // An empty frame keeps the Invalid type. It is passed through undecoded.
+        // An empty frame keeps the Unknown type. It is passed through undecoded.
         if (data.Length != 0)
         {
           dataType = DataHeader.DType(data[0]);
@@ -429,7 +428,7 @@ namespace MeltaLio.Client.Api.Channel
             var msgData = AES.Decrypt(gAesKey, gSessionCode, Data.StreamToBytes(uds));
             if (msgData != null)
               uds = Compression.Decompress(new MemoryStream(msgData));
-            isImg = false;
+            isIMsg = false;
             break;
 
           default:
@@ -439,16 +438,16 @@ namespace MeltaLio.Client.Api.Channel
         // Counts decompressed bytes, matching gBytesDataTx, which counts bytes before compression.
         gBytesDataRx += uds.Length;
 
-        if (isImg)
+        if (isIMsg)
         {
           var msg = new IMsgTransport(uds);
           //
-          if (msg.MsgType == (int)ServerMsgType.MTPasscode)
+          if (msg.MsgType == IMsgType.GeneralSessionCode)
             ProcessPasscode(msg);
-          if (msg.MsgType == (int)ServerMsgType.MTAuthenticateAck)
+          if (msg.MsgType == IMsgType.MachineAthenticateAck)
             if (gLogin.ProcessAuthenticateAck(msg) == false)
               StopRetryingSyncAuthenticate(msg);
-          if (msg.MsgType == (int)ServerMsgType.MTMachineLoginToAnotherNode)
+          if (msg.MsgType == IMsgType.MachineLoginToAnotherNode)
             ProcessReconnectToAnotherNode(msg);
           // Leave requests are handled here and never reach IMessageArrived.
           if (msg.MsgType == (int)ServerMsgType.MTServerLeaveReq)

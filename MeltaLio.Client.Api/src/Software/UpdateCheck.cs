@@ -47,7 +47,7 @@ namespace MeltaLio.Client.Api.Software
             gConn.IMessageArrived += gConn_IMessageArrived;
             CheckClientUpdate info = new CheckClientUpdate();
             info.ClientApiVersion = gCurrentVersion;
-            info.TargetPlatform = getTargetPlatfrom();
+            info.TargetPlatform = getTargetPlatform();
             info.Os = gOs;
             gConn.Send(DataHeader.DataType.IMsgAes, info);
             gOk = true;
@@ -58,7 +58,7 @@ namespace MeltaLio.Client.Api.Software
             done();
         }
 
-        private string getTargetPlatfrom()
+        private string getTargetPlatform()
         {
             if (gOs == OS.Mac)
                 return "64";
@@ -78,12 +78,12 @@ namespace MeltaLio.Client.Api.Software
         {
             MeltalioLogger.log(m, MeltalioLogger.MessageDirection.In);
 
-            switch (((MsgTransport)m).MsgType)
+            switch (m.MsgType)
             {
-                case 424:
+                case IMsgType.MachineCheckClientUpdate:
                     done();
                     break;
-                case 425:
+                case IMsgType.MachineRetClientUpdate:
                     processRetClientUpdate(m);
                     break;
             }
@@ -92,7 +92,7 @@ namespace MeltaLio.Client.Api.Software
         private void processRetClientUpdate(IMsgTransport m)
         {
             ReturnClientUpdate ret = new ReturnClientUpdate();
-            ret.Deserialize(((MsgTransport)m).Payload);
+            ret.Deserialize(m.Payload);
 
             gSize += ret.Bin.Length / 1024;
 
