@@ -148,7 +148,7 @@ namespace MeltaLio.Client.Windows.FileSystem
                 {
                     var folders = new SortedList<string, FolderSettings>();
                     var fs = gVss.SystemStateFolders(syncId);
-                    var isReusable = false;
+                    var usingSnapshot = false;
                     var scanCount = 0;
                     foreach (var folderSetting in fs)
                     {
@@ -156,7 +156,7 @@ namespace MeltaLio.Client.Windows.FileSystem
                         {
                             // Enumeration reads the snapshot replacement path, but Root and Path are
                             // taken from the original path so results map back to live locations.
-                            var folder = gVss.ReplacementPath(syncId, folderSetting.AbsolutePath, warningCallback, out isReusable);
+                            var folder = gVss.ReplacementPath(syncId, folderSetting.AbsolutePath, warningCallback, out usingSnapshot);
 
                             if (Alphaleonis.Win32.Filesystem.Directory.Exists(folder))
                             {

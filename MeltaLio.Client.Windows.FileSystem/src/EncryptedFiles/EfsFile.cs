@@ -17,7 +17,7 @@ namespace MeltaLio.Client.Windows.FileSystem.EncryptedFiles
 			int code = Efs.OpenEncryptedFileRawW(path, (uint)flags, out context);
 			// The Win32Exception is thrown only if the HRESULT conversion raised nothing, so a
 			// nonzero code never returns normally.
-			if (code != 0) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
+			if (code != ERROR_SUCCESS) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
 		}
 		~EfsFile() => Dispose();
 
@@ -38,7 +38,7 @@ namespace MeltaLio.Client.Windows.FileSystem.EncryptedFiles
 		public void BackupTo(Stream stream)
 		{
 			int code = ReadEncryptedFileRaw(new Efs.ExportCallback(ReadCallback), stream, context);
-			if (code != 0) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
+			if (code != ERROR_SUCCESS) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
 		}
 
 		private uint ReadCallback(IntPtr pData, System.IO.Stream stream, uint length)
@@ -56,7 +56,7 @@ namespace MeltaLio.Client.Windows.FileSystem.EncryptedFiles
 		public void RestoreFrom(Stream stream)
 		{
 			int code = WriteEncryptedFileRaw(new Efs.ImportCallback(WriteCallback), stream, context);
-			if (code != 0) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
+			if (code != ERROR_SUCCESS) { Marshal.ThrowExceptionForHR(Efs.GetHRForWin32Error(code)); throw new Win32Exception(code); }
 		}
 
 		private uint WriteCallback(IntPtr pData, System.IO.Stream stream, ref uint length)
