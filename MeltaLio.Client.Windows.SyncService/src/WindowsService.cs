@@ -374,13 +374,13 @@ namespace MeltaLio.Client.Windows.SyncService
 		private void processMachineNotification(IMsgTransport m)
 		{
 			MachineNotification ret = new MachineNotification();
-			((IMessage)ret).Deserialize(((MsgTransport)m).Payload);
-			MeltalioLogger.log(ret, MeltalioLogger.MessageDirection.IN);
+			ret.Deserialize(m.Payload);
+			MeltalioLogger.log(ret, MeltalioLogger.MessageDirection.In);
 
 			// Notification types not listed here are ignored.
 			switch (ret.NotifyType)
 			{
-				case 447:
+				case IMsgType.MachineUninstall:
 					uninstall();
 					break;
 			}
@@ -399,7 +399,7 @@ namespace MeltaLio.Client.Windows.SyncService
 
 		private IMessage processMachineSyncStart(IMsgTransport m)
 		{
-			SyncStart ss = new SyncStart(((MsgTransport)m).Payload);
+			SyncStart ss = new SyncStart(m.Payload);
 
 			Log.Debug("WindowService", "ProcessMachineSyncStart", "Payload info {0}", ss.ProfileId);
 
@@ -421,7 +421,7 @@ namespace MeltaLio.Client.Windows.SyncService
 
 		private IMessage processMachineRestoreStart(IMsgTransport m)
 		{
-			RestoreStart rs = new RestoreStart(((MsgTransport)m).Payload);
+			RestoreStart rs = new RestoreStart(m.Payload);
 
 			if (rs.Start)
 			{
@@ -471,7 +471,7 @@ namespace MeltaLio.Client.Windows.SyncService
 		private IMessage processRetServiceInfo(IMsgTransport msg)
 		{
 			ClientRetServiceInfo ret = new ClientRetServiceInfo();
-			((IMessage)ret).Deserialize(((MsgTransport)msg).Payload);
+			ret.Deserialize(msg.Payload);
 			ClientGetServiceInfo d = new ClientGetServiceInfo();
 
 			// A restart-only request leaves the service account untouched. Otherwise the account

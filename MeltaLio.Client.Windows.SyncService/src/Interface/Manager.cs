@@ -70,20 +70,20 @@ namespace MeltaLio.Client.Windows.SyncService.Interface
 
         private void processGuiMsg(long guiId, IMsgTransport msg)
         {
-            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.inbound);            
+            MeltalioLogger.log(msg, MeltalioLogger.MessageDirection.In);            
 
             IMessage ret = null;
             // Unhandled message types get no reply.
-            switch (((MsgTransport)msg).MsgType)
+            switch (msg.MsgType)
             {
-                case 601:
+                case IMsgType.ClientGetServiceStatus:
                     ret = processClientGetService(msg);
                     break;                
-                case 611:
+                case IMsgType.ClientRetAccount:
                     ret = processClientRetAccount(msg);
                     break;
                 // global functions
-                case 670:
+                case IMsgType.ClientDiskTransferStart:
                     ret = processClientDiskTransferStart(msg, guiId);
                     break;
                 default:
@@ -116,7 +116,7 @@ namespace MeltaLio.Client.Windows.SyncService.Interface
         private IMessage processClientRetAccount(IMsgTransport m)
         {
             ClientRetAccount msgRet = new ClientRetAccount();
-            msgRet.Deserialize(((MsgTransport)m).Payload);            
+            msgRet.Deserialize(m.Payload);            
             gAccountManger.UpdateAccount(msgRet, true);       
             // The deserialized account is sent back as the acknowledgement.
             return msgRet;
@@ -125,7 +125,7 @@ namespace MeltaLio.Client.Windows.SyncService.Interface
         private IMessage processClientDiskTransferStart(IMsgTransport m, long guiId)
         {            
             ClientDiskTransferStart msg = new ClientDiskTransferStart();
-            msg.Deserialize(((MsgTransport)m).Payload);            
+            msg.Deserialize(m.Payload);            
 
             if (msg.Start)
             {
