@@ -259,18 +259,18 @@ namespace MeltaLio.Client.Windows.SyncService
 			try
 			{
 				RegistryKey myKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-				RegistryKey myUserKey = myKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\VSS\Settings");
+				RegistryKey settingsKey = myKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\VSS\Settings");
 
 				// When the VSS Settings key is absent, nothing is logged.
-				if (myUserKey != null)
+				if (settingsKey != null)
 				{
-					string[] names = myUserKey.GetValueNames();
+					string[] names = settingsKey.GetValueNames();
 
 					if (names.Length > 0)
 					{
 						foreach (string keyName in names)
 						{
-							string val = myUserKey.GetValue(keyName).ToString();
+							string val = settingsKey.GetValue(keyName).ToString();
 							MeltaLio.Common.Logging.Log.Info("Windows Service", "CheckingRegistryEntries", "KeyName: {0}, Keyvalue: {1}", keyName, val);
 						}
 					}
@@ -446,9 +446,9 @@ namespace MeltaLio.Client.Windows.SyncService
 			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(objectQuery))
 			{
 				//This loop will only run once
-				foreach (ManagementObject envVar in searcher.Get())
+				foreach (ManagementObject service in searcher.Get())
 				{
-					string startname = envVar["StartName"].ToString();
+					string startname = service["StartName"].ToString();
 					// "LocalSystem" is the start name written by MyServiceInstallerProcess. Any
 					// other value is reported as a user account.
 					if (startname == "LocalSystem")
@@ -461,7 +461,7 @@ namespace MeltaLio.Client.Windows.SyncService
 						ret.LocalSystemUser = false;
 					}
 
-					envVar.Dispose();
+					service.Dispose();
 				}
 			}
 

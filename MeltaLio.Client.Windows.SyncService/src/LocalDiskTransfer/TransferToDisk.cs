@@ -161,13 +161,13 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
                     // Folder filters and file filters are kept apart; both get System Volume
                     // Information entries so the shadow-copy store itself is not scanned or
                     // copied.
-                    List<string> lExcludeRegExFolder = new List<string>(Pattern.PatternsSplit(strFoldersToExclude));
-                    lExcludeRegExFolder.Add(@"\System Volume Information\*{3808876B-C176-4e48-B7AE-04046E6CC752}");
-                    List<string> lExcludeRegExFolderW = new List<string>();
+                    List<string> lExcludeRegExFolderW = new List<string>(Pattern.PatternsSplit(strFoldersToExclude));
+                    lExcludeRegExFolderW.Add(@"\System Volume Information\*{3808876B-C176-4e48-B7AE-04046E6CC752}");
+                    List<string> lExcludeRegExFolder = new List<string>();
                     // An empty pattern (no filter set) would become a regex that matches every path.
-                    foreach (string strFilter in lExcludeRegExFolder)
+                    foreach (string strFilter in lExcludeRegExFolderW)
                         if (strFilter != "")
-                            lExcludeRegExFolderW.Add(Pattern.WildCardToRegex(strFilter));
+                            lExcludeRegExFolder.Add(Pattern.WildCardToRegex(strFilter));
 
                     List<string> lExcludeRegExW = new List<string>(Pattern.PatternsSplit(strFilesToExclude));
                     lExcludeRegExW.Add(@"\System Volume Information\*{*}");
@@ -179,7 +179,7 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
                     #endregion
 
                     sendFolderProgress("Scanning folder...", -1);
-                    recursiveScan(syncId, path.Value, lExcludeRegEx, lExcludeRegExFolderW);
+                    recursiveScan(syncId, path.Value, lExcludeRegEx, lExcludeRegExFolder);
 
                     sendFolderProgress("Copying Files...", 0);
                     gNFiles = 0;
@@ -191,7 +191,7 @@ namespace MeltaLio.Client.Windows.SyncService.LocalDiskTransfer
                     string strDst = PathUtils.Combine(gBaseDstPath, path.Value.Replace(":", ""));
                     
                     // do now the recursive copy
-                    recursiveCopy(syncId, path.Value, strDst, lExcludeRegEx, lExcludeRegExFolderW);
+                    recursiveCopy(syncId, path.Value, strDst, lExcludeRegEx, lExcludeRegExFolder);
 
                     sendFilesUpdate();
                     // Releases the shadow copy taken for this folder before the next folder takes
