@@ -259,18 +259,18 @@ namespace MeltaLio.Client.Windows.SyncService
 			try
 			{
 				RegistryKey myKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-				RegistryKey myUserKey = myKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\VSS\Settings");
+				RegistryKey settingsKey = myKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\VSS\Settings");
 
 				// When the VSS Settings key is absent, nothing is logged.
-				if (myUserKey != null)
+				if (settingsKey != null)
 				{
-					string[] names = myUserKey.GetValueNames();
+					string[] names = settingsKey.GetValueNames();
 
 					if (names.Length > 0)
 					{
 						foreach (string keyName in names)
 						{
-							string val = myUserKey.GetValue(keyName).ToString();
+							string val = settingsKey.GetValue(keyName).ToString();
 							MeltaLio.Common.Logging.Log.Info("Windows Service", "CheckingRegistryEntries", "KeyName: {0}, Keyvalue: {1}", keyName, val);
 						}
 					}
@@ -374,13 +374,13 @@ namespace MeltaLio.Client.Windows.SyncService
 		private void processMachineNotification(IMsgTransport m)
 		{
 			MachineNotification ret = new MachineNotification();
-			((IMessage)ret).Deserialize(((MsgTransport)m).Payload);
+			ret.Deserialize(m.Payload);
 			MeltalioLogger.log(ret, MeltalioLogger.MessageDirection.In);
 
 			// Notification types not listed here are ignored.
 			switch (ret.NotifyType)
 			{
-				case 447:
+				case IMsgType.MachineUninstall:
 					uninstall();
 					break;
 			}
@@ -399,7 +399,7 @@ namespace MeltaLio.Client.Windows.SyncService
 
 		private IMessage processMachineSyncStart(IMsgTransport m)
 		{
-			SyncStart ss = new SyncStart(((MsgTransport)m).Payload);
+			SyncStart ss = new SyncStart(m.Payload);
 
 			Log.Debug("WindowService", "ProcessMachineSyncStart", "Payload info {0}", ss.ProfileId);
 
@@ -421,7 +421,7 @@ namespace MeltaLio.Client.Windows.SyncService
 
 		private IMessage processMachineRestoreStart(IMsgTransport m)
 		{
-			RestoreStart rs = new RestoreStart(((MsgTransport)m).Payload);
+			RestoreStart rs = new RestoreStart(m.Payload);
 
 			if (rs.Start)
 			{
@@ -446,9 +446,9 @@ namespace MeltaLio.Client.Windows.SyncService
 			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(objectQuery))
 			{
 				//This loop will only run once
-				foreach (ManagementObject envVar in searcher.Get())
+				foreach (ManagementObject service in searcher.Get())
 				{
-					string startname = envVar["StartName"].ToString();
+					string startname = service["StartName"].ToString();
 					// "LocalSystem" is the start name written by MyServiceInstallerProcess. Any
 					// other value is reported as a user account.
 					if (startname == "LocalSystem")
@@ -461,7 +461,7 @@ namespace MeltaLio.Client.Windows.SyncService
 						ret.LocalSystemUser = false;
 					}
 
-					envVar.Dispose();
+					service.Dispose();
 				}
 			}
 
@@ -471,7 +471,7 @@ namespace MeltaLio.Client.Windows.SyncService
 		private IMessage processRetServiceInfo(IMsgTransport msg)
 		{
 			ClientRetServiceInfo ret = new ClientRetServiceInfo();
-			((IMessage)ret).Deserialize(((MsgTransport)msg).Payload);
+			ret.Deserialize(msg.Payload);
 			ClientGetServiceInfo d = new ClientGetServiceInfo();
 
 			// A restart-only request leaves the service account untouched. Otherwise the account
