@@ -56,7 +56,7 @@ namespace MeltaLio.Client.Windows.ConnectSilent
             
             //Telling sync service that we started connect util, so that
             // sync service can start watching changes.
-            gService.SendMessage(new IMessage(CmdMessageId.ClientStartedCmd));
+            gService.SendMessage(new IMessage(IMsgType.ClientGetServiceStatus));
 
             // Gives the sync service time to answer with its status message; Connect only sees a
             // status if message 602 arrived within this wait.
@@ -118,7 +118,7 @@ namespace MeltaLio.Client.Windows.ConnectSilent
         {
             // Only fully received messages are handled; other states for the same message are
             // ignored.
-            if (state != GuiServiceInterface.EnumMsgState.Received)
+            if (state != GuiServiceInterface.EnumMsgState.MESSAGE)
                 return;
             processMsg(m);
         }

@@ -87,7 +87,7 @@ namespace MeltaLio.Client.WindowsConnect {
             gWebRequest.UploadValuesCompleted += gWebRequest_UploadValuesCompleted;
             gInfo = new MachineInfo();
 
-            gService = new GuiServiceInterface(GuiServiceInterface.EnumIAm.SERVICE);
+            gService = new GuiServiceInterface(GuiServiceInterface.EnumIAm.DesktopClient);
             gService.MessageArrived += gService_MessageArrived;
             // The MessageArrived subscription above must come first, or the status reply could
             // arrive with no handler attached.

@@ -47,18 +47,18 @@ namespace Tests.ClientCommon
             var serviceEvents = new Events(service);
             var client = new GuiServiceInterface(GuiServiceInterface.EnumIAm.DesktopClient);
             var clientEvents = new Events(client);
-            var other = new Events(new GuiServiceInterface(GuiServiceInterface.EnumIAm.SERVICE));
+            var other = new Events(new GuiServiceInterface(GuiServiceInterface.EnumIAm.DesktopClient));
 
-            var request = new IMessage(CmdMessageId.ClientStartedCmd);
+            var request = new IMessage(IMsgType.ClientGetServiceStatus);
             client.SendMessage(request);
             var got = serviceEvents.Next();
-            Assert.Equal(GuiServiceInterface.EnumMsgState.State_msgArrived, got.Item3);
+            Assert.Equal(GuiServiceInterface.EnumMsgState.MESSAGE, got.Item3);
             Assert.Equal(601, got.Item2.MsgType);
             Assert.Equal(request.MsgId, got.Item2.MsgId);
 
             service.SendMessage(got.Item1, new ClientRetServiceStatus { MsgId = got.Item2.MsgId, Domain = "127.0.0.1:8080" });
             var reply = clientEvents.Next();
-            Assert.Equal(GuiServiceInterface.EnumMsgState.Received, reply.Item3);
+            Assert.Equal(GuiServiceInterface.EnumMsgState.MESSAGE, reply.Item3);
             Assert.Equal(request.MsgId, reply.Item2.MsgId);
             Assert.Equal("127.0.0.1:8080", new ClientRetServiceStatus(reply.Item2).Domain);
             Tuple<long, IMsgTransport, GuiServiceInterface.EnumMsgState> none;
@@ -94,7 +94,7 @@ namespace Tests.ClientCommon
         [Fact]
         public void ClientWithoutServiceGetsErrorConnect()
         {
-            var client = new GuiServiceInterface(GuiServiceInterface.EnumIAm.SERVICE);
+            var client = new GuiServiceInterface(GuiServiceInterface.EnumIAm.DesktopClient);
             var events = new Events(client);
             client.SendMessage(new IMessage(601));
             var e = events.Next();

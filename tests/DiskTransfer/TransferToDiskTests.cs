@@ -50,9 +50,9 @@ namespace Tests.DiskTransfer
             var known = new ManualResetEventSlim();
             long id = 0;
             service.MessageArrived += (guiId, m, s) => { id = guiId; known.Set(); };
-            client.MessageArrived += (guiId, m, s) => { if (s == GuiServiceInterface.EnumMsgState.Received) arrived.Add(m); };
+            client.MessageArrived += (guiId, m, s) => { if (s == GuiServiceInterface.EnumMsgState.MESSAGE) arrived.Add(m); };
             // The service reports to the clients it has heard from.
-            client.SendMessage(new IMessage(CmdMessageId.ClientStartedCmd));
+            client.SendMessage(new IMessage(IMsgType.ClientGetServiceStatus));
             Assert.True(known.Wait(5000));
             clientId = id;
         }

@@ -41,7 +41,7 @@ namespace Tests.SyncService
             accounts = new MeltaLio.Client.Api.Config.Manager(api);
             manager = new MeltaLio.Client.Windows.SyncService.Interface.Manager(api, accounts);
             client = new GuiServiceInterface(GuiServiceInterface.EnumIAm.DesktopClient);
-            client.MessageArrived += (id, m, s) => { if (s == GuiServiceInterface.EnumMsgState.Received) replies.Add(m); };
+            client.MessageArrived += (id, m, s) => { if (s == GuiServiceInterface.EnumMsgState.MESSAGE) replies.Add(m); };
         }
 
         public void Dispose()
@@ -70,7 +70,7 @@ namespace Tests.SyncService
         [Fact]
         public void StatusRequestGetsStatusAndSentAccountIsSavedAndEchoed()
         {
-            var request = new IMessage(CmdMessageId.ClientStartedCmd);
+            var request = new IMessage(IMsgType.ClientGetServiceStatus);
             client.SendMessage(request);
             var status = new ClientRetServiceStatus(replyTo(request));
             Assert.Equal(XDSApi.ApiVersion, status.ApiVersion);

@@ -23,16 +23,13 @@ namespace MeltaLio.Client.Common.ServiceInterface
             /// <summary>The sync service; it answers the clients.</summary>
             acsClientService,
             /// <summary>A program that talks to the service.</summary>
-            DesktopClient,
-            SERVICE = DesktopClient
+            DesktopClient
         }
 
         public enum EnumMsgState
         {
             /// <summary>A complete message arrived.</summary>
             MESSAGE,
-            Received = MESSAGE,
-            State_msgArrived = MESSAGE,
             /// <summary>The other side did not pick up a message in time.</summary>
             ERROR_CONNECT,
             /// <summary>A message file could not be read as a message.</summary>

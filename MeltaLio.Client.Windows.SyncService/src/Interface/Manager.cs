@@ -63,7 +63,7 @@ namespace MeltaLio.Client.Windows.SyncService.Interface
         /// </summary>
         private void guiMessageArrived(long guiId, IMsgTransport m, GuiServiceInterface.EnumMsgState state)
         {
-            if (state != GuiServiceInterface.EnumMsgState.State_msgArrived)
+            if (state != GuiServiceInterface.EnumMsgState.MESSAGE)
                 return;
             processGuiMsg(guiId, m);
         }
