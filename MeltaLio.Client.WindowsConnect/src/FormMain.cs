@@ -466,7 +466,7 @@ namespace MeltaLio.Client.WindowsConnect {
             pictureBox_spinner.Visible = true;
             button_login.Enabled = false;
             button_localRefresh.Visible = false;
-            gService.SendMessage(new IMessage(601));
+            gService.SendMessage(new IMessage(IMsgType.ClientGetServiceStatus));
         }
 
         private void gService_MessageArrived(long guiId, IMsgTransport m, GuiServiceInterface.EnumMsgState state) {
@@ -495,12 +495,12 @@ namespace MeltaLio.Client.WindowsConnect {
         }
 
         private void processMsg(IMsgTransport m) {
-            // The transport must be a MsgTransport. Types other than 602 and 611 are ignored.
-            switch (((MsgTransport)m).MsgType) {
-                case 602:
+            // Types other than 602 and 611 are ignored.
+            switch (m.MsgType) {
+                case IMsgType.ClientRetServiceStatus:
                     processGetServiceStatus(m);
                     break;
-                case 611:
+                case IMsgType.ClientRetAccount:
                     processRetAccount(m);
                     break;
             }
