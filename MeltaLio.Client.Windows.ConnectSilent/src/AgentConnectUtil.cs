@@ -79,10 +79,10 @@ namespace MeltaLio.Client.Windows.ConnectSilent
                 if (!gServiceStatus.AccountExists)
                 {
                     // Get Login URL
-                    var url1 = loginUrl("devicesetup");
+                    var url = loginUrl("devicesetup");
 
                     // Send http request if we get proper server
-                    if (url1 != null)
+                    if (url != null)
                     {
                         var postData = new NameValueCollection();
                         postData.Add("ver", gServiceStatus.ApiVersion.ToString());
@@ -94,7 +94,7 @@ namespace MeltaLio.Client.Windows.ConnectSilent
                         // Adds TLS 1.2 to whatever protocols are set at this point, keeping any
                         // others already enabled.
                         System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                        Uri uri = new Uri(url1);
+                        Uri uri = new Uri(url);
                         gWebRequest.UploadValuesAsync(uri, postData);
                         // Blocks until the completion handler sets the event; the handler sets it
                         // on error as well as success, so this wait ends either way.
@@ -125,16 +125,15 @@ namespace MeltaLio.Client.Windows.ConnectSilent
 
         private void processMsg(IMsgTransport m)
         {
-            MsgTransport msg = (MsgTransport)m;
-            switch (msg.MsgType)
+            switch (m.MsgType)
             {
                 // CMD - In service heartbeat check from client
-                case 602:
+                case IMsgType.ClientRetServiceStatus:
                     processGetServiceStatus(m);
                     break;
 
                 // CMD - Get authorized for the client
-                case 611:
+                case IMsgType.ClientRetAccount:
                     processRetAccount(m);
                     break;
             }
@@ -209,12 +208,8 @@ namespace MeltaLio.Client.Windows.ConnectSilent
             {
                 if (e.Result != null && e.Result.Length > 0)
                 {
-                    byte[] bytes = e.Result;
-                    if (bytes != null)
-                    {
-                        var downloadStr = System.Text.Encoding.Default.GetString(bytes);
-                        processData(downloadStr);
-                    }
+                    var downloadStr = System.Text.Encoding.Default.GetString(e.Result);
+                    processData(downloadStr);
                 }
                 else
                 {
