@@ -47,7 +47,7 @@ namespace Meltalio.Client.Windows.AgentUpdate
             File.AppendAllText(log, "Output:" + setup.StandardOutput.ReadToEnd() + Environment.NewLine);
             File.AppendAllText(log, "Errors:" + setup.StandardError.ReadToEnd() + Environment.NewLine);
             // ExitCode can only be read once the process has exited, so this wait must come before
-            // line 48.
+            // the exit code is logged.
             setup.WaitForExit();
             File.AppendAllText(log, "Exit Code:" + setup.ExitCode + Environment.NewLine);
 
