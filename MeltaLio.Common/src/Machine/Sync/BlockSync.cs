@@ -225,7 +225,7 @@ namespace MeltaLio.Common.Machine.Sync
                 // The read window is about 50 blocks but is capped at 1 MiB. MapFile then rounds
                 // it up to a whole number of blocks, so 700-byte blocks give 35001 rounded up to
                 // 35700.
-                Int32 blockSize = (Int32)(Math.Min(s.blength * FileSyncConstants.MaxChecksumBufferCount + 1, FileSyncConstants.MaxMapSize));
+                Int32 blockSize = (Int32)(Math.Min((Int64)s.blength * 50 + 1, FileSyncConstants.MaxMapSize));
                 mbuf = SyncCommon.MapFile(len, blockSize, s.blength);
             }
 
